@@ -1,0 +1,66 @@
+using common.geotags;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace maps_service
+{
+  public class spot
+  {
+    private const int MAX_POINTS_FOR_FAST_COMPUTE_MIDDLE = 10;
+    public readonly gps_coordinate middle;
+    public readonly IReadOnlyDictionary<gps_coordinate, int> points;
+    public readonly long radius_meters;
+
+    public int point_count()
+    {
+      return this.points.Sum<KeyValuePair<gps_coordinate, int>>((Func<KeyValuePair<gps_coordinate, int>, int>) (p => p.Value));
+    }
+
+    public spot(IReadOnlyDictionary<gps_coordinate, int> points)
+    {
+      this.points = points;
+      this.middle = this.get_middle_point(points);
+      // The radius is the distance from the middle to the farthest coordinate; an empty dictionary
+      // throws here.
+      this.radius_meters = points.Max<KeyValuePair<gps_coordinate, int>>((Func<KeyValuePair<gps_coordinate, int>, long>) (p => gps_coordinate.dist_meters(this.middle, p.Key)));
+    }
+
+    /// <summary>
+    /// Uses the centre of the bounding box, not a weighted average.
+    /// </summary>
+    private gps_coordinate get_middle_point(IReadOnlyDictionary<gps_coordinate, int> points)
+    {
+      double latitude1 = points.Min<KeyValuePair<gps_coordinate, int>>((Func<KeyValuePair<gps_coordinate, int>, double>) (p => p.Key.latitude));
+      double latitude2 = points.Max<KeyValuePair<gps_coordinate, int>>((Func<KeyValuePair<gps_coordinate, int>, double>) (p => p.Key.latitude));
+      double longitude1 = points.Min<KeyValuePair<gps_coordinate, int>>((Func<KeyValuePair<gps_coordinate, int>, double>) (p => p.Key.longitude));
+      double longitude2 = points.Max<KeyValuePair<gps_coordinate, int>>((Func<KeyValuePair<gps_coordinate, int>, double>) (p => p.Key.longitude));
+      return new gps_coordinate()
+      {
+        latitude = (latitude1 + latitude2) / 2.0,
+        longitude = (longitude1 + longitude2) / 2.0
+      };
+    }
+
+    public static spot merge(IReadOnlyList<spot> spots)
+    {
+      Dictionary<gps_coordinate, int> points = new Dictionary<gps_coordinate, int>();
+      foreach (spot spot in (IEnumerable<spot>) spots)
+      {
+        foreach (KeyValuePair<gps_coordinate, int> point in (IEnumerable<KeyValuePair<gps_coordinate, int>>) spot.points)
+        {
+          // Duplicate coordinates keep the first spot's count; the exception from Add is
+          // swallowed.
+          try
+          {
+            points.Add(point.Key, point.Value);
+          }
+          catch
+          {
+          }
+        }
+      }
+      return new spot(points);
+    }
+  }
+}
