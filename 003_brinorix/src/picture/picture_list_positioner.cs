@@ -33,6 +33,7 @@ using log4net;
 using brinorix.user_input;
 using Point = System.Windows.Point;
 using Rectangle = System.Windows.Rect;
+using global_sett = common.global_sett;
 
 namespace brinorix.picture
 {
@@ -3029,7 +3030,7 @@ namespace brinorix.picture
         }
         else
         {
-          picture_cache.picture_cache_collection.inst.force_save(p.Item1.extra.full_name, p.Item1.extra.cache); // otherwise picture_info returns the same info
+          picture_cache.picture_cache_collection.inst.force_save(p.Item1.extra.full_name.ToLower(), p.Item1.extra.cache); // otherwise picture_info returns the same info
         }
 
         try
