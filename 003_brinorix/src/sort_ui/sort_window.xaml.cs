@@ -128,46 +128,47 @@ namespace brinorix.sort_ui
 
                 // Each sort type gets its own icon. A type not listed here, such as other, keeps
                 // the icon it had before.
+                // Named kinds replace numeric casts that depended on one icon-package version's enum order.
                 switch (type_of_sort_)
                 {
                     case sort_type.type_of_sort.size:
-                        pack = (PackIconKind)813;
+                        pack = PackIconKind.Ruler;
                         break;
                     case sort_type.type_of_sort.filename:
-                        pack = (PackIconKind)262;
+                        pack = PackIconKind.FormatLetterCase;
                         break;
                     case sort_type.type_of_sort.file_type:
-                        pack = (PackIconKind)1049;
+                        pack = PackIconKind.FileDocumentOutline;
                         break;
                     case sort_type.type_of_sort.date_added:
-                        pack = (PackIconKind)1435;
+                        pack = PackIconKind.CalendarPlus;
                         break;
                     case sort_type.type_of_sort.recently_modified:
-                        pack = (PackIconKind)1390;
+                        pack = PackIconKind.CalendarEdit;
                         break;
                     case sort_type.type_of_sort.favorite:
-                        pack = (PackIconKind)1439;
+                        pack = PackIconKind.Heart;
                         break;
                     case sort_type.type_of_sort.rating:
-                        pack = (PackIconKind)603;
+                        pack = PackIconKind.Star;
                         break;
                     case sort_type.type_of_sort.random:
-                        pack = (PackIconKind)962;
+                        pack = PackIconKind.ShuffleVariant;
                         break;
                     case sort_type.type_of_sort.sort:
-                        pack = (PackIconKind)614;
+                        pack = PackIconKind.Sort;
                         break;
                     case sort_type.type_of_sort.median_edges:
-                        pack = (PackIconKind)609;
+                        pack = PackIconKind.ImageFilterCenterFocus;
                         break;
                     case sort_type.type_of_sort.singleton:
-                        pack = (PackIconKind)622;
+                        pack = PackIconKind.ImageOutline;
                         break;
                     case sort_type.type_of_sort.ungrouped:
-                        pack = (PackIconKind)670;
+                        pack = PackIconKind.ViewGrid;
                         break;
                     case sort_type.type_of_sort.date_taken:
-                        pack = (PackIconKind)845;
+                        pack = PackIconKind.Camera;
                         break;
                 }
             }
