@@ -80,7 +80,7 @@ namespace common_unobf
                 var client = new_client();
 
                 var uniq_id = fingerprint.value();
-                var run_index = new registry_int("HKCU/Software/sybefen/run-index");
+                var run_index = new registry_int("HKCU/Software/phot-awe/run-index");
                 dynamic obj = new ExpandoObject();
                 obj.distinct_id = uniq_id;
                 obj.time = DateTime.UtcNow.Ticks / 1000;
@@ -206,7 +206,7 @@ namespace common_unobf
                 var client = new_client();
 
                 var uniq_id = fingerprint.value();
-                var run_index = new registry_int("HKCU/Software/sybefen/run-index");
+                var run_index = new registry_int("HKCU/Software/phot-awe/run-index");
                 client.Track("subscribe", new
                 {
                     distinct_id = uniq_id,
@@ -235,7 +235,7 @@ namespace common_unobf
                 var client = new_client();
 
                 var uniq_id = fingerprint.value();
-                var run_index = new registry_int("HKCU/Software/sybefen/run-index");
+                var run_index = new registry_int("HKCU/Software/phot-awe/run-index");
                 client.Track("question", new
                 {
                     distinct_id = uniq_id,

@@ -176,6 +176,7 @@ namespace brinorix
 
 		protected override void OnStartup( StartupEventArgs e )
 		{
+			picture_dirs.inst.configure_logs();
 			is_startup_ = e.Args.Length == 1 && e.Args[ 0 ] == "startup";
 			run_type_ = get_run_type( e.Args );
 

@@ -42,4 +42,17 @@ namespace brinorix.Annotations
     Members     = 2,
     WithMembers = 3,
   }
+
+  /// <summary>
+  /// Marks a method that raises PropertyChanged for the property name it is given.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Method)]
+  public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute {
+    public NotifyPropertyChangedInvocatorAttribute() { }
+    public NotifyPropertyChangedInvocatorAttribute(string parameterName) {
+      ParameterName = parameterName;
+    }
+
+    public string ParameterName { get; }
+  }
 }

@@ -1,0 +1,8 @@
+namespace common.util
+{
+	// Type of signal properties whose setter only raises PropertyChanged.
+	public enum just_notify
+	{
+		complete,
+	}
+}
