@@ -1,0 +1,183 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Threading.Tasks;
+using common.folders;
+using common.picture_draw;
+using common.ui.estimate;
+using log4net;
+using picture_cache;
+
+namespace common.picture.process
+{
+	/// <summary>
+	/// Runs the background work one step at a time (next_step, from the positioner's reload tick): a
+	/// file-cache update over the folder tree when asked, otherwise making small copies (the
+	/// "optimized" thumbnails) of the pictures, one at a time, current page first. Resizing waits
+	/// while the folder search runs, while the cache is updated and while the loader pauses it.
+	/// </summary>
+	public class all_processes_dispatcher
+	{
+		private static ILog logger = LogManager.GetLogger( MethodBase.GetCurrentMethod().DeclaringType );
+
+		// set by the picture loader when it is created
+		public static picture_resizer resizer { get; set; }
+
+		private readonly all_pictures_to_process pics_;
+		private readonly HashSet<string> resized_ = new HashSet<string>( StringComparer.OrdinalIgnoreCase );
+		private readonly HashSet<string> failed_ = new HashSet<string>( StringComparer.OrdinalIgnoreCase );
+		private bool updating_cache_;
+		private bool resizing_;
+		private bool has_resize_work_ = true;
+
+		public all_processes_dispatcher( all_pictures_to_process pics )
+		{
+			pics_ = pics;
+		}
+
+		// to call after a device sync copied files into a local folder (unique id, folder); no device
+		// sync runs in this program, so nothing calls it yet
+		public Action<string, string> after_sync { get; set; }
+		public bool allow_synchronizing { get; set; }
+		// the folder search; resizing waits until it completes
+		public estimator searcher_estimator { get; set; }
+		// when the tree's pictures are all in the cache with full info (on the worker thread)
+		public Action on_update_sync_complete { get; set; }
+
+		/// <summary>
+		/// The small copy of a picture: named after its cache guid, which changes with the file.
+		/// </summary>
+		public static string small_pic_file( string full_name )
+		{
+			return picture_dirs.inst.local_dir + @"small_pics\" + picture_cache_collection.inst.file_info( full_name ).guid + ".jpg";
+		}
+
+		public bool is_updating_file_cache()
+		{
+			lock( this ) return updating_cache_;
+		}
+
+		// small copies are being made, or some are still to make
+		public bool is_resizing()
+		{
+			lock( this ) return resizer != null && ( resizing_ || has_resize_work_ );
+		}
+
+		public void current_page_pics( List<string> full_names )
+		{
+			pics_.set_current_page( full_names );
+			lock( this ) has_resize_work_ = true;
+		}
+
+		/// <summary>
+		/// Brings every picture of the tree into the picture cache with full info (size, orientation,
+		/// GPS), then re-checks the whole cache (and saves it). on_update_sync_complete runs once the
+		/// tree is done, on_complete at the end; both on the worker thread. Ignored while an update runs.
+		/// </summary>
+		public void update_cache( observable_folder_node root, Action on_complete )
+		{
+			lock( this )
+			{
+				if( updating_cache_ )
+					return;
+				updating_cache_ = true;
+			}
+			Task.Run( () =>
+			{
+				try
+				{
+					var cache = picture_cache_collection.inst;
+					cache.init();
+					var files = all_pictures_to_process.tree_pictures( root );
+					logger.Info( "updating file cache: " + files.Count + " pictures" );
+					foreach( var f in files )
+						cache.file_info_fully_computed( f );
+					on_update_sync_complete?.Invoke();
+					cache.update_sync();
+				}
+				catch( Exception e )
+				{
+					logger.Error( "file cache update failed: " + e.Message );
+				}
+				finally
+				{
+					lock( this )
+					{
+						updating_cache_ = false;
+						has_resize_work_ = true;
+					}
+				}
+				on_complete?.Invoke();
+			} );
+		}
+
+		/// <summary>
+		/// Starts resizing the next picture that has no small copy, on a worker thread; one at a time.
+		/// </summary>
+		public void next_step()
+		{
+			global_sett.sett.inst.remaining_optimize_pic_count = remaining_to_resize;
+			lock( this )
+			{
+				if( resizing_ || !has_resize_work_ || !can_resize() )
+					return;
+				resizing_ = true;
+			}
+			var r = resizer;
+			Task.Run( () =>
+			{
+				bool found = false;
+				try
+				{
+					var name = pics_.next( needs_resize );
+					found = name != null;
+					if( found && !r.resize( name, small_pic_file( name ) ) )
+						lock( this ) failed_.Add( name );
+					else if( found )
+						lock( this ) resized_.Add( name );
+				}
+				catch( Exception e )
+				{
+					logger.Error( "resize failed: " + e.Message );
+				}
+				finally
+				{
+					lock( this )
+					{
+						resizing_ = false;
+						has_resize_work_ = found;
+					}
+				}
+			} );
+		}
+
+		// pictures not yet known to have a small copy
+		private int remaining_to_resize
+		{
+			get { lock( this ) return Math.Max( 0, pics_.count - resized_.Count - failed_.Count ); }
+		}
+
+		private bool can_resize()
+		{
+			var est = searcher_estimator;
+			bool searching = est != null && !est.is_complete && !est.is_paused && est.done < est.total;
+			return resizer != null && !resizer.pause_resize && !updating_cache_ && !searching;
+		}
+
+		private bool needs_resize( string full_name )
+		{
+			lock( this )
+				if( resized_.Contains( full_name ) || failed_.Contains( full_name ) )
+					return false;
+			if( !File.Exists( full_name ) )
+				return false;
+			if( File.Exists( small_pic_file( full_name ) ) )
+			{
+				lock( this ) resized_.Add( full_name );
+				return false;
+			}
+			return true;
+		}
+	}
+}
