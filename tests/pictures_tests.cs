@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using common.geotags;
+using common.picture;
+using common.undo;
+using picture_cache;
+using Xunit;
+
+namespace tests
+{
+	// Per-picture data, delete/hide with undo, the picture item's derived values, extra_info over the cache, places.
+	public class pictures_tests
+	{
+		readonly string dir_;
+
+		public pictures_tests()
+		{
+			dir_ = test_env.new_folder( "pictures" );
+			picture_cache_collection.inst.init();
+		}
+
+		// a picture file: just the PNG header (the cache reads only the header)
+		string new_pic( string name, int width = 40, int height = 30 )
+		{
+			var path = Path.Combine( dir_, name );
+			var bytes = new List<byte> { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52 };
+			bytes.AddRange( BitConverter.GetBytes( width ).Reverse() );
+			bytes.AddRange( BitConverter.GetBytes( height ).Reverse() );
+			bytes.AddRange( new byte[] { 8, 6, 0, 0, 0 } );
+			File.WriteAllBytes( path, bytes.ToArray() );
+			return path;
+		}
+
+		[Fact]
+		public void user_data_is_kept_between_runs_and_unpin_all_clears_pins()
+		{
+			var name = new_pic( "a.png" );
+			var store_dir = test_env.new_folder( "settings" ) + Path.DirectorySeparatorChar;
+			var run1 = new picture_settings( store_dir );
+			var item = new picture_ctrl_item { extra = run1.picture_info( name ) };
+			item.set_rating_and_favorite( 8, true );
+			item.is_pinned = true;
+			item.extra.comments = "at the lake";
+			item.extra.tags_string = "#sun #Beach";
+			item.extra.tag += "dog";
+			item.extra.tag -= "sun";
+
+			// read back by a new run, under another case of the path
+			var info = new picture_settings( store_dir ).picture_info( name.ToUpper() );
+			Assert.Equal( 8, info.rating );
+			Assert.True( info.is_favorite );
+			Assert.True( info.is_pinned );
+			Assert.Equal( "at the lake", info.comments );
+			Assert.Equal( "#Beach #dog", info.sorted_tags_string );
+
+			// below the favourite rating, and without auto favourite, the heart is left alone
+			item.set_rating_and_favorite( 6, true );
+			Assert.False( item.is_favorite );
+			item.is_favorite = true;
+			item.set_rating_and_favorite( 2, false );
+			Assert.True( item.is_favorite );
+
+			var run2 = new picture_settings( store_dir );
+			run2.unpin_all();
+			Assert.False( run2.picture_info( name ).is_pinned );
+			Assert.False( new picture_settings( store_dir ).picture_info( name ).is_pinned );
+			Assert.Equal( 2, new picture_settings( store_dir ).picture_info( name ).rating );
+		}
+
+		[Fact]
+		public void undo_brings_back_deleted_files_and_hidden_pictures()
+		{
+			var names = new[] { new_pic( "d1.png" ), new_pic( "d2.png" ) };
+			var deleted = names.Select( n => new picture_ctrl_item { extra = picture_settings.inst.picture_info( n ) } ).ToList();
+			foreach( var p in deleted )
+				p.is_deleted_from_photawe = true;
+			picture_settings.inst.delete_pics( names.ToList() );
+			undo_action.inst.add_action( deleted, undo_action.action_type.delete );
+			Assert.All( names, n => Assert.False( File.Exists( n ) ) );
+			Assert.All( deleted, p => Assert.True( p.is_deleted && p.extra.is_deleted ) );
+
+			var hidden = new picture_ctrl_item { extra = picture_settings.inst.picture_info( new_pic( "h.png" ) ) };
+			hidden.is_hidden = true;
+			undo_action.inst.add_action( new List<picture_ctrl_item> { hidden }, undo_action.action_type.hide );
+
+			undo_action.inst.undo_last();
+			Assert.False( hidden.is_hidden );
+			Assert.False( hidden.extra.is_hidden );
+			Assert.All( names, n => Assert.False( File.Exists( n ) ) );
+
+			undo_action.inst.undo_last();
+			Assert.All( names, n => Assert.True( File.Exists( n ) ) );
+			Assert.All( deleted, p => Assert.False( p.is_deleted || p.extra.is_deleted ) );
+			// nothing left to undo
+			undo_action.inst.undo_last();
+		}
+
+		[Fact]
+		public void deleted_files_of_an_earlier_run_are_gone_for_good()
+		{
+			var name = new_pic( "old.png" );
+			var store_dir = test_env.new_folder( "settings" ) + Path.DirectorySeparatorChar;
+			new picture_settings( store_dir ).delete_pics( new List<string> { name } );
+			Assert.Single( Directory.GetFiles( store_dir + "deleted_pics" ) );
+
+			var next_run = new picture_settings( store_dir );
+			Assert.Empty( Directory.GetFiles( store_dir + "deleted_pics" ) );
+			Assert.False( next_run.picture_info( name ).is_deleted );
+			next_run.undelete_pics( new[] { name } );
+			Assert.False( File.Exists( name ) );
+		}
+
+		[Fact]
+		public void item_values_read_under_one_name_follow_those_set_under_another()
+		{
+			var info = picture_settings.inst.picture_info( new_pic( "r.png" ) );
+			var item = new picture_ctrl_item { extra = info, one_based_index = 5, x = 10, y = 20, width = 30, height = 40 };
+			var main = new picture_ctrl_item { is_main_pic = true, extra = info };
+			Assert.Equal( 4, item.zero_based_index );
+			Assert.Equal( new Rect( 10, 20, 30, 40 ), item.rect );
+			Assert.False( item.is_deleted );
+			item.is_deleted_outside_photawe = true;
+			Assert.True( item.is_deleted );
+
+			var changed = new List<string>();
+			main.PropertyChanged += ( s, e ) => changed.Add( e.PropertyName );
+			item.angle = 90;
+			Assert.Equal( 90, info.safe_angle );
+			main.angle = main.extra.safe_angle;
+			Assert.Equal( new[] { "angle" }, changed );
+
+			item.grouping_texts = new List<Tuple<string, string>> { Tuple.Create( "2020", "2020" ), Tuple.Create( "2020-05", "May" ) };
+			Assert.True( item.has_grouping );
+			Assert.Equal( "2020, May", item.full_grouping_text() );
+			Assert.Equal( "", main.full_grouping_text() );
+		}
+
+		[Fact]
+		public void extra_info_maps_the_cache_entry()
+		{
+			var name = new_pic( "s.png", 40, 30 );
+			var info = picture_settings.inst.reload_picture_info( name );
+			Assert.Equal( picture_cache_collection.INVALID_SIZE, info.picture_size );
+
+			picture_cache_collection.inst.file_info_fully_computed( name );
+			Assert.Equal( new Size( 40, 30 ), info.picture_size );
+			Assert.Equal( File.GetLastWriteTime( name ), info.write_time );
+			Assert.Equal( "s.png", info.name );
+			Assert.Null( info.gps );
+			info.angle = 270;
+			Assert.Equal( 30, info.rotated_width );
+			Assert.Equal( 40, info.rotated_height );
+			Assert.NotSame( info, picture_settings.inst.reload_picture_info( name ) );
+			Assert.Equal( 270, picture_settings.inst.picture_info( name ).safe_angle );
+		}
+
+		[Fact]
+		public void a_gps_position_gets_the_nearest_known_place()
+		{
+			Assert.Null( geo_finder.inst.find_location_in_cache( 48.8584, 2.2945 ) );
+			geo_finder.inst.find_location( 48.8584, 2.2945 );
+			Assert.Equal( "Paris, France", geo_finder.inst.find_location_in_cache( 48.8584, 2.2945 ).friendly_name() );
+			Assert.Equal( "near Lyon, France (56 km)", geo_finder.inst.find_location( 46.2, 5.2 ).friendly_name() );
+			// the middle of the Pacific: no place near
+			Assert.Equal( "10.0000 S, 140.0000 W", geo_finder.inst.find_location( -10, -140 ).friendly_name() );
+		}
+	}
+}
