@@ -19,7 +19,6 @@ using common.picture_draw;
 using common.util;
 using log4net;
 using brinorix.picture;
-using brinorix.util;
 
 namespace brinorix.folders_and_albums
 {

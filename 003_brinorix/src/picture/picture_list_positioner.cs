@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using BespokeFusion;
 using common;
 using common.album;
 using common.filter;
@@ -30,7 +29,6 @@ using common_ui.preview;
 using common_ui.share.facebook;
 using common_ui.share.twitter;
 using log4net;
-using brinorix.user_input;
 using Point = System.Windows.Point;
 using Rectangle = System.Windows.Rect;
 using global_sett = common.global_sett;
@@ -2267,6 +2265,21 @@ namespace brinorix.picture
 
         case picture_action_type.start_edit_comments:
           extra_model_.is_editing_comments = true;
+          break;
+
+        case picture_action_type.toggle_full_screen_on_single_picture:
+          if (pics.Count > 0 || is_full_screen)
+            is_full_screen = !is_full_screen;
+          break;
+
+        // The whole selection follows the first selected picture.
+        case picture_action_type.toggle_album_worthy:
+          {
+            var sel = get_sel_indexes().Select(i => pics[i]).ToList();
+            var favorite = sel.Count > 0 && !sel[0].is_favorite;
+            foreach (var p in sel)
+              p.is_favorite = favorite;
+          }
           break;
       }
     }

@@ -1,4 +1,3 @@
-using common.picture_cache;
 
 namespace brinorix.picture
 {

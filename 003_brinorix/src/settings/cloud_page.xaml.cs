@@ -1,13 +1,7 @@
 using common;
-using common.settings;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using common.external_drive;
-using common.shell.info;
-using common.sync.get_drive_content_awaiter;
-using common.sync;
-using brinorix.shell;
 using System.Windows.Interop;
 using common.util;
 

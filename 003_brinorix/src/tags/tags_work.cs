@@ -7,13 +7,9 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using brinorix.Annotations;
-using BespokeFusion;
 using common;
 using common.picture;
 using common.tags;
-using common_ui.resize;
-using external_drive_lib.serial;
-using brinorix.ctrl.misc;
 using brinorix.picture;
 
 namespace brinorix.tags

@@ -261,7 +261,7 @@ namespace brinorix.toolbar
 
 		private void pics_per_row_plus(Object sender, System.Windows.RoutedEventArgs e) {
 			var m = DataContext as toolbar_view_model;
-			// Bounded by the slider's Maximum of 6.
+			// Bounded by the slider's Maximum of 9.
 			if(m.pics_per_row < pics_per_row.Maximum) {
 				m.pics_per_row = m.pics_per_row + 1;
 			}

@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Windows.Input;
 using System.Windows.Media;
 using brinorix.Annotations;
 using brinorix.picture;
 using common;
-using common.ctrl;
-using common.ext;
 using common.filter;
 using common.picture;
 using common.ui.estimate;
@@ -41,8 +41,10 @@ namespace brinorix.toolbar
 			error_msg                         = success.inst.error_msg;
 			// Settings keep the main photo size as width/height, two larger than the slider value;
 			// main_photo_size adds the 2 back, so a stored 5 shows here as 3.
+			// Read first: the main_photo_size setter may raise and save pics_per_row.
+			var saved_pics_per_row            = global_sett.sett.inst.pics_per_row;
 			main_photo_size                   = global_sett.sett.inst.main_pic_size - 2;
-			pics_per_row                      = global_sett.sett.inst.pics_per_row;
+			pics_per_row                      = Math.Max( saved_pics_per_row, pics_per_row );
 			// Any positive extra size counts as showing details; the setter only ever writes 1 or
 			// 0.
 			show_picture_details              = global_sett.sett.inst.extra_main_pic_size > 0;
@@ -149,6 +151,7 @@ namespace brinorix.toolbar
 					// Refreshed only after a full filter and sort pass, so the indicator tracks
 					// the filter actually applied, not the one being edited.
 					has_any_filter = !positioner_.filter.raw_filter.matches_everything();
+					update_top_0_image_sources();
 					break;
 			}
 		}
@@ -905,6 +908,48 @@ namespace brinorix.toolbar
 		public void start_slideshow()
 		{
 			slideshow_started = just_notify.complete;
+		}
+
+		// The rating buttons: N stars set rating 2N (of 10) on the selection.
+		public ICommand rate_5_cmd => rate_cmd( 5 );
+		public ICommand rate_4_cmd => rate_cmd( 4 );
+		public ICommand rate_3_cmd => rate_cmd( 3 );
+		public ICommand rate_2_cmd => rate_cmd( 2 );
+		public ICommand rate_1_cmd => rate_cmd( 1 );
+
+		private ICommand rate_cmd( int stars )
+		{
+			return new relay_command( () => positioner_.set_rating_to_sel( stars * 2 ) );
+		}
+
+		// Each rating button shows the first (top) picture of the list that has its stars (rating 2N-1
+		// or 2N, as the five-star scale rounds up); null when none has.
+		private readonly string[] top_0_image_source_ = new string[ 6 ];
+		public string top_0_image_source_5 => top_0_image_source_[ 5 ];
+		public string top_0_image_source_4 => top_0_image_source_[ 4 ];
+		public string top_0_image_source_3 => top_0_image_source_[ 3 ];
+		public string top_0_image_source_2 => top_0_image_source_[ 2 ];
+		public string top_0_image_source_1 => top_0_image_source_[ 1 ];
+
+		private void update_top_0_image_sources()
+		{
+			var found = new string[ 6 ];
+			foreach( var p in positioner_.pics.Where( p => p.extra != null ) )
+			{
+				var stars = ( p.rating + 1 ) / 2;
+				if( stars >= 1 && stars <= 5 && found[ stars ] == null )
+					found[ stars ] = p.extra.full_name;
+				if( found.Skip( 1 ).All( f => f != null ) )
+					break;
+			}
+
+			for( int stars = 1; stars <= 5; ++stars )
+			{
+				if( found[ stars ] == top_0_image_source_[ stars ] )
+					continue;
+				top_0_image_source_[ stars ] = found[ stars ];
+				on_property_changed( "top_0_image_source_" + stars );
+			}
 		}
 	}
 }
