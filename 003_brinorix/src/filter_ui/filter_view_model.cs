@@ -103,8 +103,8 @@ namespace brinorix.filter_ui
         filter_.min_date_time = DateTime.MinValue;
       if (filter_.max_date_time >= default_max_)
         filter_.max_date_time = DateTime.MaxValue;
-      applied_filter_.raw_filter.friendly_filter_string = filter_.friendly_filter_string;
       applied_filter_.raw_filter.copy_from(filter_);
+      applied_filter_.raw_filter.friendly_filter_string = filter_.friendly_filter_string;
       // Must come after copy_from, so that folders are filtered with the new criteria.
       applied_filter_.reapply_to_all_folders();
     }

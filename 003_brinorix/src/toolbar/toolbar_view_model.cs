@@ -92,7 +92,7 @@ namespace brinorix.toolbar
 			is_zooming = positioner.is_zooming;
 			// Called while editing_filter_string is false, so the text is only copied in and not
 			// written back into the filter.
-			filter_string = positioner.filter.raw_filter.tags_filter_string;
+			filter_string = positioner.filter.raw_filter.friendly_filter_string;
 
 			positioner.PropertyChanged += positioner_property_changed;
 			positioner.filter.PropertyChanged += Filter_on_property_changed;
