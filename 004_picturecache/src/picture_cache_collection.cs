@@ -294,7 +294,8 @@ namespace picture_cache
 		public void force_save(string full_name, picture_cacheable_info pic)
 		{
 			bool do_save = true;
-			set (full_name, pic, do_save);
+			// Mended: stored under the name as given, which file_info (normalized key) never found.
+			set (normalize_file_name (full_name), pic, do_save);
 		}
 
 		public IReadOnlyDictionary<string, IReadOnlyList<Tuple<string, picture_cacheable_info>>> all_valid_files_by_locase_folder()

@@ -25,19 +25,19 @@ namespace picture_cache
 
 
         /// <summary>
-        /// When either side has no GPS location, only that is compared: two infos without location
-        /// are equal whatever their other fields hold.
+        /// Mended: two infos without GPS location used to be equal whatever their other fields held,
+        /// so set() kept the 1600x900 placeholder; the other fields are now compared in that case too.
         /// </summary>
         protected bool Equals(picture_cacheable_info other)
         {
             if (gps_location_ == null || other.gps_location == null)
             {
-                return gps_location_ == null && other.gps_location_ == null;
+                if (gps_location_ != null || other.gps_location_ != null) return false;
             }
             return valid == other.valid && file_size_ == other.file_size_ && width_ == other.width_ &&
                    height_ == other.height_ && write_time_ == other.write_time_ &&
                    default_angle_ == other.default_angle_ && string.Equals(guid_, other.guid_) &&
-                   gps_location_.Equals(other.gps_location_);
+                   (gps_location_ == null || gps_location_.Equals(other.gps_location_));
         }
 
         public override bool Equals(object obj)
