@@ -116,7 +116,7 @@ namespace common.filter
 			force_reapply();
 		}
 
-		private static string key( string full_name ) => full_name.ToLower().Replace( '/', '\\' );
+		private static string key( string full_name ) => filter.key( full_name );
 
 		public IReadOnlyList<picture_ctrl_item> filtered_ctrl_items
 		{
@@ -146,7 +146,11 @@ namespace common.filter
 				}, observable_folder_node.walk_type.checked_only );
 				return list;
 			};
-			return dispatcher_ == null || dispatcher_.CheckAccess() ? collect() : dispatcher_.Invoke( collect );
+			if( dispatcher_ == null || dispatcher_.CheckAccess() )
+				return collect();
+			List<folder_pics> result = null;
+			dispatcher_.Invoke( DispatcherPriority.Normal, (Action) ( () => result = collect() ) );
+			return result;
 		}
 
 		private picture_ctrl_item item_of( string full_name )
@@ -274,7 +278,7 @@ namespace common.filter
 			if( dispatcher_ == null || dispatcher_.CheckAccess() )
 				set();
 			else
-				dispatcher_.BeginInvoke( set );
+				dispatcher_.BeginInvoke( DispatcherPriority.Normal, set );
 		}
 
 		/// <summary>
@@ -304,9 +308,7 @@ namespace common.filter
 
 		public string tooltip()
 		{
-			if( raw_.matches_everything() )
-				return "No Filter";
-			var text = "Filter: " + raw_.friendly_filter_string;
+			var text = raw_.matches_everything() ? "No Filter" : "Filter: " + raw_.friendly_filter_string;
 			if( raw_.ignored_tokens.Count > 0 )
 				text += "\r\n(not understood, ignored: " + string.Join( " ", raw_.ignored_tokens ) + ")";
 			return text;

@@ -331,6 +331,9 @@ namespace common.filter
 			return true;
 		}
 
+		// the key of a file in sets of names
+		internal static string key( string full_name ) => full_name.ToLower().Replace( '/', '\\' );
+
 		private static bool has_text( string s, string part ) => s.IndexOf( part, StringComparison.OrdinalIgnoreCase ) >= 0;
 
 		private static bool in_file_size( int kb, file_size_type t )
@@ -376,7 +379,7 @@ namespace common.filter
 		}
 
 		/// <summary>
-		/// Whether a picture passes. selection: the pictures of the current selection (for only_selection).
+		/// Whether a picture passes. selection: keys of the selected pictures (for only_selection).
 		/// </summary>
 		internal bool matches( extra_info e, ISet<string> selection )
 		{
@@ -396,7 +399,7 @@ namespace common.filter
 				return false;
 			if( show_only_important_ && !( e.is_favorite || e.rating >= IMPORTANT_RATING ) )
 				return false;
-			if( only_selection_ && !selection.Contains( e.full_name.ToLower() ) )
+			if( only_selection_ && !selection.Contains( key( e.full_name ) ) )
 				return false;
 			if( e.rating < rating_min_ || e.rating > rating_max_ )
 				return false;

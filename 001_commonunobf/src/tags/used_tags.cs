@@ -27,14 +27,15 @@ namespace common.tags
 			public Dictionary<string, List<string>> auto = new Dictionary<string, List<string>>();
 		}
 
+		private readonly string dir_;
 		private readonly string file_;
 		private readonly SortedSet<string> myown_ = new SortedSet<string>( StringComparer.OrdinalIgnoreCase );
 		private readonly Dictionary<string, auto_tags> auto_ = new Dictionary<string, auto_tags>();
 
 		private used_tags()
 		{
-			var dir = Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ) + @"\phot-awe\";
-			file_ = dir + "used_tags.json";
+			dir_ = Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ) + @"\phot-awe\";
+			file_ = dir_ + "used_tags.json";
 			try
 			{
 				if( File.Exists( file_ ) )
@@ -57,7 +58,7 @@ namespace common.tags
 			try
 			{
 				var s = new saved { myown = myown_.ToList(), auto = auto_.ToDictionary( a => a.Key, a => a.Value.tags.Select( t => t.tag_string ).ToList() ) };
-				Directory.CreateDirectory( Path.GetDirectoryName( file_ ) );
+				Directory.CreateDirectory( dir_ );
 				File.WriteAllText( file_, JsonConvert.SerializeObject( s ) );
 			}
 			catch( Exception e )
