@@ -82,12 +82,15 @@ namespace brinorix.main
 
 			positioner_.PropertyChanged += on_positioner_changed;
 			positioner_.main_picture.PropertyChanged += on_main_picture_changed;
+			extra_model_.PropertyChanged += on_extra_model_changed;
 			model_.PropertyChanged += on_model_changed;
 			sett.inst.PropertyChanged += on_sett_changed;
 			update_left_pane();
 			update_title();
 
 			common_util.new_timer( WAKE_UP_POLL_MS, check_wake_up, this, "wake up" ).Start();
+			// once start-up is over; not on Loaded, which a window kept hidden (login start) never gets
+			Dispatcher.BeginInvoke( new Action( load_folders ), DispatcherPriority.ApplicationIdle );
 			Application.Current.SessionEnding += ( s, e ) => { exiting_ = true; Close(); };
 		}
 
@@ -95,7 +98,7 @@ namespace brinorix.main
 
 		private static string folder_tree_file => picture_dirs.inst.local_dir + "folder_tree.json";
 
-		private void on_loaded( object sender, RoutedEventArgs e )
+		private void load_folders()
 		{
 			// load_complete is set only by these two; a saved tree is restored, else this is a first run
 			string saved = "";
@@ -206,6 +209,13 @@ namespace brinorix.main
 			}
 		}
 
+		// F2 starts editing the comments: the box gets the keyboard
+		private void on_extra_model_changed( object sender, PropertyChangedEventArgs e )
+		{
+			if( e.PropertyName == nameof( picture_extra_info_view_model.is_editing_comments ) && extra_model_.is_editing_comments && !comments_box.IsKeyboardFocused )
+				Keyboard.Focus( comments_box );
+		}
+
 		private void on_toolbar_model_changed( object sender, PropertyChangedEventArgs e )
 		{
 			if( e.PropertyName == nameof( toolbar_view_model.slideshow_started ) )
@@ -260,6 +270,8 @@ namespace brinorix.main
 					extra_model_.is_editing_comments = false;
 					break;
 				case picture_action_type.cancel_edit_comments:
+					// the box drops the typed text first, or losing focus would push it
+					comments_box.GetBindingExpression( TextBox.TextProperty )?.UpdateTarget();
 					extra_model_.cancel_comments();
 					extra_model_.is_editing_comments = false;
 					break;
