@@ -173,6 +173,10 @@ namespace brinorix.main
 				case nameof( picture_list_positioner.title ):
 					update_title();
 					break;
+				case nameof( picture_list_positioner.search_complete ):
+					// the found folders are kept even if the app does not close cleanly
+					save_folder_tree();
+					break;
 				case nameof( picture_list_positioner.view_in_photawe ):
 					// the world map handed over pictures to show: the window comes back to the front
 					common_util.bring_to_fg( this );
@@ -437,7 +441,14 @@ namespace brinorix.main
 			return container.ContentTemplate.FindName( "img", container ) as Image;
 		}
 
-		// ----- extra info panel focus
+		// ----- extra info panel
+
+		private void on_geocoding_click( object sender, MouseButtonEventArgs e )
+		{
+			var gps = positioner_.main_picture.extra?.gps;
+			if( gps != null )
+				positioner_.go_to_location( gps );
+		}
 
 		private void on_extra_info_got_focus( object sender, KeyboardFocusChangedEventArgs e )
 		{
@@ -608,6 +619,13 @@ namespace brinorix.main
 
 		private void save_state()
 		{
+			save_folder_tree();
+			sett.inst.save();
+			picture_cache.picture_cache_collection.inst.save_sync();
+		}
+
+		private void save_folder_tree()
+		{
 			try
 			{
 				var folders = folders_model;
@@ -619,8 +637,6 @@ namespace brinorix.main
 			{
 				logger.Error( "can't save the folder tree: " + e.Message );
 			}
-			sett.inst.save();
-			picture_cache.picture_cache_collection.inst.save_sync();
 		}
 	}
 }
