@@ -95,10 +95,10 @@ namespace tests
 			Assert.True( m.is_complete );
 		}
 
-		// a located picture as the cache keeps it (lower case, backslashes)
+		// a located picture in the picture cache
 		static string cache_picture( string folder, string name, string guid, double latitude, double longitude )
 		{
-			var full_name = Path.Combine( folder, name ).ToLower().Replace( "/", "\\" );
+			var full_name = Path.Combine( folder, name );
 			var info = JsonConvert.DeserializeObject<picture_cacheable_info>( JsonConvert.SerializeObject( new
 			{
 				guid, width = 4000, height = 3000, full_info_computed = true,
