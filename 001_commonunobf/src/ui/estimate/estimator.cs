@@ -16,7 +16,7 @@ namespace common.ui.estimate
 		private bool is_paused_;
 		private DateTime started_ = DateTime.Now;
 
-		public estimator( string work_name = "Searching for photos" )
+		public estimator( string work_name )
 		{
 			work_name_ = work_name;
 		}
