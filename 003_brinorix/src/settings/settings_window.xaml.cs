@@ -1,0 +1,27 @@
+using System.ComponentModel;
+using System.Windows;
+using brinorix.picture;
+
+namespace brinorix.settings
+{
+	// Modal settings editor; closing it (OK or the window's close button) saves the general page. The
+	// toolbar hands the saved settings on to the positioner once the dialog is closed.
+	public partial class settings_window : Window
+	{
+		public settings_window( picture_list_positioner positioner )
+		{
+			InitializeComponent();
+			Owner = Application.Current.MainWindow;
+		}
+
+		private void ok_click( object sender, RoutedEventArgs e )
+		{
+			Close();
+		}
+
+		private void on_closing( object sender, CancelEventArgs e )
+		{
+			page.save();
+		}
+	}
+}
