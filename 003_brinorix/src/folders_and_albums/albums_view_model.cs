@@ -27,6 +27,8 @@ namespace brinorix.folders_and_albums
             albums_list.inst.PropertyChanged += (s, a) => {
                 albums_property_changed(a.PropertyName);
             };
+            // Albums loaded before this model existed raised "albums" with nobody listening.
+            albums_property_changed("albums");
 
         }
 
