@@ -1,6 +1,10 @@
 using System.ComponentModel;
 using System.Windows;
+using System.Runtime.CompilerServices;
 using brinorix.picture;
+
+// the settings view models are internal; tests drive them
+[assembly: InternalsVisibleTo( "tests" )]
 
 namespace brinorix.settings
 {
