@@ -235,7 +235,8 @@ namespace common.filter
 				matched_in_all_folders_ = matched_all;
 				filtered_ = filtered;
 				all_item_count_ = candidates.Count;
-				hidden_count_ = candidates.Count( p => p.extra.is_hidden );
+				// hidden pictures left out for being hidden (the title counts the rest as filtered out)
+				hidden_count_ = raw_.show_hidden_files == false ? candidates.Count( p => p.extra.is_hidden ) : 0;
 				if( candidates.Count > 0 )
 				{
 					min_time_ = candidates.Min( p => p.extra.write_time );
@@ -286,6 +287,9 @@ namespace common.filter
 		/// </summary>
 		public int all_item_count => all_item_count_;
 
+		/// <summary>
+		/// Hidden pictures left out (0 while hidden pictures are shown).
+		/// </summary>
 		public int hidden_count => hidden_count_;
 
 		/// <summary>

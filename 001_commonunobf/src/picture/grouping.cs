@@ -18,22 +18,24 @@ namespace common.picture
 		{
 			public picture_ctrl_item pic;
 			public extra_info e;
-			public double random;
+			public int random;
 			public int folder_count;
 			public DateTime created;
 		}
 
+		// the random order stays the same for this grouping (a re-sort after a change does not reshuffle)
+		private readonly int seed_ = new Random().Next();
+
 		public void apply( List<picture_ctrl_item> pics, sort_type sort )
 		{
 			var criteria = sort.criteria;
-			var rnd = new Random();
 			var per_folder = pics.GroupBy( p => p.extra.folder.ToLower() ).ToDictionary( g => g.Key, g => g.Count() );
 			bool need_created = criteria.Any( c => c.Item1 == t.date_added );
 			var all = pics.Select( p => new keys
 			{
 				pic = p,
 				e = p.extra,
-				random = rnd.NextDouble(),
+				random = new Random( seed_ ^ p.extra.full_name.ToLower().GetHashCode() ).Next(),
 				folder_count = per_folder[p.extra.folder.ToLower()],
 				created = need_created ? created_time( p.extra.full_name ) : DateTime.MinValue
 			} ).ToList();
