@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
+using common.folders;
 using common.geotags;
 using log4net;
 using maps_service;
@@ -42,12 +43,12 @@ namespace common_ui.maps
 		/// </summary>
 		public void load( IEnumerable<string> folders )
 		{
-			var roots = folders.Select( normalized_folder ).Distinct().ToList();
+			// cache keys are lower-case with backslashes
+			var roots = folders.Select( f => picture_folder_node.norm( f ) + "\\" ).Distinct().ToList();
 			var guids = new Dictionary<gps_coordinate, List<string>>();
 			foreach( var file in picture_cache_collection.inst.cached_files_with_location() )
 			{
-				var name = file.Key.ToLower().Replace( '/', '\\' );
-				if( !roots.Any( r => name.StartsWith( r ) ) )
+				if( !roots.Any( r => file.Key.StartsWith( r ) ) )
 					continue;
 				var gps = file.Value.gps_location;
 				if( !guids.ContainsKey( gps ) )
@@ -58,13 +59,6 @@ namespace common_ui.maps
 				guids_ = guids;
 			locations_.points = guids.ToDictionary( kv => kv.Key, kv => kv.Value.Count );
 			logger.Debug( "world map: " + pic_count + " located pictures in " + guids.Count + " places" );
-		}
-
-		// "C:/Pics/" -> "c:\pics\" : cache keys are lower-case with backslashes
-		private static string normalized_folder( string folder )
-		{
-			folder = folder.ToLower().Replace( '/', '\\' );
-			return folder.EndsWith( "\\" ) ? folder : folder + "\\";
 		}
 
 		/// <summary>

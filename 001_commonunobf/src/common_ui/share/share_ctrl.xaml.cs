@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
+using common.folders;
 
 namespace common_ui.share
 {
@@ -15,7 +16,6 @@ namespace common_ui.share
 	/// </summary>
 	public partial class share_ctrl : UserControl
 	{
-		private static readonly string[] PICTURE_EXTENSIONS = { ".jpg", ".jpeg", ".png", ".gif", ".bmp" };
 		private List<string> files_ = new List<string>();
 
 		public share_ctrl()
@@ -33,7 +33,7 @@ namespace common_ui.share
 		public void load( string dir )
 		{
 			files_ = Directory.EnumerateFiles( dir )
-				.Where( f => PICTURE_EXTENSIONS.Contains( Path.GetExtension( f ).ToLower() ) )
+				.Where( picture_folder_node.is_picture )
 				.OrderBy( f => f )
 				.Take( max_pics )
 				.ToList();
