@@ -69,13 +69,7 @@ namespace common.folders
 		public string dummy_name
 		{
 			get { return dummy_name_; }
-			set
-			{
-				if ( dummy_name_ == value ) return;
-				dummy_name_ = value;
-				on_property_changed();
-				on_property_changed( nameof( friendly_name ) );
-			}
+			set { if ( set( ref dummy_name_, value ) ) on_property_changed( nameof( friendly_name ) ); }
 		}
 
 		// the text shown in the tree: the section/device name, else the folder name (a top folder shows its path), and the count once known
@@ -91,7 +85,7 @@ namespace common.folders
 		// pictures of the folder itself, shown here
 		private IReadOnlyList<string> own_pictures => picture_folder_?.pictures ?? new List<string>();
 
-		[JsonProperty( "pictures", Order = 1 )]
+		[JsonProperty( "pictures", Order = 1, NullValueHandling = NullValueHandling.Ignore )]
 		private IReadOnlyList<string> saved_pictures
 		{
 			get { return picture_folder_ != null ? own_pictures : null; }
@@ -145,37 +139,19 @@ namespace common.folders
 		public bool any_change
 		{
 			get { return root.any_change_; }
-			set
-			{
-				var r = root;
-				if ( r.any_change_ == value ) return;
-				r.any_change_ = value;
-				r.on_property_changed();
-			}
+			set { var r = root; r.set( ref r.any_change_, value ); }
 		}
 
 		public bool any_toggle_done
 		{
 			get { return root.any_toggle_done_; }
-			set
-			{
-				var r = root;
-				if ( r.any_toggle_done_ == value ) return;
-				r.any_toggle_done_ = value;
-				r.on_property_changed();
-			}
+			set { var r = root; r.set( ref r.any_toggle_done_, value ); }
 		}
 
 		public bool picture_counts_known
 		{
 			get { return root.picture_counts_known_; }
-			set
-			{
-				var r = root;
-				if ( r.picture_counts_known_ == value ) return;
-				r.picture_counts_known_ = value;
-				r.on_property_changed();
-			}
+			set { var r = root; r.set( ref r.picture_counts_known_, value ); }
 		}
 
 		public void update_friendly_pictures_count_after_picture_counts_known() => walk( n => n.on_property_changed( nameof( friendly_name ) ) );
@@ -202,10 +178,8 @@ namespace common.folders
 
 		private void set_checked( bool value )
 		{
-			if ( is_checked_ == value ) return;
-			is_checked_ = value;
-			on_property_changed( nameof( is_checked ) );
-			mark_changed();
+			if ( set( ref is_checked_, value, nameof( is_checked ) ) )
+				mark_changed();
 		}
 
 		public void check_descendants() => walk( n => n.set_checked( true ) );
@@ -222,59 +196,20 @@ namespace common.folders
 		public bool is_expanded
 		{
 			get { return is_expanded_; }
-			set
-			{
-				if ( is_expanded_ == value ) return;
-				is_expanded_ = value;
-				on_property_changed();
-				mark_changed();
-			}
+			set { if ( set( ref is_expanded_, value ) ) mark_changed(); }
 		}
 
 		public bool is_ignored
 		{
 			get { return is_ignored_; }
-			set
-			{
-				if ( is_ignored_ == value ) return;
-				is_ignored_ = value;
-				on_property_changed();
-				mark_changed();
-			}
+			set { if ( set( ref is_ignored_, value ) ) mark_changed(); }
 		}
 
-		public bool is_visible
-		{
-			get { return is_visible_; }
-			set
-			{
-				if ( is_visible_ == value ) return;
-				is_visible_ = value;
-				on_property_changed();
-			}
-		}
+		public bool is_visible { get { return is_visible_; } set { set( ref is_visible_, value ); } }
 
-		public bool is_selected
-		{
-			get { return is_selected_; }
-			set
-			{
-				if ( is_selected_ == value ) return;
-				is_selected_ = value;
-				on_property_changed();
-			}
-		}
+		public bool is_selected { get { return is_selected_; } set { set( ref is_selected_, value ); } }
 
-		public bool is_new
-		{
-			get { return is_new_; }
-			set
-			{
-				if ( is_new_ == value ) return;
-				is_new_ = value;
-				on_property_changed();
-			}
-		}
+		public bool is_new { get { return is_new_; } set { set( ref is_new_, value ); } }
 
 		// marking a node cut makes it the root's cut_folder and unmarks the one cut before
 		public bool is_cut
@@ -301,25 +236,10 @@ namespace common.folders
 		public int pictures_count
 		{
 			get { return pictures_count_; }
-			set
-			{
-				if ( pictures_count_ == value ) return;
-				pictures_count_ = value;
-				on_property_changed();
-				on_property_changed( nameof( friendly_name ) );
-			}
+			set { if ( set( ref pictures_count_, value ) ) on_property_changed( nameof( friendly_name ) ); }
 		}
 
-		public int filtered_count
-		{
-			get { return filtered_count_; }
-			set
-			{
-				if ( filtered_count_ == value ) return;
-				filtered_count_ = value;
-				on_property_changed();
-			}
-		}
+		public int filtered_count { get { return filtered_count_; } set { set( ref filtered_count_, value ); } }
 
 		// pictures of the folder and its subfolders; hidden subfolders and subtrees that don't propagate are left out of the sums,
 		// links keep the counts given to them
@@ -405,6 +325,14 @@ namespace common.folders
 				c.parent_ = this;
 				c.set_parents();
 			}
+		}
+
+		private bool set<T>( ref T field, T value, [CallerMemberName] string property_name = null )
+		{
+			if ( EqualityComparer<T>.Default.Equals( field, value ) ) return false;
+			field = value;
+			on_property_changed( property_name );
+			return true;
 		}
 
 		private void on_property_changed( [CallerMemberName] string property_name = null )
