@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -212,6 +213,10 @@ namespace common.picture_load
 			}
 			if( r.item == null )
 				return;
+			// shown at screen size until the real size may be asked for
+			var wait = r.item.can_ask_realsize - DateTime.Now;
+			if( r.main && ( is_zooming_ || is_full_screen_ ) && wait > TimeSpan.Zero )
+				Task.Delay( wait ).ContinueWith( t => reload_main() );
 			Action give = () =>
 			{
 				// the item may show another picture by now

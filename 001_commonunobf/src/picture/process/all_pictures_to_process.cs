@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using common.folders;
+using log4net;
 
 namespace common.picture.process
 {
@@ -13,6 +15,7 @@ namespace common.picture.process
 	/// </summary>
 	public class all_pictures_to_process
 	{
+		private static ILog logger = LogManager.GetLogger( MethodBase.GetCurrentMethod().DeclaringType );
 		private List<string> order_ = new List<string>();
 		private List<string> page_ = new List<string>();
 
@@ -30,8 +33,16 @@ namespace common.picture.process
 					order.Add( names[sel - d] );
 			}
 			var known = new HashSet<string>( order, StringComparer.OrdinalIgnoreCase );
-			if( root != null )
-				order.AddRange( tree_pictures( root ).Where( known.Add ) );
+			// runs on the sorting worker while the UI thread may change the tree: the tree part is a bonus
+			try
+			{
+				if( root != null )
+					order.AddRange( tree_pictures( root ).Where( known.Add ) );
+			}
+			catch( InvalidOperationException e )
+			{
+				logger.Debug( "folder tree changed while read: " + e.Message );
+			}
 			lock( this )
 				order_ = order;
 		}

@@ -46,11 +46,13 @@ namespace common.picture.process
 		public Action on_update_sync_complete { get; set; }
 
 		/// <summary>
-		/// The small copy of a picture: named after its cache guid, which changes with the file.
+		/// The small copy of a picture: named after its cache guid, which changes with the file. Null
+		/// when the cache knows no such picture.
 		/// </summary>
 		public static string small_pic_file( string full_name )
 		{
-			return picture_dirs.inst.local_dir + @"small_pics\" + picture_cache_collection.inst.file_info( full_name ).guid + ".jpg";
+			var guid = picture_cache_collection.inst.file_info( full_name ).guid;
+			return guid != null ? picture_dirs.inst.local_dir + @"small_pics\" + guid + ".jpg" : null;
 		}
 
 		public bool is_updating_file_cache()
@@ -71,30 +73,31 @@ namespace common.picture.process
 		}
 
 		/// <summary>
-		/// Brings every picture of the tree into the picture cache with full info (size, orientation,
-		/// GPS), then re-checks the whole cache (and saves it). on_update_sync_complete runs once the
-		/// tree is done, on_complete at the end; both on the worker thread. Ignored while an update runs.
+		/// Re-checks the cache against the files, brings every picture of the tree into it with full info
+		/// (size, orientation, GPS) and saves it. on_update_sync_complete runs once the tree is done,
+		/// on_complete at the end; both on a worker thread. Ignored while an update runs.
 		/// </summary>
 		public void update_cache( observable_folder_node root, Action on_complete )
 		{
+			if( is_updating_file_cache() )
+				return;
+			// the tree belongs to the calling (UI) thread
+			var files = all_pictures_to_process.tree_pictures( root );
 			lock( this )
-			{
-				if( updating_cache_ )
-					return;
 				updating_cache_ = true;
-			}
 			Task.Run( () =>
 			{
 				try
 				{
 					var cache = picture_cache_collection.inst;
 					cache.init();
-					var files = all_pictures_to_process.tree_pictures( root );
+					// known entries of changed files are recomputed, of vanished ones dropped
+					cache.update_sync();
 					logger.Info( "updating file cache: " + files.Count + " pictures" );
 					foreach( var f in files )
 						cache.file_info_fully_computed( f );
 					on_update_sync_complete?.Invoke();
-					cache.update_sync();
+					cache.save_sync();
 				}
 				catch( Exception e )
 				{
@@ -130,6 +133,7 @@ namespace common.picture.process
 				bool found = false;
 				try
 				{
+					picture_cache_collection.inst.init();
 					var name = pics_.next( needs_resize );
 					found = name != null;
 					if( found && !r.resize( name, small_pic_file( name ) ) )
@@ -170,9 +174,10 @@ namespace common.picture.process
 			lock( this )
 				if( resized_.Contains( full_name ) || failed_.Contains( full_name ) )
 					return false;
-			if( !File.Exists( full_name ) )
+			var small = File.Exists( full_name ) ? small_pic_file( full_name ) : null;
+			if( small == null )
 				return false;
-			if( File.Exists( small_pic_file( full_name ) ) )
+			if( File.Exists( small ) )
 			{
 				lock( this ) resized_.Add( full_name );
 				return false;
