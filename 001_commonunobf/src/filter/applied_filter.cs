@@ -198,6 +198,14 @@ namespace common.filter
 			raw_.needs_reapply = false;
 			try
 			{
+				// the kept selection only lasts while only the selection is shown
+				if( !raw_.only_selection )
+					lock( selection_ )
+					{
+						selection_.Clear();
+						foreach( var i in items_.Where( i => i.Value.is_multi_selected ) )
+							selection_.Add( i.Key );
+					}
 				var sel = selection();
 				var seen = new HashSet<string>();
 				var candidates = new List<picture_ctrl_item>();
