@@ -6,7 +6,7 @@ namespace common.tags
 {
 	/// <summary>
 	/// The user's own tags of one picture (type of extra_info.tag). Immutable: + and - give a new set.
-	/// Names are kept without "#", compared ignoring case; the text form is "#a #b", sorted.
+	/// Names are kept without "#", sorted, compared ignoring case.
 	/// </summary>
 	public class own_tags
 	{
@@ -39,12 +39,6 @@ namespace common.tags
 		/// </summary>
 		public IReadOnlyList<string> names => names_;
 
-		public bool contains( string tag )
-		{
-			var n = normalize( tag );
-			return names_.Any( x => string.Equals( x, n, StringComparison.OrdinalIgnoreCase ) );
-		}
-
 		public static own_tags operator +( own_tags s, string tag )
 		{
 			var n = normalize( tag );
@@ -56,11 +50,6 @@ namespace common.tags
 			var n = normalize( tag );
 			return new own_tags( ( s?.names_ ?? new List<string>() ).Where( x => !string.Equals( x, n, StringComparison.OrdinalIgnoreCase ) ) );
 		}
-
-		/// <summary>
-		/// "#a #b" (sorted); "" when empty.
-		/// </summary>
-		public override string ToString() => string.Join( " ", names_.Select( n => "#" + n ) );
 
 		internal static string normalize( string tag )
 		{

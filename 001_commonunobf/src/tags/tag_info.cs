@@ -13,21 +13,5 @@ namespace common.tags
 		}
 
 		public string tag_string { get; }
-
-		public bool is_myown => tag_string.StartsWith( "#" );
-
-		/// <summary>
-		/// "person" for "person:anna"; "" when the tag has no category.
-		/// </summary>
-		public string category
-		{
-			get
-			{
-				int i = tag_string.IndexOf( ':' );
-				return i > 0 ? tag_string.Substring( 0, i ) : "";
-			}
-		}
-
-		public override string ToString() => tag_string;
 	}
 }
