@@ -20,7 +20,7 @@ namespace common.util
 		// A repeating timer on the owner's thread, started now; it stops while the owner is unloaded.
 		public static DispatcherTimer new_timer( int interval_ms, Action tick, FrameworkElement owner, string name = null )
 		{
-			var timer = new_timer( interval_ms, tick, owner.Dispatcher, name );
+			var timer = new_dispatcher_timer( interval_ms, tick, owner.Dispatcher, name );
 			var was_running = false;
 			owner.Unloaded += ( s, e ) =>
 			{
@@ -36,7 +36,7 @@ namespace common.util
 		}
 
 		// A repeating timer on the given dispatcher, started now.
-		public static DispatcherTimer new_timer( int interval_ms, Action tick, Dispatcher dispatcher, string name = null )
+		public static DispatcherTimer new_dispatcher_timer( int interval_ms, Action tick, Dispatcher dispatcher, string name = null )
 		{
 			var timer = new DispatcherTimer( DispatcherPriority.Normal, dispatcher ) { Interval = TimeSpan.FromMilliseconds( interval_ms ) };
 			timer.Tick += ( s, e ) =>

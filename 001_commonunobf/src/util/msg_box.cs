@@ -22,19 +22,15 @@ namespace common.util
 
 		public static result show_yes_no( string text, constants look, result default_result )
 		{
-			var answer = MessageBox.Show( text, TITLE, MessageBoxButton.YesNo, icon( look ),
+			var icon = look == constants.delete_opacities ? MessageBoxImage.Warning : MessageBoxImage.Information;
+			var answer = MessageBox.Show( text, TITLE, MessageBoxButton.YesNo, icon,
 				default_result == result.yes ? MessageBoxResult.Yes : MessageBoxResult.No );
 			return answer == MessageBoxResult.Yes ? result.yes : result.no;
 		}
 
 		public static void show_ok( string text, constants look )
 		{
-			MessageBox.Show( text, TITLE, MessageBoxButton.OK, icon( look ) );
-		}
-
-		static MessageBoxImage icon( constants look )
-		{
-			return look == constants.delete_opacities ? MessageBoxImage.Warning : MessageBoxImage.Information;
+			MessageBox.Show( text, TITLE, MessageBoxButton.OK, look == constants.delete_opacities ? MessageBoxImage.Warning : MessageBoxImage.Information );
 		}
 	}
 }

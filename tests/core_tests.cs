@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Threading;
+using common.global_sett;
+using common.util;
+using common_unobf;
+using log4net.Appender;
+using Microsoft.Win32;
+using Xunit;
+
+namespace tests
+{
+	// Settings, feature counts, the statistics events of mixpanel.cs and the dispatcher helpers.
+	public class core_tests
+	{
+		readonly string dir_;
+
+		public core_tests()
+		{
+			dir_ = test_env.new_folder( "core" );
+		}
+
+		[Fact]
+		public void changed_setting_is_announced_saved_and_loaded_back()
+		{
+			var s = sett.inst;
+			var names = new List<string>();
+			s.PropertyChanged += ( o, e ) => names.Add( e.PropertyName );
+
+			s.pics_per_row = s.pics_per_row + 3;
+			var expected = s.pics_per_row;
+			s.pics_per_row = expected;                       // same value: no event
+			s.folder_shortcuts = new List<string> { @"c:\pics" };
+			s.left_pane = left_pane_type.timeline;
+			sett_util.save_settings();
+
+			Assert.Equal( new[] { "pics_per_row", "folder_shortcuts", "left_pane" }, names );
+			var loaded = sett.load( sett.settings_file );
+			Assert.False( loaded.first_time );
+			Assert.Equal( expected, loaded.pics_per_row );
+			Assert.Equal( new[] { @"c:\pics" }, loaded.folder_shortcuts );
+			Assert.Equal( left_pane_type.timeline, loaded.left_pane );
+		}
+
+		[Fact]
+		public void missing_or_damaged_settings_file_gives_the_defaults()
+		{
+			var missing = sett.load( Path.Combine( dir_, "none.json" ) );
+			var damaged_file = Path.Combine( dir_, "damaged.json" );
+			File.WriteAllText( damaged_file, "{ \"pics_per_row\": 12, \"main_pic_size\": [" );
+			var damaged = sett.load( damaged_file );
+
+			foreach( var s in new[] { missing, damaged } )
+			{
+				Assert.True( s.first_time );
+				Assert.Equal( 7, s.pics_per_row );
+				Assert.Equal( zoom_factor_type.one_and_a_half, s.zoom_factor_type );
+				Assert.Empty( s.folder_shortcuts );
+			}
+		}
+
+		[Fact]
+		public void app_side_feature_names_count_under_the_reported_z_names()
+		{
+			var f = sett.inst.features;
+			var sort = f.get( feature_type.z10_edit_sort );
+			var zoom = f.get( feature_type.z07_zoom );
+
+			f.add( feature_type.sort );
+			f.add( feature_type.sort );
+			f.add( feature_type.hover_zoom );
+
+			Assert.Equal( sort + 2, f.get( feature_type.z10_edit_sort ) );
+			Assert.Equal( zoom, f.get( feature_type.z07_zoom ) );   // a feature of its own
+			Assert.Equal( 1, f.get( feature_type.hover_zoom ) );
+		}
+
+		[Fact]
+		public void statistics_events_carry_the_settings_and_counts()
+		{
+			var log = new MemoryAppender();
+			log4net.Config.BasicConfigurator.Configure( log );
+			sett.inst.pic_count = 1234;
+			sett.inst.user_email = "me@example.org";
+			sett.inst.features.add( feature_type.slideshow );
+
+			// send_start_stats counts the run in the registry; the value is put back afterwards
+			var run_index = new registry_int( "HKCU/Software/phot-awe/run-index" );
+			var had_key = Registry.CurrentUser.OpenSubKey( @"Software\phot-awe" ) != null;
+			var old_index = run_index.get();
+			try
+			{
+				mixpanel.send_start_stats( "uninstall" );
+				Assert.Equal( old_index + 1, run_index.get() );
+				mixpanel.send_close_stats();
+				mixpanel.send_question_answered( "why", "because" );
+				mixpanel.send_subscribe_stats();
+			}
+			finally
+			{
+				if( had_key )
+					run_index.set( old_index );
+				else
+					Registry.CurrentUser.DeleteSubKeyTree( @"Software\phot-awe", false );
+			}
+
+			var lines = log.GetEvents().Select( e => e.RenderedMessage ).ToList();
+			string evt( string name ) => lines.Single( l => l.StartsWith( "mixpanel event " + name + ":" ) );
+			Assert.Contains( "run_type=uninstall", evt( "start_app" ) );
+			Assert.Contains( "pic_count=1234", evt( "start_app" ) );
+			Assert.Contains( "email=me@example.org", evt( "start_app" ) );
+			Assert.Contains( "z19_slideshow=" + sett.inst.features.get( feature_type.z19_slideshow ), evt( "start_app" ) );
+			Assert.Contains( "distinct_id=" + fingerprint.value(), evt( "close_app" ) );
+			Assert.Contains( "question=why, answer=because", evt( "question" ) );
+			Assert.Contains( "email=me@example.org", evt( "subscribe" ) );
+			Assert.Contains( "could not send subscribe as email", lines );
+		}
+
+		[Fact]
+		public void postponed_actions_and_timers_run_on_the_dispatcher_when_due()
+		{
+			var thread = Thread.CurrentThread.ManagedThreadId;
+			var watch = Stopwatch.StartNew();
+			long postponed_at = -1;
+			common_util.postpone( () => postponed_at = Thread.CurrentThread.ManagedThreadId == thread ? watch.ElapsedMilliseconds : -2, 200 );
+			var polls = 0;
+			var until_runs = 0;
+			common_util.postpone_until( () => ++until_runs, 20, () => ++polls >= 3 );
+			var ticks = 0;
+			var timer = common_util.new_dispatcher_timer( 30, () => ++ticks, Dispatcher.CurrentDispatcher, "test" );
+
+			Assert.Equal( -1, postponed_at );                 // nothing runs before the dispatcher does
+			pump_until( () => postponed_at != -1 && until_runs > 0 && ticks >= 3 );
+			var polls_when_run = polls;
+			pump_until( () => false, 150 );
+			timer.Stop();
+
+			Assert.InRange( postponed_at, 150, 5000 );
+			Assert.Equal( 1, until_runs );
+			Assert.Equal( 3, polls_when_run );
+			Assert.Equal( 3, polls );                          // no polling once it ran
+			Assert.True( ticks >= 3 );
+		}
+
+		// runs the dispatcher of this thread until done() or the timeout
+		static void pump_until( Func<bool> done, int timeout_ms = 5000 )
+		{
+			var frame = new DispatcherFrame();
+			var watch = Stopwatch.StartNew();
+			var check = new DispatcherTimer( TimeSpan.FromMilliseconds( 10 ), DispatcherPriority.Background, ( s, e ) =>
+			{
+				if( done() || watch.ElapsedMilliseconds > timeout_ms )
+					frame.Continue = false;
+			}, Dispatcher.CurrentDispatcher );
+			check.Start();
+			Dispatcher.PushFrame( frame );
+			check.Stop();
+		}
+	}
+}
