@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -28,22 +29,32 @@ namespace tests
 		public void changed_setting_is_announced_saved_and_loaded_back()
 		{
 			var s = sett.inst;
+			var old = Tuple.Create( s.pics_per_row, s.folder_shortcuts, s.left_pane );
 			var names = new List<string>();
-			s.PropertyChanged += ( o, e ) => names.Add( e.PropertyName );
+			PropertyChangedEventHandler on_change = ( o, e ) => names.Add( e.PropertyName );
+			s.PropertyChanged += on_change;
+			try
+			{
+				s.pics_per_row = old.Item1 + 3;
+				s.pics_per_row = old.Item1 + 3;                  // same value: no event
+				s.folder_shortcuts = new List<string> { @"c:\pics" };
+				s.left_pane = left_pane_type.timeline;
+				sett_util.save_settings();
 
-			s.pics_per_row = s.pics_per_row + 3;
-			var expected = s.pics_per_row;
-			s.pics_per_row = expected;                       // same value: no event
-			s.folder_shortcuts = new List<string> { @"c:\pics" };
-			s.left_pane = left_pane_type.timeline;
-			sett_util.save_settings();
-
-			Assert.Equal( new[] { "pics_per_row", "folder_shortcuts", "left_pane" }, names );
-			var loaded = sett.load( sett.settings_file );
-			Assert.False( loaded.first_time );
-			Assert.Equal( expected, loaded.pics_per_row );
-			Assert.Equal( new[] { @"c:\pics" }, loaded.folder_shortcuts );
-			Assert.Equal( left_pane_type.timeline, loaded.left_pane );
+				Assert.Equal( new[] { "pics_per_row", "folder_shortcuts", "left_pane" }, names );
+				var loaded = sett.load( sett.settings_file );
+				Assert.False( loaded.first_time );
+				Assert.Equal( old.Item1 + 3, loaded.pics_per_row );
+				Assert.Equal( new[] { @"c:\pics" }, loaded.folder_shortcuts );
+				Assert.Equal( left_pane_type.timeline, loaded.left_pane );
+			}
+			finally
+			{
+				s.PropertyChanged -= on_change;
+				s.pics_per_row = old.Item1;
+				s.folder_shortcuts = old.Item2;
+				s.left_pane = old.Item3;
+			}
 		}
 
 		[Fact]
@@ -61,6 +72,18 @@ namespace tests
 				Assert.Equal( zoom_factor_type.one_and_a_half, s.zoom_factor_type );
 				Assert.Empty( s.folder_shortcuts );
 			}
+		}
+
+		[Fact]
+		public void auto_tag_recognition_follows_its_schedule()
+		{
+			var s = sett.load( Path.Combine( dir_, "schedule.json" ) );
+			s.recognize_auto_tags_timing = recognize_auto_tags_timing_type.always;
+			Assert.True( s.can_run_recognize_auto_tags_now() );
+			s.recognize_auto_tags_timing = recognize_auto_tags_timing_type.never;
+			Assert.False( s.can_run_recognize_auto_tags_now() );
+			s.recognize_auto_tags_timing = recognize_auto_tags_timing_type.midnight_to_7am;
+			Assert.Equal( DateTime.Now.Hour < 7, s.can_run_recognize_auto_tags_now() );
 		}
 
 		[Fact]
@@ -84,6 +107,8 @@ namespace tests
 		{
 			var log = new MemoryAppender();
 			log4net.Config.BasicConfigurator.Configure( log );
+			var old_count = sett.inst.pic_count;
+			var old_email = sett.inst.user_email;
 			sett.inst.pic_count = 1234;
 			sett.inst.user_email = "me@example.org";
 			sett.inst.features.add( feature_type.slideshow );
@@ -102,6 +127,8 @@ namespace tests
 			}
 			finally
 			{
+				sett.inst.pic_count = old_count;
+				sett.inst.user_email = old_email;
 				if( had_key )
 					run_index.set( old_index );
 				else
