@@ -81,11 +81,13 @@ namespace common.util
 			try
 			{
 				var exe = exe_of( app.command );
-				var args = app.command.Substring( app.command.IndexOf( exe, StringComparison.OrdinalIgnoreCase ) + exe.Length ).TrimStart( '"', ' ' );
+				var args = args_of( app.command );
+				var file = "\"" + files[ 0 ] + "\"";
+				args = args.Replace( "\"%1\"", "%1" ).Replace( "\"%L\"", "%L" ).Replace( "%*", "" );
 				if( args.Contains( "%1" ) || args.Contains( "%L" ) )
-					args = args.Replace( "%1", files[ 0 ] ).Replace( "%L", files[ 0 ] );
+					args = args.Replace( "%1", file ).Replace( "%L", file );
 				else
-					args += " \"" + files[ 0 ] + "\"";
+					args += " " + file;
 				Process.Start( exe, args );
 			}
 			catch( Exception e )
@@ -105,6 +107,15 @@ namespace common.util
 			}
 			var exe_end = command.IndexOf( ".exe", StringComparison.OrdinalIgnoreCase );
 			return exe_end > 0 ? command.Substring( 0, exe_end + 4 ) : command;
+		}
+
+		// what follows the program in a shell command
+		static string args_of( string command )
+		{
+			command = command.Trim();
+			var exe = exe_of( command );
+			var exe_length = command.StartsWith( "\"" ) ? Math.Min( exe.Length + 2, command.Length ) : exe.Length;
+			return command.Substring( exe_length ).Trim();
 		}
 
 		static string friendly_name_of( string exe )
