@@ -57,7 +57,7 @@ namespace common.folders
 
 		private readonly object lock_ = new object();
 		private readonly picture_folder_node root_ = new picture_folder_node( null );
-		private int generation_;
+		private volatile int generation_;
 		private files_sync_list files_sync_ = new files_sync_list( new string[0] );
 		private string searching_;
 		private int found_count_;
