@@ -176,6 +176,10 @@ namespace common.global_sett
 		public bool auto_update_to_newest_version { get => auto_update_to_newest_version_; set => set_value( ref auto_update_to_newest_version_, value ); }
 		// where latest_version asks for a newer kit ("" = no updates)
 		public string update_url { get => update_url_; set => set_value( ref update_url_, value ); }
+		// where the about window reads the release notes, the survey page, the map server ("" = none)
+		public string release_notes_url { get => release_notes_url_; set => set_value( ref release_notes_url_, value ); }
+		public string survey_url { get => survey_url_; set => set_value( ref survey_url_, value ); }
+		public string map_server_url { get => map_server_url_; set => set_value( ref map_server_url_, value ); }
 
 		void set_value<T>( ref T field, T value, [CallerMemberName] string name = null )
 		{
@@ -234,6 +238,9 @@ namespace common.global_sett
 		[JsonProperty( "time_spent_in_app_secs" )] int time_spent_in_app_secs_ = 0;
 		[JsonProperty( "auto_update_to_newest_version" )] bool auto_update_to_newest_version_ = true;
 		[JsonProperty( "update_url" )] string update_url_ = "";
+		[JsonProperty( "release_notes_url" )] string release_notes_url_ = "";
+		[JsonProperty( "survey_url" )] string survey_url_ = "";
+		[JsonProperty( "map_server_url" )] string map_server_url_ = "";
 
 		readonly string file_;
 		volatile bool needs_save_;

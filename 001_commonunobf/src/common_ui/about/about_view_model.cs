@@ -40,7 +40,7 @@ namespace common_ui.about
 		/// </summary>
 		public void load_release_notes()
 		{
-			var address = "" /* pending address setting: sett.inst.release_notes_url */;
+			var address = sett.inst.release_notes_url;
 			if( string.IsNullOrWhiteSpace( address ) )
 				return;
 			try

@@ -145,7 +145,7 @@ namespace common_ui.maps
 			var middle = data_.middle;
 			var zoom = data_.zoom;
 			var index = ++draw_index_;
-			var address = "" /* pending address setting: sett.inst.map_server_url */;
+			var address = sett.inst.map_server_url;
 			Task.Run( () =>
 			{
 				try

@@ -15,7 +15,7 @@ namespace common_ui.util
 		/// </summary>
 		public static void show_survey()
 		{
-			var address = "" /* pending address setting: sett.inst.survey_url */;
+			var address = sett.inst.survey_url;
 			if( string.IsNullOrWhiteSpace( address ) )
 				return;
 			try
