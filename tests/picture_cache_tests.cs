@@ -143,7 +143,7 @@ namespace tests
 		}
 
 		[Fact]
-		public void update_recomputes_changed_files_drops_removed_ones_and_clear_empties()
+		public void update_recomputes_changed_files_invalidates_removed_ones_and_clear_empties()
 		{
 			var changed = png( "h.png", 640, 480 );
 			var removed = png( "i.png", 640, 480 );
@@ -155,6 +155,7 @@ namespace tests
 
 			cache_.update_sync();
 			Assert.Equal( new Size( 1024, 768 ), cache_.file_info( changed ).size );
+			// a removed file reads back as not valid (its entry stays in the cache)
 			Assert.Equal( picture_cache_collection.INVALID_SIZE, cache_.file_info( removed ).size );
 
 			cache_.clear();
