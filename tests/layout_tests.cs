@@ -8,6 +8,7 @@ using common.folders;
 using common.picture;
 using common.picture.process;
 using common.picture_draw;
+using common.ui.estimate;
 using picture_cache;
 using Xunit;
 
@@ -208,7 +209,7 @@ namespace tests
 		}
 
 		[Fact]
-		public void resizing_goes_page_first_then_out_from_the_selection_and_waits_when_paused()
+		public void resizing_goes_page_first_then_out_from_the_selection_and_waits_for_the_loader_and_the_search()
 		{
 			var names = Enumerable.Range( 0, 6 ).Select( i => bitmap( dir_, "p" + i + ".bmp", 40, 30 ) ).ToList();
 			var sorted = names.Select( n => new picture_ctrl_item { extra = picture_settings.inst.picture_info( n ) } ).ToList();
@@ -224,8 +225,16 @@ namespace tests
 				proc.next_step();
 				Thread.Sleep( 200 );
 				Assert.Empty( resizer.resized );
-
+				// nor while the folder search runs
+				var search = new estimator( "search" );
+				search.start( 5 );
+				proc.searcher_estimator = search;
 				resizer.pause_resize = false;
+				proc.next_step();
+				Thread.Sleep( 200 );
+				Assert.Empty( resizer.resized );
+
+				search.complete();
 				for( int i = 0; i < 1000 && proc.is_resizing(); i++ )
 				{
 					proc.next_step();
