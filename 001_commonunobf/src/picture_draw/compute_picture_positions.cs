@@ -106,8 +106,6 @@ namespace common.picture_draw
 					break;
 				}
 			}
-			if( first == 0 )
-				chosen = 0;
 			return place( main_rect, extra_rect, chosen, false, false, visible_row_count );
 		}
 
