@@ -173,19 +173,27 @@ namespace tests
 			Assert.True( ticks >= 3 );
 		}
 
-		// runs the dispatcher of this thread until done() or the timeout
+		// runs the dispatcher of this thread until done() or the timeout; a helper thread posts the check,
+		// so a wake-up that Mono's dispatcher loses can't stall the frame
 		static void pump_until( Func<bool> done, int timeout_ms = 5000 )
 		{
 			var frame = new DispatcherFrame();
+			var dispatcher = Dispatcher.CurrentDispatcher;
 			var watch = Stopwatch.StartNew();
-			var check = new DispatcherTimer( TimeSpan.FromMilliseconds( 10 ), DispatcherPriority.Background, ( s, e ) =>
+			var waker = new Thread( () =>
 			{
-				if( done() || watch.ElapsedMilliseconds > timeout_ms )
-					frame.Continue = false;
-			}, Dispatcher.CurrentDispatcher );
-			check.Start();
+				while( frame.Continue && watch.ElapsedMilliseconds < timeout_ms + 5000 )
+				{
+					Thread.Sleep( 10 );
+					dispatcher.BeginInvoke( DispatcherPriority.Background, new Action( () =>
+					{
+						if( done() || watch.ElapsedMilliseconds > timeout_ms )
+							frame.Continue = false;
+					} ) );
+				}
+			} ) { IsBackground = true };
+			waker.Start();
 			Dispatcher.PushFrame( frame );
-			check.Stop();
 		}
 	}
 }

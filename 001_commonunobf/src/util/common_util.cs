@@ -60,6 +60,9 @@ namespace common.util
 			var timer = new DispatcherTimer( DispatcherPriority.Normal, ui_dispatcher() ) { Interval = TimeSpan.FromMilliseconds( ms ) };
 			timer.Tick += ( s, e ) =>
 			{
+				// a tick already queued when the timer stopped runs nothing
+				if( !timer.IsEnabled )
+					return;
 				timer.Stop();
 				a();
 			};
@@ -72,7 +75,7 @@ namespace common.util
 			var timer = new DispatcherTimer( DispatcherPriority.Normal, ui_dispatcher() ) { Interval = TimeSpan.FromMilliseconds( poll_ms ) };
 			timer.Tick += ( s, e ) =>
 			{
-				if( !condition() )
+				if( !timer.IsEnabled || !condition() )
 					return;
 				timer.Stop();
 				a();
