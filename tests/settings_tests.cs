@@ -1,4 +1,7 @@
+using System.IO;
+using System.Linq;
 using brinorix.settings;
+using common.picture_draw;
 using common.global_sett;
 using Xunit;
 
@@ -54,6 +57,28 @@ namespace tests
 				Assert.Equal( v, s.confirm_del );
 				vm.save();
 				assert_all( s, !v, recognize_auto_tags_timing_type.midnight_to_7am, v ? close_app_type.minimize_to_tray : close_app_type.exit );
+			}
+		}
+
+		[Fact]
+		public void a_device_folder_is_a_known_device_whose_settings_are_kept_between_runs()
+		{
+			// the devices folder is shared with the folder tests: the test takes its folders away again
+			var dirs = new[] { "Tablet (a1b2)", "no id" }.Select( n => Directory.CreateDirectory( picture_dirs.inst.local_my_devices_dir + n ) ).ToList();
+			try
+			{
+				var device = sett.inst.external_devices.Single( d => d.unique_id == "a1b2" );
+				Assert.Equal( "Tablet", device.name );
+				Assert.Single( sett.inst.external_devices.Where( d => d.unique_id == "a1b2" ) );  // asked again, not added twice
+
+				device.sync_whatsapp = true;
+				sett.inst.needs_save = true;
+				sett.inst.save();
+				Assert.True( sett.load( sett.settings_file ).external_devices.Single( d => d.unique_id == "a1b2" ).sync_whatsapp );
+			}
+			finally
+			{
+				dirs.ForEach( d => d.Delete( true ) );
 			}
 		}
 	}

@@ -163,6 +163,35 @@ namespace common.global_sett
 		public int remaining_optimize_pic_count { get => remaining_optimize_pic_count_; set => set_value( ref remaining_optimize_pic_count_, value ); }
 		public bool select_multiple_folders { get => select_multiple_folders_; set => set_value( ref select_multiple_folders_, value ); }
 		public List<string> folder_shortcuts { get => folder_shortcuts_; set => set_value( ref folder_shortcuts_, value ); }
+
+		// the synced devices' settings (the settings page edits them); a device folder "Name (id)" under
+		// the devices folder is known, with the default settings, from the first time it is asked for
+		public List<external_device_settings> external_devices
+		{
+			get
+			{
+				try
+				{
+					foreach( var dir in new DirectoryInfo( picture_dirs.inst.local_my_devices_dir ).EnumerateDirectories() )
+					{
+						var idx = dir.Name.IndexOf( "(" );
+						if( idx < 0 || !dir.Name.EndsWith( ")" ) )
+							continue;
+						var id = dir.Name.Substring( idx + 1, dir.Name.Length - idx - 2 ).Trim();
+						if( external_devices_.All( d => d.unique_id != id ) )
+						{
+							external_devices_.Add( new external_device_settings { name = dir.Name.Substring( 0, idx ).Trim(), unique_id = id } );
+							needs_save = true;
+						}
+					}
+				}
+				catch( Exception e )
+				{
+					logger.Error( "can't list the devices: " + e.Message );
+				}
+				return external_devices_;
+			}
+		}
 		public bool search_folders_first_time { get => search_folders_first_time_; set => set_value( ref search_folders_first_time_, value ); }
 		public bool search_sample_album_first_time { get => search_sample_album_first_time_; set => set_value( ref search_sample_album_first_time_, value ); }
 		public bool search_my_devices_first_time { get => search_my_devices_first_time_; set => set_value( ref search_my_devices_first_time_, value ); }
@@ -224,6 +253,7 @@ namespace common.global_sett
 		[JsonProperty( "remaining_optimize_pic_count" )] int remaining_optimize_pic_count_ = 0;
 		[JsonProperty( "select_multiple_folders" )] bool select_multiple_folders_ = false;
 		[JsonProperty( "folder_shortcuts" )] List<string> folder_shortcuts_ = new List<string>();
+		[JsonProperty( "external_devices" )] List<external_device_settings> external_devices_ = new List<external_device_settings>();
 		[JsonProperty( "search_folders_first_time" )] bool search_folders_first_time_ = true;
 		[JsonProperty( "search_sample_album_first_time" )] bool search_sample_album_first_time_ = true;
 		[JsonProperty( "search_my_devices_first_time" )] bool search_my_devices_first_time_ = true;
