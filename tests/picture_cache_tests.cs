@@ -155,7 +155,8 @@ namespace tests
 
 			cache_.update_sync();
 			Assert.Equal( new Size( 1024, 768 ), cache_.file_info( changed ).size );
-			// a removed file reads back as not valid (its entry stays in the cache)
+			// a removed file is dropped, and reads back as not valid
+			Assert.DoesNotContain( key( removed ), cache_.all_valid_files().Keys );
 			Assert.Equal( picture_cache_collection.INVALID_SIZE, cache_.file_info( removed ).size );
 
 			cache_.clear();

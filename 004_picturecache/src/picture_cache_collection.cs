@@ -202,7 +202,7 @@ namespace picture_cache
 				{
 					return p;
 				}
-				// A file that no longer exists falls through to not_valid.
+				// A file that no longer exists gives null, which drops its entry from the cache.
 				if(File.Exists(name))
 				{
 					if(p.full_info_computed)
@@ -217,6 +217,7 @@ namespace picture_cache
 					}
 					return create_full_info_picture (name);
 				}
+				return null;
 			}
 			catch(System.Security.SecurityException)
 			{
