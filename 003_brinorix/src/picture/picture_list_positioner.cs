@@ -3043,7 +3043,7 @@ namespace brinorix.picture
         }
         else
         {
-          picture_cache.picture_cache_collection.inst.force_save(p.Item1.extra.full_name.ToLower(), p.Item1.extra.cache); // otherwise picture_info returns the same info
+          picture_cache.picture_cache_collection.inst.force_save(p.Item1.extra.full_name, p.Item1.extra.cache); // otherwise picture_info returns the same info
         }
 
         try
