@@ -246,7 +246,7 @@ namespace common.global_sett
 		[JsonProperty( "confirm_hide" )] bool confirm_hide_ = true;
 		[JsonProperty( "auto_run_at_startup" )] bool auto_run_at_startup_ = true;
 		[JsonProperty( "recognize_auto_tags_timing" )] recognize_auto_tags_timing_type recognize_auto_tags_timing_ = recognize_auto_tags_timing_type.midnight_to_7am;
-		[JsonProperty( "close_app" )] close_app_type close_app_ = close_app_type.minimize_to_tray;
+		[JsonProperty( "close_app" )] close_app_type close_app_ = close_app_type.exit;
 		[JsonProperty( "saved_all_pics_at_least_once" )] bool saved_all_pics_at_least_once_ = false;
 		[JsonProperty( "last_selected_picture_full_name" )] string last_selected_picture_full_name_ = "";
 		[JsonProperty( "pic_count" )] int pic_count_ = 0;

@@ -605,7 +605,7 @@ namespace brinorix.main
 		private void on_closing( object sender, CancelEventArgs e )
 		{
 			save_state();
-			// closing may just hide the window (settings); the next start wakes it up
+			// closing may just hide the window, if the settings say so (there is no tray icon): the next start wakes it up
 			if( !exiting_ && sett.inst.close_app == close_app_type.minimize_to_tray )
 			{
 				e.Cancel = true;
