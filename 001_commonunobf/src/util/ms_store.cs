@@ -14,7 +14,7 @@ namespace common.util
 			return !is_on_ms_store;
 		}
 
-		// image recognition is a paid add-on in the store copy; no store purchase is known here
+		// auto-tagging (image recognition) is allowed outside the store build, like auto-update
 		public static bool can_run_find_auto_tags()
 		{
 			return !is_on_ms_store;
