@@ -143,7 +143,7 @@ namespace tests
 		}
 
 		[Fact]
-		public void update_recomputes_changed_files_invalidates_removed_ones_and_clear_empties()
+		public void update_recomputes_changed_files_drops_removed_ones_and_clear_empties()
 		{
 			var changed = png( "h.png", 640, 480 );
 			var removed = png( "i.png", 640, 480 );
