@@ -126,6 +126,8 @@ namespace common.picture.process
 				if( resizing_ || !has_resize_work_ || !can_resize() )
 					return;
 				resizing_ = true;
+				// work asked for while this step runs (a new page, a cache update) stays asked for
+				has_resize_work_ = false;
 			}
 			var r = resizer;
 			Task.Run( () =>
@@ -150,7 +152,7 @@ namespace common.picture.process
 					lock( this )
 					{
 						resizing_ = false;
-						has_resize_work_ = found;
+						has_resize_work_ |= found;
 					}
 				}
 			} );
