@@ -249,11 +249,14 @@ namespace brinorix.main
 		{
 			switch( action )
 			{
+				// the clipboard refuses an empty file list (the toolbar's buttons work with no pictures too)
 				case picture_action_type.copy_selection:
-					list_model_.do_copy( selected_pics() );
+					if( selected_pics().Count > 0 )
+						list_model_.do_copy( selected_pics() );
 					break;
 				case picture_action_type.cut_selection:
-					list_model_.do_cut( selected_pics() );
+					if( selected_pics().Count > 0 )
+						list_model_.do_cut( selected_pics() );
 					break;
 				case picture_action_type.hide_selection:
 					if( sett.inst.confirm_hide && !confirm( "Hide the selected photos?" ) )
