@@ -116,7 +116,7 @@ namespace common.filter
 			force_reapply();
 		}
 
-		private static string key( string full_name ) => filter.key( full_name );
+		private static string key( string full_name ) => picture_settings.key( full_name );
 
 		public IReadOnlyList<picture_ctrl_item> filtered_ctrl_items
 		{

@@ -331,9 +331,6 @@ namespace common.filter
 			return true;
 		}
 
-		// the key of a file in sets of names
-		internal static string key( string full_name ) => full_name.ToLower().Replace( '/', '\\' );
-
 		private static bool has_text( string s, string part ) => s.IndexOf( part, StringComparison.OrdinalIgnoreCase ) >= 0;
 
 		private static bool in_file_size( int kb, file_size_type t )
@@ -399,7 +396,7 @@ namespace common.filter
 				return false;
 			if( show_only_important_ && !( e.is_favorite || e.rating >= IMPORTANT_RATING ) )
 				return false;
-			if( only_selection_ && !selection.Contains( key( e.full_name ) ) )
+			if( only_selection_ && !selection.Contains( picture_settings.key( e.full_name ) ) )
 				return false;
 			if( e.rating < rating_min_ || e.rating > rating_max_ )
 				return false;

@@ -57,7 +57,8 @@ namespace common.picture
 			purge_deleted();
 		}
 
-		private static string key( string full_name ) => full_name.ToLower().Replace( '/', '\\' );
+		// the key of a file in maps and sets of names
+		internal static string key( string full_name ) => full_name.ToLower().Replace( '/', '\\' );
 
 		// The undo list lives for one run only: files deleted in an earlier run can no longer come back.
 		private void purge_deleted()

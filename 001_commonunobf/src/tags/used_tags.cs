@@ -67,7 +67,7 @@ namespace common.tags
 			}
 		}
 
-		private static string key( string full_name ) => full_name.ToLower().Replace( '/', '\\' );
+		private static string key( string full_name ) => picture_settings.key( full_name );
 
 		internal void add_myown_tags( IEnumerable<string> names )
 		{
