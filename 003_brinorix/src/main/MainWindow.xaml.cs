@@ -231,8 +231,11 @@ namespace brinorix.main
 		private void on_key_down( object sender, KeyEventArgs e )
 		{
 			var action = positioner_.key_to_action_type( e.Key == Key.System ? e.SystemKey : e.Key );
-			// while a text box has the keyboard, only the comment edit keys are ours
+			// while a text box has the keyboard, only the comment edit keys are ours; keys in the folder
+			// tree are the tree's
 			if( Keyboard.FocusedElement is TextBoxBase && action != picture_action_type.save_edit_comments && action != picture_action_type.cancel_edit_comments )
+				return;
+			if( folders_pane.IsKeyboardFocusWithin )
 				return;
 			if( !positioner_.is_action_allowed( action ) )
 				return;
