@@ -83,25 +83,24 @@ namespace common.picture
 		// own tags, without '#'
 		public IReadOnlyList<string> tags => data_.tags ?? new List<string>();
 
-		private void set_tags( IEnumerable<string> tags )
+		// own_tags keeps its names clean (no '#', distinct, sorted)
+		private void store_tags( IReadOnlyList<string> clean )
 		{
-			var clean = tags.Select( t => t.Trim().TrimStart( '#' ).Trim() ).Where( t => t != "" )
-				.Distinct( StringComparer.OrdinalIgnoreCase ).OrderBy( t => t, StringComparer.OrdinalIgnoreCase ).ToList();
-			if( !clean.SequenceEqual( this.tags ) )
-				owner_.change( this, () => data_.tags = clean );
+			if( !clean.SequenceEqual( tags ) )
+				owner_.change( this, () => data_.tags = clean.ToList() );
 		}
 
 		// adds/removes one own tag: extra.tag += "beach"
 		public own_tags tag
 		{
-			get => tags.Aggregate( new own_tags(), ( s, t ) => s + t );
-			set => set_tags( value?.names ?? new List<string>() );
+			get => new own_tags( tags );
+			set => store_tags( value?.names ?? new List<string>() );
 		}
 
 		// replaces the own tags with those in the text ("#a #b")
 		public string tags_string
 		{
-			set => set_tags( own_tags.parse( value ?? "" ).names );
+			set => store_tags( own_tags.parse( value ?? "" ).names );
 		}
 
 		public string sorted_tags_string => string.Join( " ", tags.Select( t => "#" + t ) );

@@ -16,7 +16,7 @@ namespace common.tags
 		{
 		}
 
-		private own_tags( IEnumerable<string> names )
+		internal own_tags( IEnumerable<string> names )
 		{
 			names_ = names.Select( normalize ).Where( n => n != "" ).Distinct( StringComparer.OrdinalIgnoreCase )
 				.OrderBy( n => n, StringComparer.OrdinalIgnoreCase ).ToList();
