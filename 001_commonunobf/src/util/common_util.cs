@@ -55,19 +55,7 @@ namespace common.util
 		}
 
 		// Runs a once, ms from now, on the UI thread.
-		public static void postpone( Action a, int ms )
-		{
-			var timer = new DispatcherTimer( DispatcherPriority.Normal, ui_dispatcher() ) { Interval = TimeSpan.FromMilliseconds( ms ) };
-			timer.Tick += ( s, e ) =>
-			{
-				// a tick already queued when the timer stopped runs nothing
-				if( !timer.IsEnabled )
-					return;
-				timer.Stop();
-				a();
-			};
-			timer.Start();
-		}
+		public static void postpone( Action a, int ms ) => postpone_until( a, ms, () => true );
 
 		// Checks condition every poll_ms on the UI thread, and runs a once it holds.
 		public static void postpone_until( Action a, int poll_ms, Func<bool> condition )
@@ -75,6 +63,7 @@ namespace common.util
 			var timer = new DispatcherTimer( DispatcherPriority.Normal, ui_dispatcher() ) { Interval = TimeSpan.FromMilliseconds( poll_ms ) };
 			timer.Tick += ( s, e ) =>
 			{
+				// a tick already queued when the timer stopped runs nothing
 				if( !timer.IsEnabled || !condition() )
 					return;
 				timer.Stop();
