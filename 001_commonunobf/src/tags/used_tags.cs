@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using common.picture;
+using common.picture_draw;
 using log4net;
 using Newtonsoft.Json;
 
@@ -27,20 +28,18 @@ namespace common.tags
 			public Dictionary<string, List<string>> auto = new Dictionary<string, List<string>>();
 		}
 
-		private readonly string dir_;
-		private readonly string file_;
+		// asking picture_dirs for the folder creates it when missing
+		private static string file => picture_dirs.inst.local_dir + "used_tags.json";
 		private readonly SortedSet<string> myown_ = new SortedSet<string>( StringComparer.OrdinalIgnoreCase );
 		private readonly Dictionary<string, auto_tags> auto_ = new Dictionary<string, auto_tags>();
 
 		private used_tags()
 		{
-			dir_ = Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ) + @"\phot-awe\";
-			file_ = dir_ + "used_tags.json";
 			try
 			{
-				if( File.Exists( file_ ) )
+				if( File.Exists( file ) )
 				{
-					var s = JsonConvert.DeserializeObject<saved>( File.ReadAllText( file_ ) );
+					var s = JsonConvert.DeserializeObject<saved>( File.ReadAllText( file ) );
 					foreach( var t in s.myown )
 						myown_.Add( t );
 					foreach( var a in s.auto )
@@ -58,8 +57,7 @@ namespace common.tags
 			try
 			{
 				var s = new saved { myown = myown_.ToList(), auto = auto_.ToDictionary( a => a.Key, a => a.Value.tags.Select( t => t.tag_string ).ToList() ) };
-				Directory.CreateDirectory( dir_ );
-				File.WriteAllText( file_, JsonConvert.SerializeObject( s ) );
+				File.WriteAllText( file, JsonConvert.SerializeObject( s ) );
 			}
 			catch( Exception e )
 			{
