@@ -1,7 +1,6 @@
 using System;
 using System.Security.Cryptography;
 using System.Text;
-using Microsoft.Win32;
 
 namespace common.util
 {
@@ -13,15 +12,7 @@ namespace common.util
 		{
 			if( value_ != null )
 				return value_;
-			var machine_guid = "";
-			try
-			{
-				using( var key = Registry.LocalMachine.OpenSubKey( @"SOFTWARE\Microsoft\Cryptography" ) )
-					machine_guid = key?.GetValue( "MachineGuid" )?.ToString() ?? "";
-			}
-			catch
-			{
-			}
+			var machine_guid = new registry_string( "HKLM/SOFTWARE/Microsoft/Cryptography/MachineGuid" ).get();
 			var text = machine_guid + "|" + Environment.MachineName + "|" + Environment.UserName;
 			using( var sha = SHA256.Create() )
 			{
