@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Windows.Threading;
 using common.folders;
 using common.picture;
@@ -37,6 +38,8 @@ namespace common.filter
 		private observable_folder_node root_;
 		private observable_folder_node filter_root_;
 		private bool dirty_ = true;
+		// counts force_reapply calls, so one during a pass (after its folders were read) is not lost
+		private int reapply_count_;
 		// lower-case full name -> item
 		private readonly Dictionary<string, picture_ctrl_item> items_ = new Dictionary<string, picture_ctrl_item>();
 		private readonly HashSet<string> selection_ = new HashSet<string>();
@@ -93,6 +96,7 @@ namespace common.filter
 
 		public void force_reapply()
 		{
+			Interlocked.Increment( ref reapply_count_ );
 			dirty_ = true;
 			raw_.needs_reapply = true;
 		}
@@ -125,9 +129,14 @@ namespace common.filter
 				if( dirty_ || raw_.needs_reapply )
 				{
 					// read the tree before taking the lock, so a UI thread waiting for the lock can't block the read
+					int seen = Volatile.Read( ref reapply_count_ );
 					var folders = collect_folders();
 					lock( pass_lock_ )
+					{
 						do_pass( folders );
+						if( Volatile.Read( ref reapply_count_ ) != seen )
+							dirty_ = raw_.needs_reapply = true;
+					}
 				}
 				lock( pass_lock_ )
 					return filtered_;
