@@ -25,7 +25,7 @@ namespace common.folders
 		public static bool is_picture( string file ) => picture_extensions.Contains( Path.GetExtension( file ).ToLowerInvariant() );
 
 		// the "My Photos" node, into which the searcher's tree is copied
-		public static observable_folder_node create_new_root() => new observable_folder_node( null, false );
+		public static observable_folder_node create_new_root() => observable_folder_node.create_new_root();
 
 		internal static string norm( string path ) => path.Replace( '/', '\\' ).TrimEnd( '\\' ).ToLowerInvariant();
 
