@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using brinorix.settings;
 using common.picture_draw;
+using common;
 using common.global_sett;
 using Xunit;
 
@@ -61,7 +62,7 @@ namespace tests
 		}
 
 		[Fact]
-		public void a_device_folder_is_a_known_device_whose_settings_are_kept_between_runs()
+		public void a_device_folder_is_a_known_device_edited_through_a_copy_and_kept_between_runs()
 		{
 			// the devices folder is shared with the folder tests: the test takes its folders away again
 			var dirs = new[] { "Tablet (a1b2)", "no id" }.Select( n => Directory.CreateDirectory( picture_dirs.inst.local_my_devices_dir + n ) ).ToList();
@@ -71,7 +72,14 @@ namespace tests
 				Assert.Equal( "Tablet", device.name );
 				Assert.Single( sett.inst.external_devices.Where( d => d.unique_id == "a1b2" ) );  // asked again, not added twice
 
-				device.sync_whatsapp = true;
+				// the settings page edits a copy: cancel leaves the device as it was, apply writes the options back
+				var copy = device.edit_copy();
+				copy.sync_whatsapp = !device.sync_whatsapp;
+				copy.sync_via = sync_via_type.wifi;
+				copy.name = "renamed";
+				Assert.False( device.sync_whatsapp );
+				device.apply_edit( copy );
+				Assert.Equal( new object[] { true, sync_via_type.wifi, "Tablet" }, new object[] { device.sync_whatsapp, device.sync_via, device.name } );
 				sett.inst.needs_save = true;
 				sett.inst.save();
 				Assert.True( sett.load( sett.settings_file ).external_devices.Single( d => d.unique_id == "a1b2" ).sync_whatsapp );

@@ -21,5 +21,35 @@ namespace common
 		public sync_via_type sync_via { get; set; } = sync_via_type.usb;
 		public bool sync_whatsapp { get; set; }
 		public bool warn_me_if_device_is_locked { get; set; } = true;
+
+		// the copy edit_sync_device edits, so cancel or close leaves these settings untouched
+		public external_device_settings edit_copy()
+		{
+			return new external_device_settings
+			{
+				name = name,
+				unique_id = unique_id,
+				if_external_drive_smart_search = if_external_drive_smart_search,
+				sync = sync,
+				sync_all_albums = sync_all_albums,
+				sync_camera = sync_camera,
+				sync_via = sync_via,
+				sync_whatsapp = sync_whatsapp,
+				warn_me_if_device_is_locked = warn_me_if_device_is_locked,
+			};
+		}
+
+		// applies the edited copy; name and unique_id are not copied back, because they identify the
+		// device and stay read-only there
+		public void apply_edit( external_device_settings m )
+		{
+			if_external_drive_smart_search = m.if_external_drive_smart_search;
+			sync = m.sync;
+			sync_all_albums = m.sync_all_albums;
+			sync_camera = m.sync_camera;
+			sync_via = m.sync_via;
+			sync_whatsapp = m.sync_whatsapp;
+			warn_me_if_device_is_locked = m.warn_me_if_device_is_locked;
+		}
 	}
 }

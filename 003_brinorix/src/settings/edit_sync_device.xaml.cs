@@ -19,34 +19,14 @@ namespace brinorix.settings
             edit_ = edit;
             InitializeComponent();
 
-            DataContext =
-                new external_device_settings
-                {
-                    name = edit.name,
-                    unique_id = edit.unique_id,
-                    if_external_drive_smart_search = edit.if_external_drive_smart_search,
-                    sync = edit.sync,
-                    sync_all_albums = edit.sync_all_albums,
-                    sync_camera = edit.sync_camera,
-                    sync_via = edit.sync_via,
-                    sync_whatsapp = edit.sync_whatsapp,
-                    warn_me_if_device_is_locked = edit.warn_me_if_device_is_locked,
-                };
+            DataContext = edit.edit_copy();
         }
 
         private void apply_click(object sender, RoutedEventArgs e)
         {
             var m =  this.DataContext as external_device_settings;
 
-            // name and unique_id are not copied back, because they identify the device and stay
-            // read-only here.
-            edit_.if_external_drive_smart_search = m.if_external_drive_smart_search;
-            edit_.sync = m.sync;
-            edit_.sync_all_albums = m.sync_all_albums;
-            edit_.sync_camera = m.sync_camera;
-            edit_.sync_via = m.sync_via;
-            edit_.sync_whatsapp = m.sync_whatsapp;
-            edit_.warn_me_if_device_is_locked = m.warn_me_if_device_is_locked;
+            edit_.apply_edit(m);
 
             // Marks the global settings as dirty so that the change gets saved later.
             global_sett.sett.inst.needs_save = true;
