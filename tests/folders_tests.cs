@@ -28,17 +28,9 @@ namespace tests
 			searcher_.clear();
 		}
 
-		// a picture file: the PNG signature and header (all the cache reads)
 		string pic( string rel, int width = 400, int height = 300 )
 		{
-			var path = Path.Combine( dir_, rel );
-			Directory.CreateDirectory( Path.GetDirectoryName( path ) );
-			var bytes = new List<byte> { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52 };
-			bytes.AddRange( BitConverter.GetBytes( width ).Reverse() );
-			bytes.AddRange( BitConverter.GetBytes( height ).Reverse() );
-			bytes.AddRange( new byte[] { 8, 6, 0, 0, 0 } );
-			File.WriteAllBytes( path, bytes.ToArray() );
-			return path;
+			return test_env.png( Path.Combine( dir_, rel ), width, height );
 		}
 
 		string folder( string rel ) => Directory.CreateDirectory( Path.Combine( dir_, rel ) ).FullName;

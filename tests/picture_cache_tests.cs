@@ -35,8 +35,7 @@ namespace tests
 
 		string png( string name, int w, int h )
 		{
-			return write( name, new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, be32( 13 ),
-				Encoding.ASCII.GetBytes( "IHDR" ), be32( w ), be32( h ), new byte[ 9 ] );
+			return test_env.png( Path.Combine( dir_, name ), w, h );
 		}
 
 		string bmp( string name, int w, int h )

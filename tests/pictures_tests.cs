@@ -22,16 +22,9 @@ namespace tests
 			picture_cache_collection.inst.init();
 		}
 
-		// a picture file: just the PNG header (the cache reads only the header)
 		string new_pic( string name, int width = 40, int height = 30 )
 		{
-			var path = Path.Combine( dir_, name );
-			var bytes = new List<byte> { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52 };
-			bytes.AddRange( BitConverter.GetBytes( width ).Reverse() );
-			bytes.AddRange( BitConverter.GetBytes( height ).Reverse() );
-			bytes.AddRange( new byte[] { 8, 6, 0, 0, 0 } );
-			File.WriteAllBytes( path, bytes.ToArray() );
-			return path;
+			return test_env.png( Path.Combine( dir_, name ), width, height );
 		}
 
 		[Fact]

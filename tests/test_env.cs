@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 // The app's singletons (settings, caches, folders) are shared by the whole test run: one test at a time.
@@ -24,6 +25,17 @@ namespace tests
 		public static string local_app_data
 		{
 			get { return Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ); }
+		}
+
+		// a picture file: the PNG signature and header, all the cache reads
+		public static string png( string path, int width, int height )
+		{
+			Directory.CreateDirectory( Path.GetDirectoryName( path ) );
+			var bytes = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52 }
+				.Concat( BitConverter.GetBytes( width ).Reverse() ).Concat( BitConverter.GetBytes( height ).Reverse() )
+				.Concat( new byte[] { 8, 6, 0, 0, 0 } );
+			File.WriteAllBytes( path, bytes.ToArray() );
+			return path;
 		}
 
 		// a new empty folder for one test
