@@ -152,5 +152,25 @@ namespace tests
 			map.select( near.Single( s => s.points.ContainsKey( tower ) ) );
 			Assert.Equal( new[] { g1, g2 }, viewed.OrderBy( g => g ) );
 		}
+
+		[Fact]
+		public void world_map_sends_only_the_spots_whose_markers_the_map_picture_shows()
+		{
+			// at zoom 15 in Paris a pixel is about 3.1 m: 800 m north is past the top edge yet within
+			// gps_util's radius; 700 m south, 300 m east is in the bottom-right strip map_from_bitmap skips
+			var root = test_env.new_folder( "map_edges" );
+			var tower = new gps_coordinate { latitude = 48.8584, longitude = 2.2945 };
+			var places = new[] { tower, tower.offset_by_meters( -300, 300 ), tower.offset_by_meters( 0, 800 ), tower.offset_by_meters( 300, -700 ) };
+			for( int i = 0; i < places.Length; i++ )
+				cache_picture( root, i + ".jpg", "e" + i, places[ i ].latitude, places[ i ].longitude );
+			var map = new world_map_data();
+			map.load( new[] { root } );
+			var size = new Size( 640, 480 );
+			map.go_to_location( tower );
+			Assert.Equal( new[] { "e0", "e1" }, map.spots( size ).SelectMany( s => map.guids( s ) ).OrderBy( g => g ) );
+			// show all zooms out until every marker is shown
+			map.show_all( size );
+			Assert.Equal( 4, map.spots( size ).Count );
+		}
 	}
 }

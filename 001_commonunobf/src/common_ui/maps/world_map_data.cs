@@ -71,7 +71,9 @@ namespace common_ui.maps
 				return;
 			var all = new spot( points.ToDictionary( p => p, p => 1 ) );
 			var z = gps_util.MAX_ZOOM;
-			while( z > gps_util.MIN_ZOOM && gps_util.get_radius_meters( z, size ) / 2 < all.radius_meters )
+			// every point within the radius spots() gathers from and its marker found in the picture
+			while( z > gps_util.MIN_ZOOM && !points.All( p => on_map( p, all.middle, z, size )
+				&& gps_coordinate.is_dist_within_meters( p, all.middle, gps_util.get_radius_meters( z, size ) ) ) )
 				--z;
 			go_to( all.middle, z );
 		}
@@ -92,7 +94,9 @@ namespace common_ui.maps
 
 		/// <summary>
 		/// The groups of pictures on the map now: spot radius and the map's own radius follow the
-		/// zoom and size; the whole world (lowest zoom) skips the distance filter.
+		/// zoom and size; the whole world (lowest zoom) skips the distance filter. Only the spots whose
+		/// markers map_from_bitmap finds in the map picture are kept, as it pairs markers and spots by
+		/// their order.
 		/// </summary>
 		public IReadOnlyList<spot> spots( Size size )
 		{
@@ -106,7 +110,30 @@ namespace common_ui.maps
 			if( locations_.points.Count == 0 )
 				return new List<spot>();
 			var map_radius = z <= gps_util.MIN_ZOOM ? long.MaxValue : gps_util.get_radius_meters( z, size );
-			return locations_.get_spots_around_location( m, gps_util.get_spot_radius_meters( z, size ), map_radius );
+			return locations_.get_spots_around_location( m, gps_util.get_spot_radius_meters( z, size ), map_radius )
+				.Where( s => on_map( s.middle, m, z, size ) ).ToList();
+		}
+
+		/// <summary>
+		/// Whether a marker at gps lands where map_from_bitmap finds it: its 2 x 2 pixels (Web
+		/// Mercator, a 256-pixel world at zoom 0, as the map server draws) all inside the picture (a cut
+		/// marker skews the marker size map_from_bitmap measures), and not in the bottom 25 rows of the
+		/// right half, which map_from_bitmap.can_add_point skips.
+		/// </summary>
+		private static bool on_map( gps_coordinate gps, gps_coordinate middle, int zoom, Size size )
+		{
+			int width = (int)size.Width, height = (int)size.Height;
+			var scale = 256 * Math.Pow( 2, zoom );
+			var x = (int)Math.Round( ( gps.longitude + 180 ) / 360 * scale - ( middle.longitude + 180 ) / 360 * scale + width / 2.0 );
+			var y = (int)Math.Round( mercator_y( gps.latitude ) * scale - mercator_y( middle.latitude ) * scale + height / 2.0 );
+			return x >= 0 && x + 1 < width && y >= 0 && y + 1 < height && !( y >= height - 25 && x >= width / 2 );
+		}
+
+		// 0 (north) to 1 (south) across the world; the map stops at 85 degrees
+		private static double mercator_y( double latitude )
+		{
+			var s = Math.Sin( Math.Max( -85, Math.Min( 85, latitude ) ) * Math.PI / 180 );
+			return 0.5 - Math.Log( ( 1 + s ) / ( 1 - s ) ) / ( 4 * Math.PI );
 		}
 
 		/// <summary>
