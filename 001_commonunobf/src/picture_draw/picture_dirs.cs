@@ -35,7 +35,7 @@ namespace common.picture_draw
 			layout.ActivateOptions();
 			var appender = new RollingFileAppender
 			{
-				File = logs_dir + "photawe.log",
+				File = logs_dir + "app.log",
 				AppendToFile = true,
 				RollingStyle = RollingFileAppender.RollingMode.Date,
 				MaxSizeRollBackups = 10,

@@ -10,13 +10,13 @@ using log4net;
 namespace common.util
 {
 	// Self-update. The update address (sett.update_url) answers with one line: "<version> <kit url>",
-	// e.g. "1.2.4 https://host/kits/photawe1.2.4.msi". No address or no answer means no update.
+	// e.g. "1.2.4 https://host/kits/kit1.2.4.msi". No address or no answer means no update.
 	public static class latest_version
 	{
 		private static ILog logger = LogManager.GetLogger( MethodBase.GetCurrentMethod().DeclaringType );
 
-		// Fills kit (file name, "photawe<major.minor.build>.msi") and url when a newer version is
-		// offered and not yet downloaded; leaves url "" otherwise.
+		// Fills kit (file name "kit<major.minor.build>.msi"; the start-up code reads any *.msi) and url
+		// when a newer version is offered and not yet downloaded; leaves url "" otherwise.
 		public static void check_run_setup_kit( ref string kit, ref string url )
 		{
 			url = "";
@@ -39,7 +39,7 @@ namespace common.util
 				var current = new Version( common_util.version() );
 				if( new Version( offered.Major, offered.Minor, offered.Build, 0 ) <= current )
 					return;
-				var name = "photawe" + offered + ".msi";
+				var name = "kit" + offered + ".msi";
 				if( File.Exists( picture_dirs.inst.local_kits_dir + name ) )
 					return;
 				kit = name;

@@ -18,7 +18,8 @@ namespace common.util
 			no,
 		}
 
-		const string TITLE = "Phot-Awe";
+		// the main window's title
+		const string TITLE = "Phot-AWE";
 
 		public static result show_yes_no( string text, constants look, result default_result )
 		{
