@@ -1,13 +1,27 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 // The app's singletons (settings, caches, folders) are shared by the whole test run: one test at a time.
 [assembly: CollectionBehavior( DisableTestParallelization = true )]
+// The test framework is made before any test class (whose field initialisers may reach the singletons): it
+// redirects the local application-data folder first.
+[assembly: TestFramework( "tests.test_env_framework", "tests" )]
 
 namespace tests
 {
+	public class test_env_framework : XunitTestFramework
+	{
+		public test_env_framework( IMessageSink sink ) : base( sink )
+		{
+			RuntimeHelpers.RunClassConstructor( typeof( test_env ).TypeHandle );
+		}
+	}
+
 	// Points the local application-data folder (where the app keeps its settings and caches) at a temporary
 	// folder, once per test run, before any singleton reads it; gives each test its own scratch folder.
 	static class test_env
