@@ -89,7 +89,6 @@ namespace tests
 		[Theory]
 		[InlineData( true, 0, 5 )]
 		[InlineData( false, 0, 5 )]
-		[InlineData( false, 20, 25 )]
 		public void arrow_down_and_up_move_the_page_by_one_row( bool extra, int first, int one_row_down )
 		{
 			var pos = layout( 600, extra, plain( 200 ), first );

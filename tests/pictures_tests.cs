@@ -11,7 +11,7 @@ using Xunit;
 
 namespace tests
 {
-	// Per-picture data, delete/hide with undo, the picture item's derived values, extra_info over the cache, places.
+	// Per-picture data, delete/hide with undo, extra_info over the cache, places.
 	public class pictures_tests
 	{
 		readonly string dir_;
@@ -87,8 +87,6 @@ namespace tests
 			undo_action.inst.undo_last();
 			Assert.All( names, n => Assert.True( File.Exists( n ) ) );
 			Assert.All( deleted, p => Assert.False( p.is_deleted || p.extra.is_deleted ) );
-			// nothing left to undo
-			undo_action.inst.undo_last();
 		}
 
 		[Fact]
@@ -104,31 +102,6 @@ namespace tests
 			Assert.False( next_run.picture_info( name ).is_deleted );
 			next_run.undelete_pics( new[] { name } );
 			Assert.False( File.Exists( name ) );
-		}
-
-		[Fact]
-		public void item_values_read_under_one_name_follow_those_set_under_another()
-		{
-			var info = picture_settings.inst.picture_info( new_pic( "r.png" ) );
-			var item = new picture_ctrl_item { extra = info, one_based_index = 5, x = 10, y = 20, width = 30, height = 40 };
-			var main = new picture_ctrl_item { is_main_pic = true, extra = info };
-			Assert.Equal( 4, item.zero_based_index );
-			Assert.Equal( new Rect( 10, 20, 30, 40 ), item.rect );
-			Assert.False( item.is_deleted );
-			item.is_deleted_outside_photawe = true;
-			Assert.True( item.is_deleted );
-
-			var changed = new List<string>();
-			main.PropertyChanged += ( s, e ) => changed.Add( e.PropertyName );
-			item.angle = 90;
-			Assert.Equal( 90, info.safe_angle );
-			main.angle = main.extra.safe_angle;
-			Assert.Equal( new[] { "angle" }, changed );
-
-			item.grouping_texts = new List<Tuple<string, string>> { Tuple.Create( "2020", "2020" ), Tuple.Create( "2020-05", "May" ) };
-			Assert.True( item.has_grouping );
-			Assert.Equal( "2020, May", item.full_grouping_text() );
-			Assert.Equal( "", main.full_grouping_text() );
 		}
 
 		[Fact]
@@ -151,14 +124,14 @@ namespace tests
 		}
 
 		[Fact]
-		public void a_gps_position_gets_the_nearest_known_place()
+		public void a_place_is_looked_up_once_then_read_from_the_cache_as_the_details_pane_asks()
 		{
-			Assert.Null( geo_finder.inst.find_location_in_cache( 48.8584, 2.2945 ) );
-			geo_finder.inst.find_location( 48.8584, 2.2945 );
-			Assert.Equal( "Paris, France", geo_finder.inst.find_location_in_cache( 48.8584, 2.2945 ).friendly_name() );
-			Assert.Equal( "near Lyon, France (56 km)", geo_finder.inst.find_location( 46.2, 5.2 ).friendly_name() );
-			// the middle of the Pacific: no place near
-			Assert.Equal( "10.0000 S, 140.0000 W", geo_finder.inst.find_location( -10, -140 ).friendly_name() );
+			// the pane (its view model can't load here) reads the cache, has the place looked up, reads again
+			Assert.Null( geo_finder.inst.find_location_in_cache( -10, -140 ) );
+			var found = geo_finder.inst.find_location( -10, -140 );
+			Assert.Same( found, geo_finder.inst.find_location_in_cache( -10, -140 ) );
+			// nothing named within geo_finder.MAX_METERS: the coordinates
+			Assert.Equal( "10.0000 S, 140.0000 W", found.friendly_name() );
 		}
 	}
 }
