@@ -36,6 +36,8 @@ namespace brinorix.main
 		// the mutex a second copy holds for 5 s to wake this one (app.xaml.cs)
 		private const string WAKE_UP_MUTEX = "Global\\photawe-WakeUp";
 		private const int WAKE_UP_POLL_MS = 1000;
+		// the positioner's background step: thumbnails, small copies, deleted and cut files, filter passes
+		private const int RELOAD_TICK_MS = 100;
 		private const int SLIDESHOW_TICK_MS = 100;
 		// mouse near the centre (this share of the half width) pauses the slideshow
 		private const double SLIDESHOW_DEAD_ZONE = 0.15;
@@ -89,6 +91,7 @@ namespace brinorix.main
 			update_title();
 
 			common_util.new_timer( WAKE_UP_POLL_MS, check_wake_up, this, "wake up" ).Start();
+			common_util.new_timer( RELOAD_TICK_MS, list_model_.reload_images, this, "reload" );
 			// once start-up is over; not on Loaded, which a window kept hidden (login start) never gets
 			Dispatcher.BeginInvoke( new Action( load_folders ), DispatcherPriority.ApplicationIdle );
 			Application.Current.SessionEnding += ( s, e ) => { exiting_ = true; Close(); };
