@@ -95,6 +95,35 @@ namespace tests
 			Assert.True( m.is_complete );
 		}
 
+		[Fact]
+		public void estimate_changes_made_on_a_worker_are_raised_on_the_dispatchers_thread()
+		{
+			var m = estimate_view_model.inst;
+			var ui = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+			var seen = new List<Tuple<string, System.Threading.Thread>>();
+			System.ComponentModel.PropertyChangedEventHandler read = ( s, e ) => seen.Add( Tuple.Create( e.PropertyName, System.Threading.Thread.CurrentThread ) );
+			m.dispatcher = ui;
+			m.PropertyChanged += read;
+			try
+			{
+				var worker = new System.Threading.Thread( () => { var e = new estimator( "Worker" ); e.start( 4 ); e.advance(); e.complete(); } );
+				worker.Start();
+				worker.Join();
+				Assert.Empty( seen );
+				// what the worker queued runs when this thread's dispatcher does
+				var frame = new System.Windows.Threading.DispatcherFrame();
+				ui.BeginInvoke( System.Windows.Threading.DispatcherPriority.Background, (Action)( () => frame.Continue = false ) );
+				System.Windows.Threading.Dispatcher.PushFrame( frame );
+			}
+			finally
+			{
+				m.dispatcher = null;
+				m.PropertyChanged -= read;
+			}
+			Assert.Contains( seen, t => t.Item1 == "is_complete" );
+			Assert.All( seen, t => Assert.Same( System.Threading.Thread.CurrentThread, t.Item2 ) );
+		}
+
 		// a located picture in the picture cache
 		static string cache_picture( string folder, string name, string guid, double latitude, double longitude )
 		{

@@ -72,6 +72,15 @@ namespace common.util
 			timer.Start();
 		}
 
+		// Runs a on the dispatcher's thread: now when called there (or with no dispatcher), else queued.
+		public static void on_thread_of( Dispatcher d, Action a )
+		{
+			if( d == null || d.CheckAccess() )
+				a();
+			else
+				d.BeginInvoke( DispatcherPriority.Normal, a );
+		}
+
 		// the application's dispatcher; without a WPF application, the calling thread's
 		static Dispatcher ui_dispatcher()
 		{

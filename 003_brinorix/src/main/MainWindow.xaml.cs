@@ -18,6 +18,7 @@ using brinorix.toolbar;
 using common.global_sett;
 using common.picture;
 using common.picture_draw;
+using common.ui.estimate;
 using common.util;
 using common_unobf;
 using log4net;
@@ -59,6 +60,8 @@ namespace brinorix.main
 		{
 			InitializeComponent();
 			DataContext = model_;
+			// the progress estimate changes on the search's worker threads; its handlers read this window's controls
+			estimate_view_model.inst.dispatcher = Dispatcher;
 
 			// the items control's panel is a Canvas: the positioner places the containers itself
 			positioner_ = new picture_list_positioner( pics_ctrl );

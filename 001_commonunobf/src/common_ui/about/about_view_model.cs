@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Windows.Threading;
 using common.global_sett;
 using common.picture_draw;
 using common.util;
@@ -17,7 +18,8 @@ namespace common_ui.about
 	/// <summary>
 	/// The about window's state: the version, the release notes (from the address in
 	/// sett.release_notes_url, a JSON list of { "version": "1.2.3", "notes": "..." }), how many of
-	/// them are newer than this version, and the install of a downloaded update.
+	/// them are newer than this version, and the install of a downloaded update. The notes load on a
+	/// worker thread; changes are raised on the thread that made the model (the about window's).
 	/// </summary>
 	public class about_view_model : INotifyPropertyChanged
 	{
@@ -32,6 +34,7 @@ namespace common_ui.about
 		private string release_notes_ = "";
 		private int whats_new_count_;
 		private bool can_install_new_version_now_;
+		private readonly Dispatcher dispatcher_ = Dispatcher.CurrentDispatcher;
 
 		public string version => "Version " + common_util.version();
 
@@ -134,7 +137,7 @@ namespace common_ui.about
 
 		protected virtual void on_property_changed( [CallerMemberName] string property_name = null )
 		{
-			PropertyChanged?.Invoke( this, new PropertyChangedEventArgs( property_name ) );
+			common_util.on_thread_of( dispatcher_, () => PropertyChanged?.Invoke( this, new PropertyChangedEventArgs( property_name ) ) );
 		}
 	}
 }

@@ -4,6 +4,8 @@ using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Windows.Threading;
+using common.util;
 using log4net;
 
 namespace common.ui.estimate
@@ -11,7 +13,8 @@ namespace common.ui.estimate
 	/// <summary>
 	/// The app-wide progress of the background work, made from every estimator that has reported;
 	/// the toolbar and the positioner read it, and it is the DataContext of estimate_window.
-	/// Properties change on the thread that advanced the estimator.
+	/// Properties change on the thread that advanced the estimator; their changes are raised on the
+	/// dispatcher's thread (the UI's, set by the main window), as the handlers read WPF objects.
 	/// </summary>
 	public class estimate_view_model : INotifyPropertyChanged
 	{
@@ -26,6 +29,8 @@ namespace common.ui.estimate
 		private string details_msg_ = "";
 		private bool is_paused_;
 		private bool is_complete_;
+
+		public Dispatcher dispatcher { get; set; }
 
 		private estimate_view_model()
 		{
@@ -161,7 +166,7 @@ namespace common.ui.estimate
 
 		protected virtual void on_property_changed( [CallerMemberName] string property_name = null )
 		{
-			PropertyChanged?.Invoke( this, new PropertyChangedEventArgs( property_name ) );
+			common_util.on_thread_of( dispatcher, () => PropertyChanged?.Invoke( this, new PropertyChangedEventArgs( property_name ) ) );
 		}
 	}
 }
