@@ -79,6 +79,7 @@ namespace brinorix.main
 			toolbar_model_ = new toolbar_view_model();
 			toolbar.DataContext = toolbar_model_;
 			toolbar.set_positioner( positioner_ );
+			toolbar.apply_view_settings();
 			toolbar_model_.on_action = on_toolbar_action;
 			toolbar_model_.PropertyChanged += on_toolbar_model_changed;
 

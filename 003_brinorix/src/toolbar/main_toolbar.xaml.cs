@@ -271,8 +271,13 @@ namespace brinorix.toolbar
 			sett.inst.features.add(feature_type.settings);
 			var settings_window_ = new settings_window(positioner_);
 			settings_window_.ShowDialog();
-			// Settings reach the positioner only after the dialog closes. Showing hidden photos
-			// sets show_hidden_files to null, not true.
+			apply_view_settings();
+		}
+
+		// The view settings reach the positioner at start (MainWindow) and after the dialog closes;
+		// a changed show_hidden_files is filtered by the next reload tick. Showing hidden photos
+		// sets show_hidden_files to null, not true.
+		internal void apply_view_settings() {
 			positioner_.is_rating_visible = sett.inst.show_rating_on_all_photos;
 			positioner_.auto_album_worthy = sett.inst.auto_favorite;
 			if(sett.inst.show_hidden_photos) {
