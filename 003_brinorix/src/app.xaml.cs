@@ -277,6 +277,7 @@ namespace brinorix
 				}
 
 				main_window_ = new MainWindow();
+				Task.Run( () => mixpanel.send_start_stats( run_type ) );
 
 				//set theme:
 				var palette_helper = new PaletteHelper();
