@@ -250,6 +250,9 @@ namespace brinorix
 					mixpanel.send_start_stats( run_type );
 					suppress_running_ = true;
 				}
+				// a login start runs only while "Run at startup" is on
+				else if( is_startup && !sett.inst.auto_run_at_startup )
+					suppress_running_ = true;
 			}
 
 			if( !suppress_running )
@@ -277,6 +280,7 @@ namespace brinorix
 				}
 
 				main_window_ = new MainWindow();
+				common_util.apply_run_at_startup();
 				Task.Run( () => mixpanel.send_start_stats( run_type ) );
 
 				//set theme:
