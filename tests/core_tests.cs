@@ -148,6 +148,39 @@ namespace tests
 		}
 
 		[Fact]
+		public void a_setup_kit_counts_as_downloaded_only_once_its_file_is_there()
+		{
+			var port = new System.Net.Sockets.TcpListener( System.Net.IPAddress.Loopback, 0 );
+			port.Start();
+			var url = "http://localhost:" + ( (System.Net.IPEndPoint)port.LocalEndpoint ).Port + "/";
+			port.Stop();
+			var server = new System.Net.HttpListener();
+			server.Prefixes.Add( url );
+			server.Start();
+			new Thread( () =>
+			{
+				for( var c = server.GetContext(); ; c = server.GetContext() )
+				{
+					c.Response.StatusCode = c.Request.Url.AbsolutePath == "/kit" ? 200 : 404;
+					c.Response.Close( new byte[] { 1, 2, 3 }, false );
+				}
+			} ) { IsBackground = true }.Start();
+			var kits = common.picture_draw.picture_dirs.inst.local_kits_dir;
+			try
+			{
+				Assert.False( latest_version.load_setup_kit( url + "gone", "photawe9.9.8.msi" ) );
+				Assert.Empty( Directory.GetFiles( kits, "photawe9.9.8*" ) );
+				Assert.True( latest_version.load_setup_kit( url + "kit", "photawe9.9.9.msi" ) );
+				Assert.Equal( 3, new FileInfo( kits + "photawe9.9.9.msi" ).Length );
+			}
+			finally
+			{
+				server.Close();
+				File.Delete( kits + "photawe9.9.9.msi" );
+			}
+		}
+
+		[Fact]
 		public void postponed_actions_and_timers_run_on_the_dispatcher_when_due()
 		{
 			var thread = Thread.CurrentThread.ManagedThreadId;

@@ -65,8 +65,8 @@ namespace brinorix
 				{
 					var t = Task.Run( () =>
 					{
-						latest_version.load_setup_kit( url, kit );
-						main_window_.Dispatcher.Invoke( () => ( ( main_window_.DataContext ) as main_view_model ).can_install_update_now = true );
+						if( latest_version.load_setup_kit( url, kit ) )
+							main_window_.Dispatcher.Invoke( () => ( ( main_window_.DataContext ) as main_view_model ).can_install_update_now = true );
 					} );
 				}
 			}

@@ -52,8 +52,8 @@ namespace common.util
 		}
 
 		// Downloads the kit into the kits folder (blocking). The file gets its .msi name only when
-		// complete.
-		public static void load_setup_kit( string url, string kit )
+		// complete; true when the kit is there.
+		public static bool load_setup_kit( string url, string kit )
 		{
 			var path = picture_dirs.inst.local_kits_dir + kit;
 			var part = path + ".part";
@@ -67,6 +67,7 @@ namespace common.util
 					File.Delete( path );
 				File.Move( part, path );
 				logger.Info( "downloaded setup kit " + path );
+				return true;
 			}
 			catch( Exception e )
 			{
@@ -78,6 +79,7 @@ namespace common.util
 				catch
 				{
 				}
+				return false;
 			}
 		}
 
