@@ -18,6 +18,7 @@ using brinorix.toolbar;
 using common.global_sett;
 using common.picture;
 using common.picture_draw;
+using common.ui.estimate;
 using common.util;
 using common_unobf;
 using log4net;
@@ -36,6 +37,8 @@ namespace brinorix.main
 		// the mutex a second copy holds for 5 s to wake this one (app.xaml.cs)
 		private const string WAKE_UP_MUTEX = "Global\\photawe-WakeUp";
 		private const int WAKE_UP_POLL_MS = 1000;
+		// the positioner's background step: thumbnails, small copies, deleted and cut files, filter passes
+		private const int RELOAD_TICK_MS = 100;
 		private const int SLIDESHOW_TICK_MS = 100;
 		// mouse near the centre (this share of the half width) pauses the slideshow
 		private const double SLIDESHOW_DEAD_ZONE = 0.15;
@@ -57,6 +60,8 @@ namespace brinorix.main
 		{
 			InitializeComponent();
 			DataContext = model_;
+			// the progress estimate changes on the search's worker threads; its handlers read this window's controls
+			estimate_view_model.inst.dispatcher = Dispatcher;
 
 			// the items control's panel is a Canvas: the positioner places the containers itself
 			positioner_ = new picture_list_positioner( pics_ctrl );
@@ -74,6 +79,7 @@ namespace brinorix.main
 			toolbar_model_ = new toolbar_view_model();
 			toolbar.DataContext = toolbar_model_;
 			toolbar.set_positioner( positioner_ );
+			toolbar.apply_view_settings();
 			toolbar_model_.on_action = on_toolbar_action;
 			toolbar_model_.PropertyChanged += on_toolbar_model_changed;
 
@@ -89,6 +95,7 @@ namespace brinorix.main
 			update_title();
 
 			common_util.new_timer( WAKE_UP_POLL_MS, check_wake_up, this, "wake up" ).Start();
+			common_util.new_timer( RELOAD_TICK_MS, list_model_.reload_images, this, "reload" );
 			// once start-up is over; not on Loaded, which a window kept hidden (login start) never gets
 			Dispatcher.BeginInvoke( new Action( load_folders ), DispatcherPriority.ApplicationIdle );
 			Application.Current.SessionEnding += ( s, e ) => { exiting_ = true; Close(); };
@@ -141,6 +148,9 @@ namespace brinorix.main
 					break;
 				case nameof( sett.left_pane ):
 					update_left_pane();
+					break;
+				case nameof( sett.auto_run_at_startup ):
+					common_util.apply_run_at_startup();
 					break;
 			}
 		}
