@@ -1561,6 +1561,9 @@ namespace brinorix.picture
     /// </summary>
     private Tuple<int, int> on_simulate_move_key(picture_action_type action)
     {
+      // full screen lays out no thumbnails: nothing to simulate, on_action steps one picture
+      if (single_pic_mode)
+        return new Tuple<int, int>(first_pic_index_, get_single_sel_idx());
       if (get_single_sel_idx() >= 0 && get_single_sel_idx() < pics.Count && !pics[get_single_sel_idx()].is_visible)
       {
         set_single_sel_idx(first_pic_index);
@@ -1829,6 +1832,7 @@ namespace brinorix.picture
         case picture_action_type.move_down:
         case picture_action_type.move_right:
         case picture_action_type.move_pagedown:
+        case picture_action_type.scroll_down:
           if (first_pic_index_ < pics.Count - 1)
             first_pic_index += 1;
           break;
@@ -1836,6 +1840,7 @@ namespace brinorix.picture
         case picture_action_type.move_up:
         case picture_action_type.move_left:
         case picture_action_type.move_pageup:
+        case picture_action_type.scroll_up:
           if (first_pic_index > 0)
             first_pic_index -= 1;
           break;
@@ -2151,7 +2156,9 @@ namespace brinorix.picture
       monitor_keys_.add_now();
 
       // This range test depends on the enum order: move_down through move_end must be consecutive.
-      if (single_pic_mode && (picture_action_type.move_down <= action && action <= picture_action_type.move_end))
+      // The mouse wheel steps pictures too.
+      if (single_pic_mode && (picture_action_type.move_down <= action && action <= picture_action_type.move_end
+        || action == picture_action_type.scroll_up || action == picture_action_type.scroll_down))
       {
         on_move_key_fullscreen(action); // home/end can be asked even if no pics
         return;
