@@ -2407,6 +2407,8 @@ namespace brinorix.picture
           p.is_visible = false;
         }
         update_main_pic_position();
+        // the loader takes the screen's size also when first_pic_index did not move
+        update();
       }
       else
       {
