@@ -163,6 +163,15 @@ namespace tests
 			Assert.Equal( new[] { "city_night.jpg", "family.png" }, names( filter_.filtered_ctrl_items ) );
 		}
 
+		[Fact]
+		public void the_a_key_shows_only_favourites_then_everything_again()
+		{
+			filter_.raw_filter.toggle_only_heart();
+			Assert.Equal( new[] { "beach_sunset.jpg", "dog_park.jpg" }, names( filter_.filtered_ctrl_items ) );
+			filter_.raw_filter.toggle_only_heart();
+			Assert.Equal( 4, filter_.filtered_ctrl_items.Count );
+		}
+
 		private List<string> sorted( Dictionary<sort_type.type_of_sort, int> by, out List<picture_ctrl_item> pics )
 		{
 			var sort = new sort_type { all_sorted_by = by };

@@ -73,6 +73,8 @@ namespace common.filter
 		public int rating_min { get => rating_min_; set => change( ref rating_min_, value ); }
 		public int rating_max { get => rating_max_; set => change( ref rating_max_, value ); }
 		public bool? only_heart { get => only_heart_; set => change( ref only_heart_, value ); }
+		// the A key: favourites only, then no heart criterion again
+		public void toggle_only_heart() => only_heart = only_heart_ == true ? (bool?)null : true;
 		public bool only_selection { get => only_selection_; set => change( ref only_selection_, value ); }
 		// null = hidden pictures too, false = no hidden pictures, true = hidden pictures only
 		public bool? show_hidden_files { get => show_hidden_files_; set => change( ref show_hidden_files_, value ); }

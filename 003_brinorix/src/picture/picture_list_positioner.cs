@@ -2187,7 +2187,7 @@ namespace brinorix.picture
           break;
 
         case picture_action_type.toggle_filter_by_album_worthy:
-          filter.raw_filter.only_heart = !filter.raw_filter.only_heart;
+          filter.raw_filter.toggle_only_heart();
           break;
 
         case picture_action_type.toggle_filter_by_album_selection:
