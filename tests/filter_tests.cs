@@ -172,6 +172,19 @@ namespace tests
 			Assert.Equal( 4, filter_.filtered_ctrl_items.Count );
 		}
 
+		[Fact]
+		public void a_pin_is_raised_by_the_filter_and_counted_for_the_toolbar_badge()
+		{
+			var raised = new List<string>();
+			var item = filter_.filtered_ctrl_items.First( p => p.extra.name == "family.png" );
+			filter_.PropertyChanged += ( s, e ) => raised.Add( e.PropertyName );
+			item.is_pinned = true;
+			Assert.Equal( new[] { "is_pinned" }, raised );
+			Assert.Equal( 1, picture_settings.inst.pinned_count() );
+			picture_settings.inst.unpin_all();
+			Assert.Equal( 0, picture_settings.inst.pinned_count() );
+		}
+
 		private List<string> sorted( Dictionary<sort_type.type_of_sort, int> by, out List<picture_ctrl_item> pics )
 		{
 			var sort = new sort_type { all_sorted_by = by };

@@ -18,8 +18,8 @@ namespace common.filter
 	/// The filter in use over the folder tree: the pictures of the checked folders under root that pass
 	/// raw_filter. A pass runs when the criteria changed (raw_filter.needs_reapply) or force_reapply was called,
 	/// the next time filtered_ctrl_items is read; the tree is read on the dispatcher (the UI thread owns it).
-	/// Items are kept between passes (their selection and loaded state stay); their selection changes are
-	/// raised again as this object's "is_selected" / "is_multi_selected".
+	/// Items are kept between passes (their selection and loaded state stay); their selection and pin changes
+	/// are raised again as this object's "is_selected" / "is_multi_selected" / "is_pinned".
 	/// </summary>
 	public class applied_filter : INotifyPropertyChanged
 	{
@@ -190,6 +190,7 @@ namespace common.filter
 					on_property_changed( e.PropertyName );
 					break;
 				case nameof(picture_ctrl_item.is_selected):
+				case nameof(picture_ctrl_item.is_pinned):
 					on_property_changed( e.PropertyName );
 					break;
 			}

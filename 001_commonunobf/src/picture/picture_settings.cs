@@ -189,6 +189,13 @@ namespace common.picture
 			}
 		}
 
+		// the toolbar's pin badge
+		public int pinned_count()
+		{
+			lock( this )
+				return data_.Values.Count( d => d.pinned );
+		}
+
 		public void unpin_all()
 		{
 			lock( this )

@@ -360,6 +360,14 @@ namespace brinorix.main
 			positioner_.on_click( pic );
 		}
 
+		// a thumbnail's pin glyph pins or unpins its picture, without selecting it
+		private void on_pin_mouse_down( object sender, MouseButtonEventArgs e )
+		{
+			if( ( sender as FrameworkElement )?.DataContext is picture_ctrl_item pic )
+				pic.is_pinned = !pic.is_pinned;
+			e.Handled = true;
+		}
+
 		private void on_pics_area_mouse_wheel( object sender, MouseWheelEventArgs e )
 		{
 			if( e.OriginalSource is DependencyObject d && is_inside( d, extra_info ) )

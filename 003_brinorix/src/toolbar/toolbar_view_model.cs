@@ -96,6 +96,8 @@ namespace brinorix.toolbar
 
 			positioner.PropertyChanged += positioner_property_changed;
 			positioner.filter.PropertyChanged += Filter_on_property_changed;
+			// the pins kept from the last run
+			Filter_on_property_changed( this, new PropertyChangedEventArgs( nameof( picture_ctrl_item.is_pinned ) ) );
 
 			success.inst.PropertyChanged += success_notify_on_property_changed;
 			estimate_view_model.inst.PropertyChanged += estimator_on_property_changed;
@@ -141,6 +143,11 @@ namespace brinorix.toolbar
 
 		private void Filter_on_property_changed( object sender, PropertyChangedEventArgs e )
 		{
+			if( e.PropertyName == nameof( picture_ctrl_item.is_pinned ) )
+			{
+				var pinned = picture_settings.inst.pinned_count();
+				selection_badge = pinned > 0 ? pinned.ToString() : null;
+			}
 		}
 
 		private void positioner_property_changed( object sender, PropertyChangedEventArgs e )
@@ -420,6 +427,24 @@ namespace brinorix.toolbar
 				{
 					global_sett.sett.inst.features.add( global_sett.feature_type.pinned_filter );
 				}
+			}
+		}
+
+		private string selection_badge_;
+
+		// how many pictures are pinned (no badge at 0); clicking the badge unpins them all
+		public string selection_badge
+		{
+			get => selection_badge_;
+			set
+			{
+				if( value == selection_badge_ )
+				{
+					return;
+				}
+
+				selection_badge_ = value;
+				on_property_changed();
 			}
 		}
 
