@@ -739,6 +739,9 @@ namespace brinorix.picture
         sel_before_filter_reapply_.Dispose();
         sel_before_filter_reapply_ = null;
       }
+      // the restore skips a selection whose index did not change: its highlight comes back here
+      if (sel_idx_ >= 0 && sel_idx_ < pics.Count)
+        pics[sel_idx_].is_selected = true;
       reapply_filter_and_sort_complete = just_notify.complete;
 
       is_working = false;
