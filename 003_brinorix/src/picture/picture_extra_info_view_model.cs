@@ -157,7 +157,8 @@ namespace brinorix.picture
 				{
 					if ( main_picture_ctrl_?.extra != null )
 					{
-						main_picture_ctrl_.extra.rating = rating_;
+						// through the item, so the main picture's "n/10" follows
+						main_picture_ctrl_.set_rating_and_favorite( rating_, false );
 					}
 					rating_is_already_set_ = true;
 					// Maps 0..10 onto 0..5 rounding up, e.g. 7 gives 4 and 10 gives 5. The guard
@@ -188,8 +189,9 @@ namespace brinorix.picture
 					if ( main_picture_ctrl_?.extra != null )
 					{
 						// The five-star value is stored doubled, e.g. 3 stars becomes 6 on the
-						// picture's 0..10 rating.
-						main_picture_ctrl_.extra.rating = rating_max5 * 2;
+						// picture's 0..10 rating. Set on the selection as the keys and the toolbar's
+						// stars do, so the thumbnails' rating badges follow.
+						positioner_.set_rating_to_sel( rating_max5 * 2 );
 					}
 					rating_is_already_set_ = true;
 					// The guard flag is raised around this call so the rating setter does not push

@@ -2734,6 +2734,8 @@ namespace brinorix.picture
       {
         p.set_rating_and_favorite(rating, auto_album_worthy);
       }
+      // the details pane and the main picture show the new rating
+      extra_model_.resync();
     }
 
     /// <summary>
