@@ -80,7 +80,7 @@ namespace brinorix.picture
 			}
 		}
 
-		public string full_name => main_picture_ctrl_?.extra.full_name ?? "";
+		public string full_name => main_picture_ctrl_?.extra?.full_name ?? "";
 
 		private string folder_ = "";
 		public string folder
@@ -471,6 +471,7 @@ namespace brinorix.picture
 				return;
 			}
 			old_pic_name_ = new_name;
+			on_property_changed( nameof(full_name) );
 
 			if ( main_picture_ctrl_ != null && main_picture_ctrl_.is_visible )
 			{
