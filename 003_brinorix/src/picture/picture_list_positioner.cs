@@ -2602,8 +2602,10 @@ namespace brinorix.picture
       {
         if (!pics[i].is_visible)
           break;
-        if (pics[i].has_grouping)
+        if (pics[i].has_grouping && show_groupings)
           has_grouping_pics.Add(pics[i]);
+        else // no longer starts a group after a re-sort, or groupings are off
+          pics[i].short_grouping_text = pics[i].long_grouping_text = "";
       }
 
       for (int pic_idx = 0; pic_idx < has_grouping_pics.Count; pic_idx++)
