@@ -74,6 +74,8 @@ namespace tests
 			undo_action.inst.add_action( deleted, undo_action.action_type.delete );
 			Assert.All( names, n => Assert.False( File.Exists( n ) ) );
 			Assert.All( deleted, p => Assert.True( p.is_deleted && p.extra.is_deleted ) );
+			// the reload tick found the file gone meanwhile
+			deleted[0].is_deleted_outside_photawe = true;
 
 			var hidden = new picture_ctrl_item { extra = picture_settings.inst.picture_info( new_pic( "h.png" ) ) };
 			hidden.is_hidden = true;

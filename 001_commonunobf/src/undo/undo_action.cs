@@ -46,8 +46,9 @@ namespace common.undo
 				break;
 			case action_type.delete:
 				picture_settings.inst.undelete_pics( last.Value.Select( p => p.extra.full_name ) );
+				// the reload tick's deleted-file check may have flagged the moved-away file too
 				foreach( var p in last.Value )
-					p.is_deleted_from_photawe = false;
+					p.is_deleted_from_photawe = p.is_deleted_outside_photawe = false;
 				break;
 			}
 		}
