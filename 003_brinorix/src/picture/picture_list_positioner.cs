@@ -739,6 +739,9 @@ namespace brinorix.picture
         sel_before_filter_reapply_.Dispose();
         sel_before_filter_reapply_ = null;
       }
+      // the restore skips a selection whose index did not change: its highlight comes back here
+      if (sel_idx_ >= 0 && sel_idx_ < pics.Count)
+        pics[sel_idx_].is_selected = true;
       reapply_filter_and_sort_complete = just_notify.complete;
 
       is_working = false;
@@ -1561,6 +1564,9 @@ namespace brinorix.picture
     /// </summary>
     private Tuple<int, int> on_simulate_move_key(picture_action_type action)
     {
+      // full screen lays out no thumbnails: nothing to simulate, on_action steps one picture
+      if (single_pic_mode)
+        return new Tuple<int, int>(first_pic_index_, get_single_sel_idx());
       if (get_single_sel_idx() >= 0 && get_single_sel_idx() < pics.Count && !pics[get_single_sel_idx()].is_visible)
       {
         set_single_sel_idx(first_pic_index);
@@ -1829,6 +1835,7 @@ namespace brinorix.picture
         case picture_action_type.move_down:
         case picture_action_type.move_right:
         case picture_action_type.move_pagedown:
+        case picture_action_type.scroll_down:
           if (first_pic_index_ < pics.Count - 1)
             first_pic_index += 1;
           break;
@@ -1836,6 +1843,7 @@ namespace brinorix.picture
         case picture_action_type.move_up:
         case picture_action_type.move_left:
         case picture_action_type.move_pageup:
+        case picture_action_type.scroll_up:
           if (first_pic_index > 0)
             first_pic_index -= 1;
           break;
@@ -2151,7 +2159,9 @@ namespace brinorix.picture
       monitor_keys_.add_now();
 
       // This range test depends on the enum order: move_down through move_end must be consecutive.
-      if (single_pic_mode && (picture_action_type.move_down <= action && action <= picture_action_type.move_end))
+      // The mouse wheel steps pictures too.
+      if (single_pic_mode && (picture_action_type.move_down <= action && action <= picture_action_type.move_end
+        || action == picture_action_type.scroll_up || action == picture_action_type.scroll_down))
       {
         on_move_key_fullscreen(action); // home/end can be asked even if no pics
         return;
@@ -2180,7 +2190,7 @@ namespace brinorix.picture
           break;
 
         case picture_action_type.toggle_filter_by_album_worthy:
-          filter.raw_filter.only_heart = !filter.raw_filter.only_heart;
+          filter.raw_filter.toggle_only_heart();
           break;
 
         case picture_action_type.toggle_filter_by_album_selection:
@@ -2400,6 +2410,8 @@ namespace brinorix.picture
           p.is_visible = false;
         }
         update_main_pic_position();
+        // the loader takes the screen's size also when first_pic_index did not move
+        update();
       }
       else
       {
@@ -2590,8 +2602,10 @@ namespace brinorix.picture
       {
         if (!pics[i].is_visible)
           break;
-        if (pics[i].has_grouping)
+        if (pics[i].has_grouping && show_groupings)
           has_grouping_pics.Add(pics[i]);
+        else // no longer starts a group after a re-sort, or groupings are off
+          pics[i].short_grouping_text = pics[i].long_grouping_text = "";
       }
 
       for (int pic_idx = 0; pic_idx < has_grouping_pics.Count; pic_idx++)
@@ -2722,6 +2736,8 @@ namespace brinorix.picture
       {
         p.set_rating_and_favorite(rating, auto_album_worthy);
       }
+      // the details pane and the main picture show the new rating
+      extra_model_.resync();
     }
 
     /// <summary>
