@@ -89,6 +89,21 @@ namespace tests
 		}
 
 		[Fact]
+		public void filter_window_apply_keeps_what_it_does_not_edit_and_typed_criteria_win()
+		{
+			shown( "rating:6 important:yes" );
+			filter_.raw_filter.only_selection = true;
+			var window = new brinorix.filter_ui.filter_view_model();
+			window.set_filter( filter_ );
+			window.tags_filter_string = "#beach rating:8";
+			window.apply();
+			Assert.Equal( 8, filter_.raw_filter.rating_min );
+			Assert.Equal( "#beach", filter_.raw_filter.tags_filter_string );
+			Assert.True( filter_.raw_filter.show_only_important );
+			Assert.True( filter_.raw_filter.only_selection );
+		}
+
+		[Fact]
 		public void friendly_string_parses_into_criteria_and_formats_back()
 		{
 			var f = new filter();

@@ -21,6 +21,9 @@ namespace brinorix.filter_ui
     public void set_filter(applied_filter filt) {
       applied_filter_     = filt;
       filter raw          = filt.raw_filter;
+      // Starts from the applied filter, so apply() keeps what the dialog does not edit
+      // (important, pinned, selection only, the map's selection).
+      filter_.copy_from(raw);
       var(min, max)       = filt.min_max_timewise_pic();
       default_min_        = min.Date;
       default_max_        = max.Date; ;
@@ -43,6 +46,9 @@ namespace brinorix.filter_ui
       file_size_index     = (int) raw.file_size;
       picture_size_index  = (int) raw.picture_size;
       autocomplete_tags   = filt.autocomplete_tags_for_all_items;
+      // filter_ already held the applied values, so the setters above mostly raised nothing.
+      on_property_changed(string.Empty);
+      needs_reapply_      = true;
     }
 
     private filter filter_       = new filter();
@@ -103,8 +109,11 @@ namespace brinorix.filter_ui
         filter_.min_date_time = DateTime.MinValue;
       if (filter_.max_date_time >= default_max_)
         filter_.max_date_time = DateTime.MaxValue;
+      // The typed text is read after the other criteria, so criteria typed in the box win.
+      var typed = filter_.tags_filter_string;
+      filter_.tags_filter_string = "";
       applied_filter_.raw_filter.copy_from(filter_);
-      applied_filter_.raw_filter.friendly_filter_string = filter_.friendly_filter_string;
+      applied_filter_.raw_filter.friendly_filter_string = (filter_.friendly_filter_string + " " + typed).Trim();
       // Must come after copy_from, so that folders are filtered with the new criteria.
       applied_filter_.reapply_to_all_folders();
     }
