@@ -215,10 +215,12 @@ namespace brinorix.toolbar
 			var m = DataContext as toolbar_view_model;
 			if(e.Key == Key.Return) {
 				// Return commits only when no text is selected. With a selection, the key is left
-				// to the text box.
+				// to the text box. A commit marks the key handled, so the window does not also
+				// take it (Return toggles full screen there).
 				if(filter_string.SelectionLength == 0) {
 					(sender as TextBox).GetBindingExpression(TextBox.TextProperty).UpdateSource();
 					m.editing_filter_string = false;
+					e.Handled = true;
 				}
 			}
 		}
