@@ -151,6 +151,7 @@ namespace brinorix.toolbar
 					// Refreshed only after a full filter and sort pass, so the indicator tracks
 					// the filter actually applied, not the one being edited.
 					has_any_filter = !positioner_.filter.raw_filter.matches_everything();
+					filter_tooltip = positioner_.filter.tooltip();
 					update_top_0_image_sources();
 					break;
 			}
