@@ -321,7 +321,6 @@ namespace brinorix.picture
 					own_tags_hint = string.Join( " ", intersection );
 				}
 				
-				this.comments = "";
 				this.auto_tags = "[Multiple Selection]";
 			}
 			else if ( positioner_.pics.Count > 0 && positioner_.get_single_sel_idx() >= 0) // list sel pic tags
