@@ -202,6 +202,26 @@ namespace tests
 		}
 
 		[Fact]
+		public void album_is_shown_instead_of_the_checked_folders_and_the_folder_views_are_counted()
+		{
+			make_tree();
+			searcher_.search_single_folder( folder( "root" ) );
+			var photos = my_photos();
+			photos.children.Single().children[0].is_checked = true;
+			var filter = new applied_filter( Dispatcher.CurrentDispatcher ) { root = photos };
+			filter.raw_filter.friendly_filter_string = "y";
+			var model = new albums_view_model();
+			model.update_counts( filter );
+			Assert.Equal( new[] { "Current Folder View (1)", "Current Folder View Unfiltered (2)" }, model.albums.Take( 2 ).Select( a => a.name ) );
+
+			filter.raw_filter.clear();
+			filter.files = album.from_folders( "Trip", new List<string> { folder( @"root/c/d" ) } ).valid_files;
+			Assert.Equal( new[] { "z.gif" }, filter.filtered_ctrl_items.Select( p => p.extra.name ) );
+			filter.files = null;
+			Assert.Equal( 2, filter.filtered_ctrl_items.Count );
+		}
+
+		[Fact]
 		public void folder_tree_is_saved_to_json_and_loaded_back_with_its_view_state()
 		{
 			make_tree();

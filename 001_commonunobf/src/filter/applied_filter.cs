@@ -37,6 +37,7 @@ namespace common.filter
 		private readonly object pass_lock_ = new object();
 		private observable_folder_node root_;
 		private observable_folder_node filter_root_;
+		private IReadOnlyList<string> files_;
 		private bool dirty_ = true;
 		// counts force_reapply calls, so one during a pass (after its folders were read) is not lost
 		private int reapply_count_;
@@ -94,6 +95,18 @@ namespace common.filter
 
 		public observable_folder_node start_node() => filter_root_ ?? root_;
 
+		/// <summary>
+		/// The pictures shown instead of those of the checked folders (an album's); null: the checked folders'.
+		/// </summary>
+		public IReadOnlyList<string> files
+		{
+			set
+			{
+				files_ = value;
+				force_reapply();
+			}
+		}
+
 		public void force_reapply()
 		{
 			Interlocked.Increment( ref reapply_count_ );
@@ -145,6 +158,9 @@ namespace common.filter
 
 		private List<folder_pics> collect_folders()
 		{
+			var files = files_;
+			if( files != null )
+				return new List<folder_pics> { new folder_pics { is_checked = true, pictures = files.ToList() } };
 			Func<List<folder_pics>> collect = () =>
 			{
 				var list = new List<folder_pics>();
@@ -245,7 +261,9 @@ namespace common.filter
 							matched_all.Add( name );
 						}
 					}
-					own_counts[f.node] = own_counts.TryGetValue( f.node, out var c ) ? c + count : count;
+					// an album's pictures (no folder node) count for no folder
+					if( f.node != null )
+						own_counts[f.node] = own_counts.TryGetValue( f.node, out var c ) ? c + count : count;
 				}
 
 				candidates_ = candidates;

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using common.album;
+using common.filter;
 using MaterialDesignThemes.Wpf;
 using brinorix.Annotations;
 using brinorix.picture;
@@ -90,6 +91,22 @@ namespace brinorix.folders_and_albums
         public void set_positioner(picture_list_positioner positioner)
         {
             positioner_ = positioner;
+            positioner_.PropertyChanged += (s, a) => {
+                if (a.PropertyName == nameof(picture_list_positioner.reapply_filter_and_sort_complete))
+                    update_counts(positioner_.filter);
+            };
+        }
+
+        /// <summary>
+        /// After a pass of a folder view (not an album's), the entry shown counts its pictures and the
+        /// unfiltered entry all the pictures of the checked folders.
+        /// </summary>
+        public void update_counts(applied_filter filter)
+        {
+            if (selected_album_index_ >= 2)
+                return;
+            albums_[selected_album_index_].count = filter.filtered_ctrl_items.Count;
+            albums_[1].count = filter.all_item_count;
         }
 
         /// <summary>

@@ -2826,8 +2826,9 @@ namespace brinorix.picture
             folders_filter_.copy_from(filter_.raw_filter);
             break;
           case show_type.album:
-            if (album_filters_.ContainsKey(showing_album_.name))
-              album_filters_[showing_album_.name].copy_from(filter_.raw_filter);
+            if (!album_filters_.ContainsKey(showing_album_.name))
+              album_filters_[showing_album_.name] = new filter();
+            album_filters_[showing_album_.name].copy_from(filter_.raw_filter);
             break;
           default:
             break;
@@ -2852,14 +2853,29 @@ namespace brinorix.picture
         filter_.raw_filter.copy_from(album_filters_.ContainsKey(a.name) ?
           album_filters_[a.name] : new filter());
       }
+      filter_.files = a.valid_files;
+      reapply_filter();
     }
 
-    public void show_current_folder_view()
-    {
-    }
+    public void show_current_folder_view() => show_folders(show_type.folders_filtered, folders_filter_);
 
-    public void show_current_folder_view_unfiltered()
+    public void show_current_folder_view_unfiltered() => show_folders(show_type.folders_unfiltered, new filter());
+
+    /// <summary>
+    /// The checked folders' pictures again, through f; the filter of the view left is saved first.
+    /// </summary>
+    private void show_folders(show_type type, filter f)
     {
+      if (show_type_ == type)
+        return;
+
+      save_former_filter();
+
+      show_type_ = type;
+      lock (this)
+        filter_.raw_filter.copy_from(f);
+      filter_.files = null;
+      reapply_filter();
     }
 
     public void on_load_picture_folders_complete()
