@@ -199,6 +199,13 @@ namespace tests
 			a.is_ignored = !a.is_ignored;
 			Assert.False( a.is_ignored );
 			Assert.Equal( 3, selected() );
+
+			// a checked shortcut stands for its folder (and subfolders); one folder at a time, it is the only one
+			photos.select_multi_folders = false;
+			var link = photos.root.add_child_dummy( "My Shortcuts" ).add_child_link( c.full_name );
+			link.is_checked = true;
+			Assert.False( a.is_checked );
+			Assert.Equal( 1, selected() );
 		}
 
 		[Fact]

@@ -164,10 +164,17 @@ namespace common.filter
 			Func<List<folder_pics>> collect = () =>
 			{
 				var list = new List<folder_pics>();
+				// a checked link (My Shortcuts, My Devices) stands for its folder, with the folder's subfolders
+				var linked = new HashSet<observable_folder_node>();
+				root_?.root.walk( l =>
+				{
+					if( l.is_link && l.is_checked )
+						root_.find_by_folder_name( l.link_path )?.walk( n => linked.Add( n ), observable_folder_node.walk_type.checked_only );
+				} );
 				root_?.walk( n =>
 				{
 					foreach( var pf in n.picture_folders )
-						list.Add( new folder_pics { node = n, is_checked = n.is_checked, pictures = pf.Item2.pictures.ToList() } );
+						list.Add( new folder_pics { node = n, is_checked = n.is_checked || linked.Contains( n ), pictures = pf.Item2.pictures.ToList() } );
 				}, observable_folder_node.walk_type.checked_only );
 				return list;
 			};
