@@ -229,6 +229,23 @@ namespace tests
 		}
 
 		[Fact]
+		public void delete_folder_finds_the_pictures_it_counted_in_a_folder_not_checked()
+		{
+			make_tree();
+			searcher_.search_single_folder( folder( "root" ) );
+			var filter = new applied_filter( Dispatcher.CurrentDispatcher ) { root = my_photos() };
+			Assert.Empty( filter.filtered_ctrl_items );
+			var counted = filter.get_filtered_items_for_folder( folder( @"root/a" ) );
+			var items = filter.items_of( counted );
+			Assert.Equal( counted, items.Select( p => p.extra.full_name ) );
+			foreach ( var p in items )
+				p.is_deleted_from_photawe = true;
+			filter.force_reapply();
+			Assert.Empty( filter.filtered_ctrl_items );
+			Assert.Empty( filter.get_filtered_items_for_folder( folder( @"root/a" ) ) );
+		}
+
+		[Fact]
 		public void folder_tree_is_saved_to_json_and_loaded_back_with_its_view_state()
 		{
 			make_tree();

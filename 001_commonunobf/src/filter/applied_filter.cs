@@ -345,6 +345,15 @@ namespace common.filter
 		}
 
 		/// <summary>
+		/// The items of these pictures that passes have met (checked folders or not); unknown names are left out.
+		/// </summary>
+		public List<picture_ctrl_item> items_of( IEnumerable<string> full_names )
+		{
+			lock( pass_lock_ )
+				return full_names.Select( key ).Where( items_.ContainsKey ).Select( k => items_[k] ).ToList();
+		}
+
+		/// <summary>
 		/// The filter takes whole folders: nothing is filtered out of the checked folders.
 		/// </summary>
 		public bool is_folders_only()

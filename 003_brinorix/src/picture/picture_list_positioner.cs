@@ -1434,14 +1434,9 @@ namespace brinorix.picture
 
     public void delete_pics(IReadOnlyList<string> pic_names)
     {
-      var to_delete = new List<picture_ctrl_item>();
-      var pics = this.pics.ToDictionary(p => p.extra.full_name.ToLower(), p => p);
-      var lower_names = pic_names.Select(p => p.ToLower());
-      foreach (var name in lower_names)
-      {
-        if (pics.ContainsKey(name))
-          to_delete.Add(pics[name]);
-      }
+      // Found among all the filter's pictures, not only those shown: Delete Folder passes a folder's
+      // pictures whether it is checked or not.
+      var to_delete = filter.items_of(pic_names);
 
       foreach (picture_ctrl_item p in to_delete)
       {
