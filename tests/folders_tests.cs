@@ -209,6 +209,20 @@ namespace tests
 		}
 
 		[Fact]
+		public void moved_folder_leaves_its_old_place_in_the_tree_and_joins_the_new_one()
+		{
+			make_tree();
+			search_and_wait( folder( "root" ), new search_info() );
+			var to = Path.Combine( folder( @"root/b" ), "a" );
+			Directory.Move( folder( @"root/a" ), to );
+			search_and_wait( Path.Combine( dir_, @"root/a" ), new search_info { add = add_search_type.add_repl } );
+			search_and_wait( to, new search_info { add = add_search_type.add_repl } );
+			var root = my_photos().children.Single();
+			Assert.Equal( new[] { "b", "c" }, names( root ) );
+			Assert.Equal( 2, root.find_by_folder_name( to ).pictures_count );
+		}
+
+		[Fact]
 		public void album_is_shown_instead_of_the_checked_folders_and_the_folder_views_are_counted()
 		{
 			make_tree();

@@ -434,17 +434,48 @@ namespace brinorix.folders_and_albums
         }
 
 
+        /// <summary>
+        /// Moves the folder into one the user picks. The old place is searched again, so its node
+        /// leaves the tree, and the new place is searched as Add Folder does.
+        /// </summary>
         private void click_move_folder(object sender, RoutedEventArgs re)
         {
-
+            var folder = (sender as FrameworkElement)?.DataContext as observable_folder_node;
+            var model = DataContext as folders_view_model;
+            var path = folder.full_name;
+            if (path != null && Directory.Exists(path))
+            {
+                var to_parent = common_util.folder_open(this, "");
+                if (to_parent == "")
+                    return;
+                try
+                {
+                    var to = Path.Combine(to_parent, new DirectoryInfo(path).Name);
+                    Directory.Move(path, to);
+                    model.add_search_folder(path, new search_info() { add = add_search_type.add_repl });
+                    model.add_search_folder(to, new search_info() { add = add_search_type.add_repl });
+                }
+                catch (Exception e)
+                {
+                    logger.Error("can't move folder " + path + " : " + e.Message);
+                }
+            }
         }
 
+        /// <summary>
+        /// Promotes the folders shown (the checked ones), as the Make Album button does.
+        /// </summary>
         private void click_add_to_album(object sender, RoutedEventArgs re)
         {
+            start_promote_click(sender, re);
         }
 
         private void click_refresh(object sender, RoutedEventArgs re)
         {
+            var folder = (sender as FrameworkElement)?.DataContext as observable_folder_node;
+            var path = folder.full_name;
+            if (path != null && Directory.Exists(path))
+                (DataContext as folders_view_model).add_search_folder(path, new search_info() { add = add_search_type.add_repl });
         }
 
         /// <summary>
