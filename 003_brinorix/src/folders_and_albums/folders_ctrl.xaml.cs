@@ -61,8 +61,8 @@ namespace brinorix.folders_and_albums
         }
 
         /// <summary>
-        /// Both Checked and Unchecked are routed here, so the model gets one call for each change
-        /// in either direction.
+        /// The CheckBox's Click is routed here: only the user's toggle, not the binding setting
+        /// is_checked as a row is shown. is_checked already holds the new state.
         /// </summary>
         private void ToggleButton_OnChecked(object sender, RoutedEventArgs re)
         {
