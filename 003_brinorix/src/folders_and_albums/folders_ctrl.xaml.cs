@@ -15,6 +15,7 @@ using common.folders;
 using common.global_sett;
 using common.picture_load;
 using common.util;
+using brinorix.picture;
 using log4net;
 using picture_cache;
 
@@ -279,7 +280,7 @@ namespace brinorix.folders_and_albums
                 try
                 {
                     StringCollection filePaths = new StringCollection { path };
-                    Clipboard.SetFileDropList(filePaths);
+                    picture_list_view_model.cut_to_clipboard(filePaths);
 
                     // The node is marked as cut only after the clipboard call has succeeded. A
                     // failure leaves the mark unchanged.
@@ -313,7 +314,7 @@ namespace brinorix.folders_and_albums
                     filePaths.AddRange(pics.ToArray());
 
                     if (pics.Count > 0)
-                        Clipboard.SetFileDropList(filePaths);
+                        picture_list_view_model.cut_to_clipboard(filePaths);
                 }
                 catch (Exception e)
                 {

@@ -445,27 +445,32 @@ internal class picture_list_view_model : INotifyPropertyChanged {
   }
 
   public void do_cut(List<picture_ctrl_item> multi) {
+    var names = multi.Select(p => p.extra.full_name);
+    var list = new StringCollection();
+    foreach (var p in names) {
+      list.Add(p);
+    }
+    cut_to_clipboard(list);
+    // Gives the cut names to the positioner. do_copy passes null here, so after a copy nothing is
+    // watched as cut.
+    positioner_.watch_for_cut(names);
+    success.inst.notify_msg = "Photos have been Cut to Clipboard. You can Paste them to any folder you want, in My Computer.";
+  }
+
+  // The files go on the clipboard marked as a move (the folder menu's cuts use this too).
+  public static void cut_to_clipboard(StringCollection list) {
     // This value goes under "Preferred DropEffect" so a paste in Explorer moves the files instead
     // of copying them.
     byte[] moveEffect = new byte[] {2, 0, 0, 0};
     var dropEffect = new MemoryStream();
     dropEffect.Write(moveEffect, 0, moveEffect.Length);
 
-    var names = multi.Select(p => p.extra.full_name);
-    var list = new StringCollection();
-    foreach (var p in names) {
-      list.Add(p);
-    }
     var data = new DataObject("Preferred DropEffect", dropEffect);
     data.SetFileDropList(list);
     // Cleared first so no earlier clipboard formats stay next to the cut data. Passing true to
     // SetDataObject keeps the data on the clipboard after the application exits.
     Clipboard.Clear();
     Clipboard.SetDataObject(data, true);
-    // Gives the cut names to the positioner. do_copy passes null here, so after a copy nothing is
-    // watched as cut.
-    positioner_.watch_for_cut(names);
-    success.inst.notify_msg = "Photos have been Cut to Clipboard. You can Paste them to any folder you want, in My Computer.";
   }
 
   [NotifyPropertyChangedInvocator]
