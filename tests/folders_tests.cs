@@ -199,6 +199,64 @@ namespace tests
 			a.is_ignored = !a.is_ignored;
 			Assert.False( a.is_ignored );
 			Assert.Equal( 3, selected() );
+
+			// a checked shortcut stands for its folder (and subfolders); one folder at a time, it is the only one
+			photos.select_multi_folders = false;
+			var link = photos.root.add_child_dummy( "My Shortcuts" ).add_child_link( c.full_name );
+			link.is_checked = true;
+			Assert.False( a.is_checked );
+			Assert.Equal( 1, selected() );
+		}
+
+		[Fact]
+		public void moved_folder_leaves_its_old_place_in_the_tree_and_joins_the_new_one()
+		{
+			make_tree();
+			search_and_wait( folder( "root" ), new search_info() );
+			var to = Path.Combine( folder( @"root/b" ), "a" );
+			Directory.Move( folder( @"root/a" ), to );
+			search_and_wait( Path.Combine( dir_, @"root/a" ), new search_info { add = add_search_type.add_repl } );
+			search_and_wait( to, new search_info { add = add_search_type.add_repl } );
+			var root = my_photos().children.Single();
+			Assert.Equal( new[] { "b", "c" }, names( root ) );
+			Assert.Equal( 2, root.find_by_folder_name( to ).pictures_count );
+		}
+
+		[Fact]
+		public void album_is_shown_instead_of_the_checked_folders_and_the_folder_views_are_counted()
+		{
+			make_tree();
+			searcher_.search_single_folder( folder( "root" ) );
+			var photos = my_photos();
+			photos.children.Single().children[0].is_checked = true;
+			var filter = new applied_filter( Dispatcher.CurrentDispatcher ) { root = photos };
+			filter.raw_filter.friendly_filter_string = "y";
+			var model = new albums_view_model();
+			model.update_counts( filter );
+			Assert.Equal( new[] { "Current Folder View (1)", "Current Folder View Unfiltered (2)" }, model.albums.Take( 2 ).Select( a => a.name ) );
+
+			filter.raw_filter.clear();
+			filter.files = album.from_folders( "Trip", new List<string> { folder( @"root/c/d" ) } ).valid_files;
+			Assert.Equal( new[] { "z.gif" }, filter.filtered_ctrl_items.Select( p => p.extra.name ) );
+			filter.files = null;
+			Assert.Equal( 2, filter.filtered_ctrl_items.Count );
+		}
+
+		[Fact]
+		public void delete_folder_finds_the_pictures_it_counted_in_a_folder_not_checked()
+		{
+			make_tree();
+			searcher_.search_single_folder( folder( "root" ) );
+			var filter = new applied_filter( Dispatcher.CurrentDispatcher ) { root = my_photos() };
+			Assert.Empty( filter.filtered_ctrl_items );
+			var counted = filter.get_filtered_items_for_folder( folder( @"root/a" ) );
+			var items = filter.items_of( counted );
+			Assert.Equal( counted, items.Select( p => p.extra.full_name ) );
+			foreach ( var p in items )
+				p.is_deleted_from_photawe = true;
+			filter.force_reapply();
+			Assert.Empty( filter.filtered_ctrl_items );
+			Assert.Empty( filter.get_filtered_items_for_folder( folder( @"root/a" ) ) );
 		}
 
 		[Fact]

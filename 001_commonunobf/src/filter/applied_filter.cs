@@ -37,6 +37,7 @@ namespace common.filter
 		private readonly object pass_lock_ = new object();
 		private observable_folder_node root_;
 		private observable_folder_node filter_root_;
+		private IReadOnlyList<string> files_;
 		private bool dirty_ = true;
 		// counts force_reapply calls, so one during a pass (after its folders were read) is not lost
 		private int reapply_count_;
@@ -94,6 +95,18 @@ namespace common.filter
 
 		public observable_folder_node start_node() => filter_root_ ?? root_;
 
+		/// <summary>
+		/// The pictures shown instead of those of the checked folders (an album's); null: the checked folders'.
+		/// </summary>
+		public IReadOnlyList<string> files
+		{
+			set
+			{
+				files_ = value;
+				force_reapply();
+			}
+		}
+
 		public void force_reapply()
 		{
 			Interlocked.Increment( ref reapply_count_ );
@@ -145,13 +158,23 @@ namespace common.filter
 
 		private List<folder_pics> collect_folders()
 		{
+			var files = files_;
+			if( files != null )
+				return new List<folder_pics> { new folder_pics { is_checked = true, pictures = files.ToList() } };
 			Func<List<folder_pics>> collect = () =>
 			{
 				var list = new List<folder_pics>();
+				// a checked link (My Shortcuts, My Devices) stands for its folder, with the folder's subfolders
+				var linked = new HashSet<observable_folder_node>();
+				root_?.root.walk( l =>
+				{
+					if( l.is_link && l.is_checked )
+						root_.find_by_folder_name( l.link_path )?.walk( n => linked.Add( n ), observable_folder_node.walk_type.checked_only );
+				} );
 				root_?.walk( n =>
 				{
 					foreach( var pf in n.picture_folders )
-						list.Add( new folder_pics { node = n, is_checked = n.is_checked, pictures = pf.Item2.pictures.ToList() } );
+						list.Add( new folder_pics { node = n, is_checked = n.is_checked || linked.Contains( n ), pictures = pf.Item2.pictures.ToList() } );
 				}, observable_folder_node.walk_type.checked_only );
 				return list;
 			};
@@ -246,7 +269,9 @@ namespace common.filter
 							matched_all.Add( name );
 						}
 					}
-					own_counts[f.node] = own_counts.TryGetValue( f.node, out var c ) ? c + count : count;
+					// an album's pictures (no folder node) count for no folder
+					if( f.node != null )
+						own_counts[f.node] = own_counts.TryGetValue( f.node, out var c ) ? c + count : count;
 				}
 
 				candidates_ = candidates;
@@ -318,6 +343,15 @@ namespace common.filter
 			var prefix = key( folder ).TrimEnd( '\\' ) + "\\";
 			lock( pass_lock_ )
 				return matched_in_all_folders_.Where( f => key( f ).StartsWith( prefix ) ).ToList();
+		}
+
+		/// <summary>
+		/// The items of these pictures that passes have met (checked folders or not); unknown names are left out.
+		/// </summary>
+		public List<picture_ctrl_item> items_of( IEnumerable<string> full_names )
+		{
+			lock( pass_lock_ )
+				return full_names.Select( key ).Where( items_.ContainsKey ).Select( k => items_[k] ).ToList();
 		}
 
 		/// <summary>

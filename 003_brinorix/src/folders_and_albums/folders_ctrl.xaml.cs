@@ -15,6 +15,7 @@ using common.folders;
 using common.global_sett;
 using common.picture_load;
 using common.util;
+using brinorix.picture;
 using log4net;
 using picture_cache;
 
@@ -61,8 +62,8 @@ namespace brinorix.folders_and_albums
         }
 
         /// <summary>
-        /// Both Checked and Unchecked are routed here, so the model gets one call for each change
-        /// in either direction.
+        /// The CheckBox's Click is routed here: only the user's toggle, not the binding setting
+        /// is_checked as a row is shown. is_checked already holds the new state.
         /// </summary>
         private void ToggleButton_OnChecked(object sender, RoutedEventArgs re)
         {
@@ -279,7 +280,7 @@ namespace brinorix.folders_and_albums
                 try
                 {
                     StringCollection filePaths = new StringCollection { path };
-                    Clipboard.SetFileDropList(filePaths);
+                    picture_list_view_model.cut_to_clipboard(filePaths);
 
                     // The node is marked as cut only after the clipboard call has succeeded. A
                     // failure leaves the mark unchanged.
@@ -313,7 +314,7 @@ namespace brinorix.folders_and_albums
                     filePaths.AddRange(pics.ToArray());
 
                     if (pics.Count > 0)
-                        Clipboard.SetFileDropList(filePaths);
+                        picture_list_view_model.cut_to_clipboard(filePaths);
                 }
                 catch (Exception e)
                 {
@@ -434,17 +435,48 @@ namespace brinorix.folders_and_albums
         }
 
 
+        /// <summary>
+        /// Moves the folder into one the user picks. The old place is searched again, so its node
+        /// leaves the tree, and the new place is searched as Add Folder does.
+        /// </summary>
         private void click_move_folder(object sender, RoutedEventArgs re)
         {
-
+            var folder = (sender as FrameworkElement)?.DataContext as observable_folder_node;
+            var model = DataContext as folders_view_model;
+            var path = folder.full_name;
+            if (path != null && Directory.Exists(path))
+            {
+                var to_parent = common_util.folder_open(this, "");
+                if (to_parent == "")
+                    return;
+                try
+                {
+                    var to = Path.Combine(to_parent, new DirectoryInfo(path).Name);
+                    Directory.Move(path, to);
+                    model.add_search_folder(path, new search_info() { add = add_search_type.add_repl });
+                    model.add_search_folder(to, new search_info() { add = add_search_type.add_repl });
+                }
+                catch (Exception e)
+                {
+                    logger.Error("can't move folder " + path + " : " + e.Message);
+                }
+            }
         }
 
+        /// <summary>
+        /// Promotes the folders shown (the checked ones), as the Make Album button does.
+        /// </summary>
         private void click_add_to_album(object sender, RoutedEventArgs re)
         {
+            start_promote_click(sender, re);
         }
 
         private void click_refresh(object sender, RoutedEventArgs re)
         {
+            var folder = (sender as FrameworkElement)?.DataContext as observable_folder_node;
+            var path = folder.full_name;
+            if (path != null && Directory.Exists(path))
+                (DataContext as folders_view_model).add_search_folder(path, new search_info() { add = add_search_type.add_repl });
         }
 
         /// <summary>

@@ -1437,14 +1437,9 @@ namespace brinorix.picture
 
     public void delete_pics(IReadOnlyList<string> pic_names)
     {
-      var to_delete = new List<picture_ctrl_item>();
-      var pics = this.pics.ToDictionary(p => p.extra.full_name.ToLower(), p => p);
-      var lower_names = pic_names.Select(p => p.ToLower());
-      foreach (var name in lower_names)
-      {
-        if (pics.ContainsKey(name))
-          to_delete.Add(pics[name]);
-      }
+      // Found among all the filter's pictures, not only those shown: Delete Folder passes a folder's
+      // pictures whether it is checked or not.
+      var to_delete = filter.items_of(pic_names);
 
       foreach (picture_ctrl_item p in to_delete)
       {
@@ -2842,8 +2837,9 @@ namespace brinorix.picture
             folders_filter_.copy_from(filter_.raw_filter);
             break;
           case show_type.album:
-            if (album_filters_.ContainsKey(showing_album_.name))
-              album_filters_[showing_album_.name].copy_from(filter_.raw_filter);
+            if (!album_filters_.ContainsKey(showing_album_.name))
+              album_filters_[showing_album_.name] = new filter();
+            album_filters_[showing_album_.name].copy_from(filter_.raw_filter);
             break;
           default:
             break;
@@ -2868,14 +2864,29 @@ namespace brinorix.picture
         filter_.raw_filter.copy_from(album_filters_.ContainsKey(a.name) ?
           album_filters_[a.name] : new filter());
       }
+      filter_.files = a.valid_files;
+      reapply_filter();
     }
 
-    public void show_current_folder_view()
-    {
-    }
+    public void show_current_folder_view() => show_folders(show_type.folders_filtered, folders_filter_);
 
-    public void show_current_folder_view_unfiltered()
+    public void show_current_folder_view_unfiltered() => show_folders(show_type.folders_unfiltered, new filter());
+
+    /// <summary>
+    /// The checked folders' pictures again, through f; the filter of the view left is saved first.
+    /// </summary>
+    private void show_folders(show_type type, filter f)
     {
+      if (show_type_ == type)
+        return;
+
+      save_former_filter();
+
+      show_type_ = type;
+      lock (this)
+        filter_.raw_filter.copy_from(f);
+      filter_.files = null;
+      reapply_filter();
     }
 
     public void on_load_picture_folders_complete()
