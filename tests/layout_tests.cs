@@ -5,9 +5,11 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using common.folders;
+using common.global_sett;
 using common.picture;
 using common.picture.process;
 using common.picture_draw;
+using common.tags;
 using common.ui.estimate;
 using picture_cache;
 using Xunit;
@@ -247,6 +249,34 @@ namespace tests
 			finally
 			{
 				all_processes_dispatcher.resizer = old;
+			}
+		}
+
+		[Fact]
+		public void background_step_finds_the_automatic_tags_the_list_shows_as_computing_while_the_timing_allows()
+		{
+			var a = bitmap( dir_, "night.bmp", 40, 30 );
+			var proc = new all_processes_dispatcher( new all_pictures_to_process() );
+			proc.current_page_pics( new List<string> { a } );
+			var timing = sett.inst.recognize_auto_tags_timing;
+			try
+			{
+				sett.inst.recognize_auto_tags_timing = recognize_auto_tags_timing_type.never;
+				proc.next_step();
+				Thread.Sleep( 200 );
+				Assert.Null( used_tags.inst.get_auto_tags_for_single_file( a ) );
+
+				sett.inst.recognize_auto_tags_timing = recognize_auto_tags_timing_type.always;
+				for( int i = 0; i < 1000 && used_tags.inst.get_auto_tags_for_single_file( a ) == null; i++ )
+				{
+					proc.next_step();
+					Thread.Sleep( 10 );
+				}
+				Assert.Equal( "black and white dark landscape", used_tags.inst.get_auto_tags_for_single_file( a ).ToString() );
+			}
+			finally
+			{
+				sett.inst.recognize_auto_tags_timing = timing;
 			}
 		}
 	}

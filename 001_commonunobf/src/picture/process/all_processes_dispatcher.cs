@@ -5,7 +5,9 @@ using System.Reflection;
 using System.Threading.Tasks;
 using common.folders;
 using common.picture_draw;
+using common.tags;
 using common.ui.estimate;
+using common.util;
 using log4net;
 using picture_cache;
 
@@ -15,7 +17,8 @@ namespace common.picture.process
 	/// Runs the background work one step at a time (next_step, from the positioner's reload tick): a
 	/// file-cache update over the folder tree when asked, otherwise making small copies (the
 	/// "optimized" thumbnails) of the pictures, one at a time, current page first. Resizing waits
-	/// while the folder search runs, while the cache is updated and while the loader pauses it.
+	/// while the folder search runs, while the cache is updated and while the loader pauses it. Beside
+	/// that, the automatic tags of the pictures are found in the same order.
 	/// </summary>
 	public class all_processes_dispatcher
 	{
@@ -27,8 +30,10 @@ namespace common.picture.process
 		private readonly all_pictures_to_process pics_;
 		private readonly HashSet<string> resized_ = new HashSet<string>( StringComparer.OrdinalIgnoreCase );
 		private readonly HashSet<string> failed_ = new HashSet<string>( StringComparer.OrdinalIgnoreCase );
+		private readonly HashSet<string> untaggable_ = new HashSet<string>( StringComparer.OrdinalIgnoreCase );
 		private bool updating_cache_;
 		private bool resizing_;
+		private bool finding_tags_;
 		private bool has_resize_work_ = true;
 
 		public all_processes_dispatcher( all_pictures_to_process pics )
@@ -121,6 +126,7 @@ namespace common.picture.process
 		public void next_step()
 		{
 			global_sett.sett.inst.remaining_optimize_pic_count = remaining_to_resize;
+			next_auto_tags_step();
 			lock( this )
 			{
 				if( resizing_ || !has_resize_work_ || !can_resize() )
@@ -156,6 +162,43 @@ namespace common.picture.process
 					}
 				}
 			} );
+		}
+
+		/// <summary>
+		/// Finds the automatic tags of the next picture that has none (the positioner shows it as
+		/// "Computing"), on a worker thread, one at a time, while the settings' timing allows.
+		/// </summary>
+		private void next_auto_tags_step()
+		{
+			if( !ms_store.can_run_find_auto_tags() || !global_sett.sett.inst.can_run_recognize_auto_tags_now() )
+				return;
+			lock( this )
+			{
+				if( finding_tags_ )
+					return;
+				finding_tags_ = true;
+			}
+			Task.Run( () =>
+			{
+				try
+				{
+					var name = pics_.next( needs_auto_tags );
+					if( name != null && auto_tags_finder.find( name ) < 0 )
+						lock( this ) untaggable_.Add( name );
+				}
+				finally
+				{
+					lock( this ) finding_tags_ = false;
+				}
+			} );
+		}
+
+		private bool needs_auto_tags( string full_name )
+		{
+			lock( this )
+				if( untaggable_.Contains( full_name ) )
+					return false;
+			return used_tags.inst.get_auto_tags_for_single_file( full_name ) == null && File.Exists( full_name );
 		}
 
 		// pictures not yet known to have a small copy
