@@ -247,5 +247,33 @@ namespace tests
 			Assert.Equal( new[] { "person:anna", "tree" },
 				used_tags.inst.get_auto_tags_for_files( new List<string> { dir_ + "/family.png" } ).Select( t => t.Item1.tag_string ).OrderBy( t => t ) );
 		}
+
+		[Fact]
+		public void each_text_the_select_buttons_copy_selects_the_selection_in_the_filter_box()
+		{
+			used_tags.inst.set_auto_tags( dir_ + "/city_night.jpg", new[] { "person:bob", "place:New York" } );
+			var sel = new[] { "city_night.jpg", "family.png" }.Select( info ).ToList();
+			var both = new[] { "city_night.jpg", "family.png" };
+			Assert.Equal( "person:bob person:anna", selection_text.tags( sel, "person:" ) );
+			Assert.Equal( both, shown( selection_text.tags( sel, "person:" ) ) );
+			Assert.Equal( both, shown( selection_text.file_names( sel ) ) );
+			Assert.Equal( both, shown( selection_text.dates( sel ) ) );
+			Assert.Equal( "place:\"New York\"", selection_text.tags( sel, "place:" ) );
+			Assert.Equal( new[] { "city_night.jpg" }, shown( selection_text.tags( sel, "place:" ) ) );
+			Assert.Equal( "", selection_text.tags( sel, "pet:" ) );
+
+			// alternatives of one kind, kinds together: all must hold; several dates are written back
+			Assert.Equal( new[] { "family.png" }, shown( "person:anna person:bob date:2019-12-24 date:2020-05-03" ) );
+			filter_.raw_filter.only_pinned = true;
+			Assert.Equal( "person:anna person:bob date:2019-12-24 date:2020-05-03 pinned:yes", filter_.raw_filter.friendly_filter_string );
+		}
+
+		[Fact]
+		public void post_text_carries_the_selections_comments_and_tags()
+		{
+			info( "family.png" ).tags_string = "#xmas #family";
+			var sel = new[] { "beach_sunset.jpg", "family.png", "dog_park.jpg" }.Select( info ).ToList();
+			Assert.Equal( "xmas eve" + Environment.NewLine + "#beach #family #xmas", selection_text.post( sel ) );
+		}
 	}
 }

@@ -11,12 +11,14 @@ namespace common.filter
 	/// The filter criteria; a new filter matches everything. The one-line friendly string the user types:
 	///   words                 file name, own or automatic tag contains the word ("!word" = does not)
 	///   #tag                  has this own tag        "file name"   file name contains the text
-	///   person:anna pet: place:paris (any other prefix:)   has an automatic tag starting so
+	///   person:anna pet: place:paris (any other prefix:)   has an own or automatic tag starting so (place: also
+	///                         the place of its GPS position); place:"new york" for names with spaces
 	///   rating:8  rating:4-6  (0..10; one number = at least)
 	///   date:2020  date:2020-05  date:2020-05-03  date:2020-01-01..2020-06-30 (either side may be left out)
 	///   heart: tagged: commented: important: pinned: yes|no   hidden:yes|no|only
 	///   comment:"text"   size:small|medium|large|huge (file)   res:small|medium|large|huge (pixels)
 	/// Tokens with a known prefix and a bad value are ignored (they match everything) and kept as typed.
+	/// Alternatives: quoted file names, words of one prefix and several date: criteria match when any of them does.
 	/// </summary>
 	public class filter
 	{
@@ -41,6 +43,8 @@ namespace common.filter
 		private bool? show_hidden_files_;
 		private DateTime min_date_time_ = DateTime.MinValue;
 		private DateTime max_date_time_ = DateTime.MaxValue;
+		// the spans of several date: criteria (min/max_date_time span them all); fewer than two: unused
+		private List<Tuple<DateTime, DateTime>> date_ranges_ = new List<Tuple<DateTime, DateTime>>();
 		private file_size_type file_size_;
 		private picture_size_type picture_size_;
 		private bool show_only_important_;
@@ -57,13 +61,14 @@ namespace common.filter
 		/// </summary>
 		public bool needs_reapply { get; internal set; }
 
-		private void change<T>( ref T field, T value )
+		private bool change<T>( ref T field, T value )
 		{
 			if( EqualityComparer<T>.Default.Equals( field, value ) )
-				return;
+				return false;
 			field = value;
 			friendly_text_ = null;
 			needs_reapply = true;
+			return true;
 		}
 
 		public string tags_filter_string { get => tags_filter_string_; set => change( ref tags_filter_string_, value ?? "" ); }
@@ -76,8 +81,8 @@ namespace common.filter
 		public bool only_selection { get => only_selection_; set => change( ref only_selection_, value ); }
 		// null = hidden pictures too, false = no hidden pictures, true = hidden pictures only
 		public bool? show_hidden_files { get => show_hidden_files_; set => change( ref show_hidden_files_, value ); }
-		public DateTime min_date_time { get => min_date_time_; set => change( ref min_date_time_, value ); }
-		public DateTime max_date_time { get => max_date_time_; set => change( ref max_date_time_, value ); }
+		public DateTime min_date_time { get => min_date_time_; set { if( change( ref min_date_time_, value ) ) date_ranges_ = new List<Tuple<DateTime, DateTime>>(); } }
+		public DateTime max_date_time { get => max_date_time_; set { if( change( ref max_date_time_, value ) ) date_ranges_ = new List<Tuple<DateTime, DateTime>>(); } }
 		public file_size_type file_size { get => file_size_; set => change( ref file_size_, value ); }
 		public picture_size_type picture_size { get => picture_size_; set => change( ref picture_size_, value ); }
 		public bool show_only_important { get => show_only_important_; set => change( ref show_only_important_, value ); }
@@ -119,6 +124,7 @@ namespace common.filter
 			show_hidden_files_ = other.show_hidden_files_;
 			min_date_time_ = other.min_date_time_;
 			max_date_time_ = other.max_date_time_;
+			date_ranges_ = other.date_ranges_.ToList();
 			file_size_ = other.file_size_;
 			picture_size_ = other.picture_size_;
 			show_only_important_ = other.show_only_important_;
@@ -171,7 +177,7 @@ namespace common.filter
 
 		private static string yes_no( bool? b ) => b == true ? "yes" : "no";
 
-		private static string quote( string s ) => s.Contains( " " ) ? "\"" + s + "\"" : s;
+		internal static string quote( string s ) => s.Contains( " " ) ? "\"" + s + "\"" : s;
 
 		private string format()
 		{
@@ -191,12 +197,13 @@ namespace common.filter
 			// leaving hidden pictures out or not is a setting, shown only as "hidden only"
 			if( show_hidden_files_ == true )
 				parts.Add( "hidden:only" );
-			if( min_date_time_ != DateTime.MinValue || max_date_time_ != DateTime.MaxValue )
-			{
-				string d( DateTime t ) => t.ToString( "yyyy-MM-dd", CultureInfo.InvariantCulture );
-				parts.Add( "date:" + ( min_date_time_.Date == max_date_time_.Date ? d( min_date_time_ )
-					: ( min_date_time_ != DateTime.MinValue ? d( min_date_time_ ) : "" ) + ".." + ( max_date_time_ != DateTime.MaxValue ? d( max_date_time_ ) : "" ) ) );
-			}
+			string d( DateTime t ) => t.ToString( "yyyy-MM-dd", CultureInfo.InvariantCulture );
+			string date( DateTime min, DateTime max ) => "date:" + ( min.Date == max.Date ? d( min )
+				: ( min != DateTime.MinValue ? d( min ) : "" ) + ".." + ( max != DateTime.MaxValue ? d( max ) : "" ) );
+			if( date_ranges_.Count > 1 )
+				parts.AddRange( date_ranges_.Select( r => date( r.Item1, r.Item2 ) ) );
+			else if( min_date_time_ != DateTime.MinValue || max_date_time_ != DateTime.MaxValue )
+				parts.Add( date( min_date_time_, max_date_time_ ) );
 			if( file_size_ != file_size_type.any )
 				parts.Add( "size:" + file_size_ );
 			if( picture_size_ != picture_size_type.any )
@@ -326,8 +333,9 @@ namespace common.filter
 				if( min > max )
 					return false;
 			}
-			min_date_time_ = min;
-			max_date_time_ = max;
+			min_date_time_ = date_ranges_.Count == 0 || min < min_date_time_ ? min : min_date_time_;
+			max_date_time_ = date_ranges_.Count == 0 || max > max_date_time_ ? max : max_date_time_;
+			date_ranges_.Add( Tuple.Create( min, max ) );
 			return true;
 		}
 
@@ -362,6 +370,24 @@ namespace common.filter
 			return mp >= 12;
 		}
 
+		/// <summary>
+		/// The tags a "prefix:" word looks at: own and automatic ones, and with place, "place:" and the
+		/// place of the picture's GPS position.
+		/// </summary>
+		internal static IEnumerable<string> prefixed_tags( extra_info e, auto_tags auto, bool place )
+		{
+			var tags = e.tags.Concat( auto?.tags.Select( a => a.tag_string ) ?? Enumerable.Empty<string>() );
+			var gps_place = place ? e.gps_place : null;
+			return gps_place != null ? tags.Concat( new[] { "place:" + gps_place } ) : tags;
+		}
+
+		// a word's alternatives: the other quoted file names, or the words of its prefix
+		private static object alternatives_key( tags_string.tag w )
+		{
+			int colon = w.text.IndexOf( ':' );
+			return w.quoted ? "\"" : colon > 0 ? w.text.Substring( 0, colon + 1 ).ToLower() : (object)w;
+		}
+
 		// one word of tags_filter_string
 		private static bool word_matches( tags_string.tag w, extra_info e, IReadOnlyList<string> own, auto_tags auto )
 		{
@@ -371,7 +397,11 @@ namespace common.filter
 			if( w.text.StartsWith( "#" ) )
 				return own.Any( t => string.Equals( t, w.text.Substring( 1 ), StringComparison.OrdinalIgnoreCase ) );
 			if( w.text.IndexOf( ':' ) > 0 )
-				return autos.Any( a => a.StartsWith( w.text, StringComparison.OrdinalIgnoreCase ) );
+			{
+				var text = w.text.Replace( "\"", "" );
+				return prefixed_tags( e, auto, text.StartsWith( "place:", StringComparison.OrdinalIgnoreCase ) )
+					.Any( a => a.StartsWith( text, StringComparison.OrdinalIgnoreCase ) );
+			}
 			return has_text( e.name, w.text ) || own.Any( t => has_text( t, w.text ) ) || autos.Any( a => has_text( a, w.text ) );
 		}
 
@@ -412,6 +442,8 @@ namespace common.filter
 				var d = e.write_time.Date;
 				if( d < min_date_time_.Date || d > max_date_time_.Date )
 					return false;
+				if( date_ranges_.Count > 1 && !date_ranges_.Any( r => d >= r.Item1.Date && d <= r.Item2.Date ) )
+					return false;
 			}
 			if( file_size_ != file_size_type.any && !in_file_size( e.file_size_kb, file_size_ ) )
 				return false;
@@ -420,8 +452,11 @@ namespace common.filter
 			if( tags_filter_string_.Trim() != "" )
 			{
 				var auto = used_tags.inst.get_auto_tags_for_single_file( e.full_name );
-				foreach( var w in new tags_string( tags_filter_string_ ).tags )
-					if( word_matches( w, e, own, auto ) == w.negated )
+				var words = new tags_string( tags_filter_string_ ).tags.ToList();
+				if( words.Any( w => w.negated && word_matches( w, e, own, auto ) ) )
+					return false;
+				foreach( var alternatives in words.Where( w => !w.negated ).GroupBy( alternatives_key ) )
+					if( !alternatives.Any( w => word_matches( w, e, own, auto ) ) )
 						return false;
 			}
 			return true;

@@ -125,5 +125,15 @@ namespace common.picture
 		public int file_size_kb => cache.file_size_kb;
 
 		public gps_coordinate gps => cache.gps_location;
+
+		// the known place at the GPS position; null without a position or a place near it
+		public string gps_place
+		{
+			get
+			{
+				var g = gps;
+				return g == null ? null : ( geo_finder.inst.find_location_in_cache( g.latitude, g.longitude ) ?? geo_finder.inst.find_location( g.latitude, g.longitude ) ).place;
+			}
+		}
 	}
 }
