@@ -195,5 +195,17 @@ namespace tests
 			waker.Start();
 			Dispatcher.PushFrame( frame );
 		}
+
+		[Fact]
+		public void export_copies_the_selection_into_the_folder_and_skips_files_that_fail()
+		{
+			var to = test_env.new_folder( "export" );
+			var a = Path.Combine( dir_, "a.jpg" );
+			File.WriteAllText( a, "a" );
+			Assert.Equal( 1, common_util.copy_files_to_dir( new[] { Path.Combine( dir_, "missing.jpg" ), a }, to ) );
+			Assert.Equal( "a", File.ReadAllText( Path.Combine( to, "a.jpg" ) ) );
+			// a file of that name already there stays as it is
+			Assert.Equal( 0, common_util.copy_files_to_dir( new[] { a }, to ) );
+		}
 	}
 }

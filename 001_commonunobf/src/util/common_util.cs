@@ -113,6 +113,26 @@ namespace common.util
 			return Path.GetDirectoryName( dlg.FileName ) ?? "";
 		}
 
+		// Copies the files into the folder, leaving out those that fail (unreadable, or a file of that
+		// name already there); how many were copied.
+		public static int copy_files_to_dir( IEnumerable<string> files, string dir )
+		{
+			int copied = 0;
+			foreach( var f in files )
+			{
+				try
+				{
+					File.Copy( f, Path.Combine( dir, Path.GetFileName( f ) ) );
+					++copied;
+				}
+				catch( Exception e )
+				{
+					logger.Error( "can't copy " + f + " to " + dir + ": " + e.Message );
+				}
+			}
+			return copied;
+		}
+
 		// Folders searched on the first run (path, levels to force).
 		public static IEnumerable<Tuple<string, int>> first_time_search_dirs
 		{

@@ -2970,17 +2970,7 @@ namespace brinorix.picture
       catch
       {
       }
-      foreach (picture_ctrl_item p in sel)
-      {
-        try
-        {
-          FileInfo fi = new FileInfo(p.extra.full_name);
-          fi.CopyTo(picture_dirs.inst.facebook_dir + fi.Name);
-        }
-        catch
-        {
-        }
-      }
+      common_util.copy_files_to_dir(sel.Select(p => p.extra.full_name), picture_dirs.inst.facebook_dir);
 
       dispatcher_.Invoke(() =>
       {
@@ -3000,17 +2990,7 @@ namespace brinorix.picture
       catch
       {
       }
-      foreach (picture_ctrl_item p in sel)
-      {
-        try
-        {
-          FileInfo fi = new FileInfo(p.extra.full_name);
-          fi.CopyTo(picture_dirs.inst.twitter_dir + fi.Name);
-        }
-        catch
-        {
-        }
-      }
+      common_util.copy_files_to_dir(sel.Select(p => p.extra.full_name), picture_dirs.inst.twitter_dir);
 
       dispatcher_.Invoke(() =>
       {
