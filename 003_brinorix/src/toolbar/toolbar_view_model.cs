@@ -3,13 +3,16 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 using brinorix.Annotations;
 using brinorix.picture;
 using common;
 using common.filter;
 using common.picture;
+using common.tags;
 using common.ui.estimate;
 using common.util;
 using common_ui.estimate;
@@ -153,6 +156,10 @@ namespace brinorix.toolbar
 					has_any_filter = !positioner_.filter.raw_filter.matches_everything();
 					update_top_0_image_sources();
 					break;
+
+				case "selection":
+					images = sel_pics();
+					break;
 			}
 		}
 
@@ -173,8 +180,12 @@ namespace brinorix.toolbar
 
 				sort_tooltip_ = value;
 				on_property_changed();
+				on_property_changed( nameof(sort_badge) );
 			}
 		}
+
+		// "!" on the sort button while the sort is not the default one, as the filter's badge marks a filter
+		public string sort_badge => positioner_ != null && sort.tooltip() != new sort_type().tooltip() ? "!" : null;
 
 		public event PropertyChangedEventHandler PropertyChanged;
 
@@ -572,6 +583,7 @@ namespace brinorix.toolbar
 				editing_filter_string_ = value;
 				logger.Debug( "editing toolbar filter string " + editing_filter_string_ );
 				on_property_changed();
+				on_property_changed( nameof(filter_button_enabled) );
 				if( editing_filter_string_ )
 				{
 					// Keeps the text from before the edit so the caller can restore it if the edit
@@ -589,6 +601,9 @@ namespace brinorix.toolbar
 				}
 			}
 		}
+
+		// the filter window edits what the box edits: it opens while the box is not being edited
+		public bool filter_button_enabled => !editing_filter_string_;
 
 		private IReadOnlyList<string> autocomplete_tags_ = new List<string>();
 
@@ -951,5 +966,98 @@ namespace brinorix.toolbar
 				on_property_changed( "top_0_image_source_" + stars );
 			}
 		}
+
+		// the selected pictures, as to_facebook takes them
+		private List<picture_ctrl_item> sel_pics()
+		{
+			var pics = positioner_.pics;
+			return positioner_.get_sel_indexes().Select( i => pics[ i ] ).Where( p => p.extra != null ).ToList();
+		}
+
+		private IReadOnlyList<picture_ctrl_item> images_ = new List<picture_ctrl_item>();
+
+		// the export strip: the selection's thumbnails
+		public IReadOnlyList<picture_ctrl_item> images
+		{
+			get => images_;
+			set
+			{
+				if( images_.SequenceEqual( value ) )
+				{
+					return;
+				}
+
+				images_ = value;
+				on_property_changed();
+			}
+		}
+
+		// copies the selection into a folder the user picks, off the UI thread; the status row tells how many
+		public ICommand export_pics_cmd => new relay_command( () =>
+		{
+			var files = sel_pics().Select( p => p.extra.full_name ).ToList();
+			var dir = files.Count > 0 ? common_util.folder_open( null, "" ) : "";
+			if( dir == "" )
+			{
+				return;
+			}
+
+			var dispatcher = Dispatcher.CurrentDispatcher;
+			Task.Run( () =>
+			{
+				var count = common_util.copy_files_to_dir( files, dir );
+				dispatcher.BeginInvoke( (Action)( () => success.inst.success_msg = "Exported " + count + " of " + files.Count + " photos to " + dir ) );
+			} );
+		} );
+
+		// what a post of the selection carries, and filter texts that select it again (paste into the filter box)
+		public ICommand copy_text_to_post => copy_sel_text_cmd( selection_text.post );
+		public ICommand select_people_cmd => copy_sel_text_cmd( sel => selection_text.tags( sel, "person:" ) );
+		public ICommand select_pets_cmd => copy_sel_text_cmd( sel => selection_text.tags( sel, "pet:" ) );
+		public ICommand select_places_cmd => copy_sel_text_cmd( sel => selection_text.tags( sel, "place:" ) );
+		public ICommand select_filenames_cmd => copy_sel_text_cmd( selection_text.file_names );
+		public ICommand select_dates_cmd => copy_sel_text_cmd( selection_text.dates );
+
+		private ICommand copy_sel_text_cmd( Func<IReadOnlyList<extra_info>, string> text_of )
+		{
+			return new relay_command( () =>
+			{
+				var text = text_of( sel_pics().Select( p => p.extra ).ToList() );
+				if( text != "" )
+				{
+					System.Windows.Clipboard.SetText( text );
+				}
+
+				success.inst.notify_msg = text != "" ? "Copied to clipboard: " + text : "Nothing to copy from the selected photos";
+			} );
+		}
+
+		// image recognition of the selection, off the UI thread: its keywords become the pictures' automatic
+		// tags, its rating is set on them
+		public ICommand analyze_cmd => new relay_command( () =>
+		{
+			var sel = sel_pics();
+			var dispatcher = Dispatcher.CurrentDispatcher;
+			Task.Run( () =>
+			{
+				var ratings = sel.Select( p => auto_tags_finder.find( p.extra.full_name ) ).ToList();
+				dispatcher.BeginInvoke( (Action)( () =>
+				{
+					for( int i = 0; i < sel.Count; ++i )
+					{
+						if( ratings[ i ] < 0 )
+						{
+							continue;
+						}
+
+						sel[ i ].set_rating_and_favorite( ratings[ i ], positioner_.auto_album_worthy );
+						sel[ i ].auto_tags = used_tags.inst.get_auto_tags_for_single_file( sel[ i ].extra.full_name );
+					}
+
+					var done = ratings.Count( r => r >= 0 );
+					success.inst.notify_msg = done == sel.Count ? "Rated and tagged " + done + " photos" : "Rated and tagged " + done + " of " + sel.Count + " photos (image recognition is not available for the others)";
+				} ) );
+			} );
+		} );
 	}
 }
