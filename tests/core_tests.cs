@@ -168,15 +168,15 @@ namespace tests
 			var kits = common.picture_draw.picture_dirs.inst.local_kits_dir;
 			try
 			{
-				Assert.False( latest_version.load_setup_kit( url + "gone", "photawe9.9.8.msi" ) );
-				Assert.Empty( Directory.GetFiles( kits, "photawe9.9.8*" ) );
-				Assert.True( latest_version.load_setup_kit( url + "kit", "photawe9.9.9.msi" ) );
-				Assert.Equal( 3, new FileInfo( kits + "photawe9.9.9.msi" ).Length );
+				Assert.False( latest_version.load_setup_kit( url + "gone", "kit9.9.8.msi" ) );
+				Assert.Empty( Directory.GetFiles( kits, "kit9.9.8*" ) );
+				Assert.True( latest_version.load_setup_kit( url + "kit", "kit9.9.9.msi" ) );
+				Assert.Equal( 3, new FileInfo( kits + "kit9.9.9.msi" ).Length );
 			}
 			finally
 			{
 				server.Close();
-				File.Delete( kits + "photawe9.9.9.msi" );
+				File.Delete( kits + "kit9.9.9.msi" );
 			}
 		}
 

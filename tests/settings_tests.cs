@@ -62,26 +62,6 @@ namespace tests
 		}
 
 		[Fact]
-		public void run_at_startup_registers_a_login_start_only_while_on()
-		{
-			var run = new common.util.registry_string( "HKCU/Software/Microsoft/Windows/CurrentVersion/Run/phot-awe" );
-			var old = sett.inst.auto_run_at_startup;
-			try
-			{
-				sett.inst.auto_run_at_startup = true;
-				common.util.common_util.apply_run_at_startup();
-				Assert.EndsWith( "\" startup", run.get() );
-				sett.inst.auto_run_at_startup = false;
-				common.util.common_util.apply_run_at_startup();
-				Assert.Equal( "", run.get() );
-			}
-			finally
-			{
-				sett.inst.auto_run_at_startup = old;
-			}
-		}
-
-		[Fact]
 		public void a_device_folder_is_a_known_device_edited_through_a_copy_and_kept_between_runs()
 		{
 			// the devices folder is shared with the folder tests: the test takes its folders away again

@@ -280,7 +280,6 @@ namespace brinorix
 				}
 
 				main_window_ = new MainWindow();
-				common_util.apply_run_at_startup();
 				Task.Run( () => mixpanel.send_start_stats( run_type ) );
 
 				//set theme:

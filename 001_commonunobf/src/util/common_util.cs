@@ -157,24 +157,6 @@ namespace common.util
 
 		public static bool auto_update_to_newest_version => sett.inst.auto_update_to_newest_version;
 
-		// "Run at startup": Windows starts this exe at login with "startup" (app.xaml.cs) while the
-		// setting is on.
-		public static void apply_run_at_startup()
-		{
-			try
-			{
-				using( var run = Microsoft.Win32.Registry.CurrentUser.CreateSubKey( @"Software\Microsoft\Windows\CurrentVersion\Run" ) )
-					if( sett.inst.auto_run_at_startup )
-						run.SetValue( "phot-awe", "\"" + ( Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly() ).Location + "\" startup" );
-					else
-						run.DeleteValue( "phot-awe", false );
-			}
-			catch( Exception e )
-			{
-				logger.Error( "can't set run at startup: " + e.Message );
-			}
-		}
-
 		public static bool is_debug
 		{
 			get

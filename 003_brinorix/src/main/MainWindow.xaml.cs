@@ -149,9 +149,6 @@ namespace brinorix.main
 				case nameof( sett.left_pane ):
 					update_left_pane();
 					break;
-				case nameof( sett.auto_run_at_startup ):
-					common_util.apply_run_at_startup();
-					break;
 			}
 		}
 
