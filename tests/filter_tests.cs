@@ -97,8 +97,7 @@ namespace tests
 			window.set_filter( filter_ );
 			window.tags_filter_string = "#beach rating:8";
 			window.apply();
-			Assert.Equal( 8, filter_.raw_filter.rating_min );
-			Assert.Equal( "#beach", filter_.raw_filter.tags_filter_string );
+			Assert.Equal( "#beach rating:8 important:yes", filter_.raw_filter.friendly_filter_string );
 			Assert.True( filter_.raw_filter.show_only_important );
 			Assert.True( filter_.raw_filter.only_selection );
 		}

@@ -177,6 +177,11 @@ namespace common.filter
 			}
 		}
 
+		/// <summary>
+		/// The criteria written back in their own form (a typed text's repeated or overridden criteria gone).
+		/// </summary>
+		public string formatted_filter_string => format();
+
 		private static string yes_no( bool? b ) => b == true ? "yes" : "no";
 
 		internal static string quote( string s ) => s.Contains( " " ) ? "\"" + s + "\"" : s;

@@ -112,8 +112,9 @@ namespace brinorix.filter_ui
       // The typed text is read after the other criteria, so criteria typed in the box win.
       var typed = filter_.tags_filter_string;
       filter_.tags_filter_string = "";
+      filter_.friendly_filter_string = (filter_.friendly_filter_string + " " + typed).Trim();
       applied_filter_.raw_filter.copy_from(filter_);
-      applied_filter_.raw_filter.friendly_filter_string = (filter_.friendly_filter_string + " " + typed).Trim();
+      applied_filter_.raw_filter.friendly_filter_string = filter_.formatted_filter_string;
       // Must come after copy_from, so that folders are filtered with the new criteria.
       applied_filter_.reapply_to_all_folders();
     }
