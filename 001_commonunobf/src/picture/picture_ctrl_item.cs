@@ -140,14 +140,7 @@ namespace common.picture
 		public int rating => extra_?.rating ?? 0;
 
 		// a thumbnail of the picture (the export strip's): its small copy once made, else the picture
-		public string thumb_max_width_height_240
-		{
-			get
-			{
-				var small = extra_ == null ? null : process.all_processes_dispatcher.small_pic_file( extra_.full_name );
-				return small != null && System.IO.File.Exists( small ) ? small : extra_?.full_name;
-			}
-		}
+		public string thumb_max_width_height_240 => extra_ == null ? null : process.all_processes_dispatcher.small_or_full_pic_file( extra_.full_name );
 
 		public void set_rating_and_favorite( int rating, bool auto_favorite )
 		{

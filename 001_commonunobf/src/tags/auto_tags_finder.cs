@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Reflection;
 using common.picture.process;
 using common.util;
@@ -23,8 +22,7 @@ namespace common.tags
 				return -1;
 			try
 			{
-				var small = all_processes_dispatcher.small_pic_file( full_name );
-				var found = recognition_client.analyze( small != null && File.Exists( small ) ? small : full_name );
+				var found = recognition_client.analyze( all_processes_dispatcher.small_or_full_pic_file( full_name ) );
 				used_tags.inst.set_auto_tags( full_name, found.keywords );
 				return found.rating;
 			}

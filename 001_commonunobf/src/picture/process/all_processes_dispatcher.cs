@@ -60,6 +60,13 @@ namespace common.picture.process
 			return guid != null ? picture_dirs.inst.local_dir + @"small_pics\" + guid + ".jpg" : null;
 		}
 
+		// the small copy once made, else the picture itself
+		public static string small_or_full_pic_file( string full_name )
+		{
+			var small = small_pic_file( full_name );
+			return small != null && File.Exists( small ) ? small : full_name;
+		}
+
 		public bool is_updating_file_cache()
 		{
 			lock( this ) return updating_cache_;
