@@ -338,8 +338,7 @@ namespace brinorix.toolbar
 		private void unpin_OnMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e) {
 			sett.inst.features.add(feature_type.unpin_photos);
 			positioner_.unpin_all();
-			// none left, also of the pictures the list does not show
-			(DataContext as toolbar_view_model).selection_badge = null;
+			(DataContext as toolbar_view_model).update_selection_badge();
 		}
 
 		private void beta_click(Object sender, System.Windows.RoutedEventArgs e) {

@@ -100,7 +100,7 @@ namespace brinorix.toolbar
 			positioner.PropertyChanged += positioner_property_changed;
 			positioner.filter.PropertyChanged += Filter_on_property_changed;
 			// the pins kept from the last run
-			Filter_on_property_changed( this, new PropertyChangedEventArgs( nameof( picture_ctrl_item.is_pinned ) ) );
+			update_selection_badge();
 
 			success.inst.PropertyChanged += success_notify_on_property_changed;
 			estimate_view_model.inst.PropertyChanged += estimator_on_property_changed;
@@ -147,10 +147,14 @@ namespace brinorix.toolbar
 		private void Filter_on_property_changed( object sender, PropertyChangedEventArgs e )
 		{
 			if( e.PropertyName == nameof( picture_ctrl_item.is_pinned ) )
-			{
-				var pinned = picture_settings.inst.pinned_count();
-				selection_badge = pinned > 0 ? pinned.ToString() : null;
-			}
+				update_selection_badge();
+		}
+
+		// the number of pinned pictures, also of those the list does not show (no badge at 0)
+		public void update_selection_badge()
+		{
+			var pinned = picture_settings.inst.pinned_count();
+			selection_badge = pinned > 0 ? pinned.ToString() : null;
 		}
 
 		private void positioner_property_changed( object sender, PropertyChangedEventArgs e )
