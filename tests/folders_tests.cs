@@ -232,7 +232,7 @@ namespace tests
 			var filter = new applied_filter( Dispatcher.CurrentDispatcher ) { root = photos };
 			filter.raw_filter.friendly_filter_string = "y";
 			var model = new albums_view_model();
-			model.update_counts( filter );
+			model.update_counts( filter.filtered_ctrl_items.Count, filter.all_item_count );
 			Assert.Equal( new[] { "Current Folder View (1)", "Current Folder View Unfiltered (2)" }, model.albums.Take( 2 ).Select( a => a.name ) );
 
 			filter.raw_filter.clear();

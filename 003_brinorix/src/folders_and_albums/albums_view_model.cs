@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using common.album;
-using common.filter;
 using MaterialDesignThemes.Wpf;
 using brinorix.Annotations;
 using brinorix.picture;
@@ -77,6 +76,8 @@ namespace brinorix.folders_and_albums
         private void on_album_selected()
         {
             on_go_to_album_view();
+            if (selected_album_index_ < 0)
+                return;
             // positioner_ has to be set through set_positioner before any selection change reaches
             // here.
             virtual_album a = albums[selected_album_index_];
@@ -93,20 +94,21 @@ namespace brinorix.folders_and_albums
             positioner_ = positioner;
             positioner_.PropertyChanged += (s, a) => {
                 if (a.PropertyName == nameof(picture_list_positioner.reapply_filter_and_sort_complete))
-                    update_counts(positioner_.filter);
+                    update_counts(positioner_.pics.Count, positioner_.filter.all_item_count);
             };
         }
 
         /// <summary>
-        /// After a pass of a folder view (not an album's), the entry shown counts its pictures and the
-        /// unfiltered entry all the pictures of the checked folders.
+        /// After a pass of a folder view (not an album's), the entry shown counts the pictures the list
+        /// shows and the unfiltered entry all the pictures of the checked folders. With no entry
+        /// selected nothing is counted.
         /// </summary>
-        public void update_counts(applied_filter filter)
+        public void update_counts(int shown_count, int all_count)
         {
-            if (selected_album_index_ >= 2)
+            if (selected_album_index_ < 0 || selected_album_index_ >= 2)
                 return;
-            albums_[selected_album_index_].count = filter.filtered_ctrl_items.Count;
-            albums_[1].count = filter.all_item_count;
+            albums_[selected_album_index_].count = shown_count;
+            albums_[1].count = all_count;
         }
 
         /// <summary>
