@@ -213,13 +213,19 @@ namespace tests
 		{
 			make_tree();
 			search_and_wait( folder( "root" ), new search_info() );
+			var photos = my_photos();
+			var root = photos.children.Single();
+			root.is_checked = true;
+			root.check_descendants();
 			var to = Path.Combine( folder( @"root/b" ), "a" );
 			Directory.Move( folder( @"root/a" ), to );
 			search_and_wait( Path.Combine( dir_, @"root/a" ), new search_info { add = add_search_type.add_repl } );
 			search_and_wait( to, new search_info { add = add_search_type.add_repl } );
-			var root = my_photos().children.Single();
+			update( photos );
 			Assert.Equal( new[] { "b", "c" }, names( root ) );
 			Assert.Equal( 2, root.find_by_folder_name( to ).pictures_count );
+			// found under a checked folder, it is checked
+			Assert.True( root.find_by_folder_name( to ).is_checked );
 		}
 
 		[Fact]

@@ -65,7 +65,12 @@ namespace common.folders
 				var pf = children[i];
 				var child = old.FirstOrDefault( o => pf.is_folder( o.full_name ) );
 				if ( child == null )
+				{
 					child = n.add_child( new observable_folder_node( pf.full_name, false ) );
+					// a folder found under a checked folder is checked, as checking gives its subfolders
+					if ( n.is_checked )
+						child.check_descendants();
+				}
 				int idx = n.children.IndexOf( child );
 				if ( idx != i && i < n.children.Count )
 					n.children.Move( idx, i );
