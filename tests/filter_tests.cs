@@ -100,6 +100,16 @@ namespace tests
 			Assert.Equal( "#beach rating:8 important:yes", filter_.raw_filter.friendly_filter_string );
 			Assert.True( filter_.raw_filter.show_only_important );
 			Assert.True( filter_.raw_filter.only_selection );
+
+			// several dates stay as they are when no date is edited; a typed date replaces them
+			shown( "date:2019-12-24 date:2020-07-01" );
+			window.set_filter( filter_ );
+			window.apply();
+			Assert.Equal( "date:2019-12-24 date:2020-07-01", filter_.raw_filter.friendly_filter_string );
+			window.set_filter( filter_ );
+			window.tags_filter_string = "date:2021";
+			window.apply();
+			Assert.Equal( "date:2021-01-01..2021-12-31", filter_.raw_filter.friendly_filter_string );
 		}
 
 		[Fact]

@@ -124,9 +124,7 @@ namespace common.filter
 			only_heart_ = other.only_heart_;
 			only_selection_ = other.only_selection_;
 			show_hidden_files_ = other.show_hidden_files_;
-			min_date_time_ = other.min_date_time_;
-			max_date_time_ = other.max_date_time_;
-			date_ranges_ = other.date_ranges_.ToList();
+			copy_dates_from( other );
 			file_size_ = other.file_size_;
 			picture_size_ = other.picture_size_;
 			show_only_important_ = other.show_only_important_;
@@ -135,6 +133,18 @@ namespace common.filter
 			force_guids_ = new HashSet<string>( other.force_guids_ );
 			ignored_ = other.ignored_.ToList();
 			friendly_text_ = other.friendly_text_;
+			needs_reapply = true;
+		}
+
+		/// <summary>
+		/// The date criteria of other, several dates as they are.
+		/// </summary>
+		public void copy_dates_from( filter other )
+		{
+			min_date_time_ = other.min_date_time_;
+			max_date_time_ = other.max_date_time_;
+			date_ranges_ = other.date_ranges_.ToList();
+			friendly_text_ = null;
 			needs_reapply = true;
 		}
 

@@ -35,6 +35,7 @@ namespace brinorix.filter_ui
         min_date_time = default_min_;
       if (max_date_time > default_max_)
         max_date_time = default_max_;
+      (shown_min_, shown_max_) = (min_date_time, max_date_time);
       tags_filter_string  = raw.tags_filter_string;
       has_tags_index      = bool_to_int(raw.has_tags);
       notes               = raw.comments;
@@ -68,6 +69,8 @@ namespace brinorix.filter_ui
     private bool needs_reapply_ = false;
     private DateTime default_min_ = DateTime.MinValue;
     private DateTime default_max_ = DateTime.MaxValue;
+    // the dates set_filter showed: apply() leaves the filter's dates alone while they are unchanged
+    private DateTime shown_min_, shown_max_;
     private IReadOnlyList<string> autocomplete_tags_ = new List<string>();
 
     /// <summary>
@@ -103,14 +106,22 @@ namespace brinorix.filter_ui
     /// Commits the working copy and re-filters every folder. A date bound at or beyond the picture
     /// span is stored as MinValue/MaxValue. This keeps the saved filter from pinning the range to
     /// the pictures present now.
+    /// Dates not edited stay as they were (several date: criteria too); a date: typed in the box
+    /// replaces them.
     /// </summary>
     public void apply() {
+      bool dates_edited = min_date_time != shown_min_ || max_date_time != shown_max_;
       if (filter_.min_date_time <= default_min_)
         filter_.min_date_time = DateTime.MinValue;
       if (filter_.max_date_time >= default_max_)
         filter_.max_date_time = DateTime.MaxValue;
       // The typed text is read after the other criteria, so criteria typed in the box win.
       var typed = filter_.tags_filter_string;
+      var typed_filter = new filter { friendly_filter_string = typed };
+      if (typed_filter.min_date_time != DateTime.MinValue || typed_filter.max_date_time != DateTime.MaxValue)
+        filter_.copy_dates_from(new filter());
+      else if (!dates_edited)
+        filter_.copy_dates_from(applied_filter_.raw_filter);
       filter_.tags_filter_string = "";
       filter_.friendly_filter_string = (filter_.friendly_filter_string + " " + typed).Trim();
       applied_filter_.raw_filter.copy_from(filter_);
