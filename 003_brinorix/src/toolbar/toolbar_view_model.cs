@@ -166,6 +166,11 @@ namespace brinorix.toolbar
 					// the filter actually applied, not the one being edited.
 					has_any_filter = !positioner_.filter.raw_filter.matches_everything();
 					filter_tooltip = positioner_.filter.tooltip();
+					// the status row's check boxes follow the filter applied, however it was set (no feature use)
+					show_important_only_ = positioner_.filter.raw_filter.show_only_important;
+					show_pinned_only_ = positioner_.filter.raw_filter.only_pinned;
+					on_property_changed( nameof( show_important_only ) );
+					on_property_changed( nameof( show_pinned_only ) );
 					update_top_0_image_sources();
 					break;
 
