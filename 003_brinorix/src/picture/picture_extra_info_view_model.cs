@@ -360,6 +360,8 @@ namespace brinorix.picture
 
 		internal void save_comments()
 		{
+			// Esc goes back to the comment saved last
+			initial_comments_ = comments;
 			positioner_.needs_keyboard_focus = true;
 		}
 
