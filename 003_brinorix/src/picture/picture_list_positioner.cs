@@ -2731,9 +2731,11 @@ namespace brinorix.picture
       {
         p.set_rating_and_favorite(rating, auto_album_worthy);
       }
-      // the details pane and the main picture show the new rating
-      extra_model_.resync();
+      resync_extra_info();
     }
+
+    // the details pane and the main picture show the new rating
+    internal void resync_extra_info() => extra_model_.resync();
 
     /// <summary>
     /// Status messages are suppressed until the first full cache save. The indexing snackbar owns

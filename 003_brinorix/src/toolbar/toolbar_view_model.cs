@@ -1088,6 +1088,7 @@ namespace brinorix.toolbar
 						sel[ i ].set_rating_and_favorite( ratings[ i ], positioner_.auto_album_worthy );
 						sel[ i ].auto_tags = used_tags.inst.get_auto_tags_for_single_file( sel[ i ].extra.full_name );
 					}
+					positioner_.resync_extra_info();
 
 					var done = ratings.Count( r => r >= 0 );
 					success.inst.notify_msg = done == sel.Count ? "Rated and tagged " + done + " photos" : "Rated and tagged " + done + " of " + sel.Count + " photos (image recognition is not available for the others)";
