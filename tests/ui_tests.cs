@@ -148,19 +148,21 @@ namespace tests
 			cache_picture( root, "c.jpg", "g3", 48.8530, 2.3499 );
 			cache_picture( root, "d.jpg", "g4", 41.9022, 12.4539 );
 			cache_picture( elsewhere, "e.jpg", "g5", tower.latitude, tower.longitude );
+			// a folder on a network share
+			cache_picture( @"\\server\share", "f.jpg", "g6", 41.9022, 12.4539 );
 
 			var map = new world_map_data();
 			List<string> viewed = null;
 			map.view_in_photawe = g => viewed = g;
-			map.load( new[] { root } );
-			Assert.Equal( 4, map.pic_count );
+			map.load( new[] { root, @"\\server\share" } );
+			Assert.Equal( 5, map.pic_count );
 
 			var size = new Size( 640, 480 );
 			var expected_points = new Dictionary<gps_coordinate, int>
 			{
 				[ tower ] = 2,
 				[ new gps_coordinate { latitude = 48.8530, longitude = 2.3499 } ] = 1,
-				[ new gps_coordinate { latitude = 41.9022, longitude = 12.4539 } ] = 1,
+				[ new gps_coordinate { latitude = 41.9022, longitude = 12.4539 } ] = 2,
 			};
 			Func<IReadOnlyList<spot>, List<string>> groups = spots => spots
 				.Select( s => string.Join( ";", s.points.Keys.Select( p => p.latitude + "," + p.longitude ).OrderBy( p => p ) ) )

@@ -43,8 +43,8 @@ namespace common_ui.maps
 		/// </summary>
 		public void load( IEnumerable<string> folders )
 		{
-			// cache keys are lower-case with backslashes
-			var roots = folders.Select( f => picture_folder_node.norm( f ) + "\\" ).Distinct().ToList();
+			// cache keys are lower-case with backslashes, a doubled one collapsed (as on a network share)
+			var roots = folders.Select( f => picture_folder_node.norm( f ).Replace( "\\\\", "\\" ) + "\\" ).Distinct().ToList();
 			var guids = new Dictionary<gps_coordinate, List<string>>();
 			foreach( var file in picture_cache_collection.inst.cached_files_with_location() )
 			{
