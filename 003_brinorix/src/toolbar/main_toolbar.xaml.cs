@@ -341,6 +341,13 @@ namespace brinorix.toolbar
 			(DataContext as toolbar_view_model).update_selection_badge();
 		}
 
+		// pins the selected photos for later; the filter raises each pin, which updates the badge
+		private void pin_click(object sender, System.Windows.RoutedEventArgs e) {
+			sett.inst.features.add(feature_type.z13_use_pin);
+			foreach (var i in positioner_.get_sel_indexes())
+				positioner_.pics[i].is_pinned = true;
+		}
+
 		private void beta_click(Object sender, System.Windows.RoutedEventArgs e) {
 			survey_util.show_survey();
 		}
