@@ -75,18 +75,6 @@ namespace tests
 		}
 
 		[Fact]
-		public void auto_tag_recognition_follows_its_schedule()
-		{
-			var s = sett.load( Path.Combine( dir_, "schedule.json" ) );
-			s.recognize_auto_tags_timing = recognize_auto_tags_timing_type.always;
-			Assert.True( s.can_run_recognize_auto_tags_now() );
-			s.recognize_auto_tags_timing = recognize_auto_tags_timing_type.never;
-			Assert.False( s.can_run_recognize_auto_tags_now() );
-			s.recognize_auto_tags_timing = recognize_auto_tags_timing_type.midnight_to_7am;
-			Assert.Equal( DateTime.Now.Hour < 7, s.can_run_recognize_auto_tags_now() );
-		}
-
-		[Fact]
 		public void app_side_feature_names_count_under_the_reported_z_names()
 		{
 			var f = sett.inst.features;

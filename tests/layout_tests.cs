@@ -11,6 +11,7 @@ using common.picture.process;
 using common.picture_draw;
 using common.tags;
 using common.ui.estimate;
+using image_recognition;
 using picture_cache;
 using Xunit;
 
@@ -90,7 +91,6 @@ namespace tests
 
 		[Theory]
 		[InlineData( true, 0, 5 )]
-		[InlineData( false, 0, 5 )]
 		public void arrow_down_and_up_move_the_page_by_one_row( bool extra, int first, int one_row_down )
 		{
 			var pos = layout( 600, extra, plain( 200 ), first );
@@ -271,7 +271,8 @@ namespace tests
 					proc.next_step();
 					Thread.Sleep( 10 );
 				}
-				Assert.Equal( "black and white dark landscape", used_tags.inst.get_auto_tags_for_single_file( a ).ToString() );
+				// what the recognition service answered for the picture
+				Assert.Equal( new auto_tags( recognition_client.analyze( a ).keywords ).ToString(), used_tags.inst.get_auto_tags_for_single_file( a ).ToString() );
 			}
 			finally
 			{

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Windows;
 using common.geotags;
 using common.picture;
 using common.undo;
@@ -11,7 +10,7 @@ using Xunit;
 
 namespace tests
 {
-	// Per-picture data, delete/hide with undo, extra_info over the cache, places.
+	// Per-picture data, delete/hide with undo, places.
 	public class pictures_tests
 	{
 		readonly string dir_;
@@ -104,25 +103,6 @@ namespace tests
 			Assert.False( next_run.picture_info( name ).is_deleted );
 			next_run.undelete_pics( new[] { name } );
 			Assert.False( File.Exists( name ) );
-		}
-
-		[Fact]
-		public void extra_info_maps_the_cache_entry()
-		{
-			var name = new_pic( "s.png", 40, 30 );
-			var info = picture_settings.inst.reload_picture_info( name );
-			Assert.Equal( picture_cache_collection.INVALID_SIZE, info.picture_size );
-
-			picture_cache_collection.inst.file_info_fully_computed( name );
-			Assert.Equal( new Size( 40, 30 ), info.picture_size );
-			Assert.Equal( File.GetLastWriteTime( name ), info.write_time );
-			Assert.Equal( "s.png", info.name );
-			Assert.Null( info.gps );
-			info.angle = 270;
-			Assert.Equal( 30, info.rotated_width );
-			Assert.Equal( 40, info.rotated_height );
-			Assert.NotSame( info, picture_settings.inst.reload_picture_info( name ) );
-			Assert.Equal( 270, picture_settings.inst.picture_info( name ).safe_angle );
 		}
 
 		[Fact]

@@ -138,7 +138,7 @@ namespace tests
 		}
 
 		[Fact]
-		public void world_map_spots_are_the_location_manager_groups_and_a_spot_views_its_pictures()
+		public void world_map_spots_group_the_located_pictures_and_a_spot_views_its_pictures()
 		{
 			var root = test_env.new_folder( "map" );
 			var elsewhere = test_env.new_folder( "not_on_map" );
@@ -158,27 +158,16 @@ namespace tests
 			Assert.Equal( 5, map.pic_count );
 
 			var size = new Size( 640, 480 );
-			var expected_points = new Dictionary<gps_coordinate, int>
-			{
-				[ tower ] = 2,
-				[ new gps_coordinate { latitude = 48.8530, longitude = 2.3499 } ] = 1,
-				[ new gps_coordinate { latitude = 41.9022, longitude = 12.4539 } ] = 2,
-			};
 			Func<IReadOnlyList<spot>, List<string>> groups = spots => spots
 				.Select( s => string.Join( ";", s.points.Keys.Select( p => p.latitude + "," + p.longitude ).OrderBy( p => p ) ) )
 				.OrderBy( s => s ).ToList();
-			foreach( var at in new Action[] { () => map.show_all( size ), () => map.go_to_location( tower ) } )
-			{
-				at();
-				var expected = new location_manager { points = expected_points }.get_spots_around_location( map.middle,
-					gps_util.get_spot_radius_meters( map.zoom, size ),
-					map.zoom <= gps_util.MIN_ZOOM ? long.MaxValue : gps_util.get_radius_meters( map.zoom, size ) );
-				Assert.Equal( groups( expected ), groups( map.spots( size ) ) );
-			}
-			// all of them on the whole map; close up at the tower, Rome is off the map
+			map.show_all( size );
+			Assert.Equal( new[] { "41.9022,12.4539", "48.853,2.3499;48.8584,2.2945" }, groups( map.spots( size ) ) );
+			// close up at the tower, the other places are off the map
+			map.go_to_location( tower );
 			Assert.Equal( world_map_data.LOCATION_ZOOM, map.zoom );
 			var near = map.spots( size );
-			Assert.DoesNotContain( near, s => s.points.Keys.Any( p => p.latitude < 42 ) );
+			Assert.Equal( new[] { "48.8584,2.2945" }, groups( near ) );
 
 			map.select( near.Single( s => s.points.ContainsKey( tower ) ) );
 			Assert.Equal( new[] { g1, g2 }, viewed.OrderBy( g => g ) );
