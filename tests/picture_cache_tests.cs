@@ -98,7 +98,7 @@ namespace tests
 		[Fact]
 		public void ratio_and_minimum_size_rules_decide_validity()
 		{
-			// a wide JPEG and a small PNG, neither with GPS, must not keep the 1600x900 placeholder (Equals mend)
+			// a wide JPEG and a small PNG, neither with GPS, must not keep the 1600x900 placeholder
 			var good = png( "good.png", 640, 480 );
 			var wide = jpeg( "wide.jpg", 4000, 150, false );
 			var small = png( "small.png", 170, 400 );
@@ -122,7 +122,7 @@ namespace tests
 			var p = png( "f.png", 500, 400 );
 			cache_.file_info_fully_computed( j );
 			cache_.file_info_fully_computed( p );
-			// force_save with a path spelt otherwise lands under file_info's key (force_save mend)
+			// force_save with a path spelt otherwise lands under file_info's key
 			var other = Path.Combine( dir_, "G.PNG" ).Replace( "/", "\\" );
 			cache_.force_save( other, cache_.file_info( p ) );
 			cache_.save_sync();

@@ -295,7 +295,7 @@ namespace picture_cache
 		public void force_save(string full_name, picture_cacheable_info pic)
 		{
 			bool do_save = true;
-			// Mended: stored under the name as given, which file_info (normalized key) never found.
+			// Stored under the normalized name, the key file_info reads.
 			set (normalize_file_name (full_name), pic, do_save);
 		}
 

@@ -25,8 +25,8 @@ namespace picture_cache
 
 
         /// <summary>
-        /// Mended: two infos without GPS location used to be equal whatever their other fields held,
-        /// so set() kept the 1600x900 placeholder; the other fields are now compared in that case too.
+        /// When either info has no GPS location, the other fields are compared, so set() replaces the
+        /// 1600x900 placeholder with the computed info.
         /// </summary>
         protected bool Equals(picture_cacheable_info other)
         {

@@ -1,5 +1,5 @@
 using common;
-using global_sett = common.global_sett; // mended: global_sett.* did not resolve with only `using common;`
+using global_sett = common.global_sett;
 using System.Windows;
 using System.Windows.Controls;
 

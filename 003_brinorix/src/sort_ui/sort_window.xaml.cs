@@ -120,7 +120,6 @@ namespace brinorix.sort_ui
 
                 // Each sort type gets its own icon. A type not listed here, such as other, keeps
                 // the icon it had before.
-                // Named kinds replace numeric casts that depended on one icon-package version's enum order.
                 switch (type_of_sort_)
                 {
                     case sort_type.type_of_sort.size:
