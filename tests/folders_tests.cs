@@ -200,12 +200,15 @@ namespace tests
 			Assert.False( a.is_ignored );
 			Assert.Equal( 3, selected() );
 
-			// a checked shortcut stands for its folder (and subfolders); one folder at a time, it is the only one
+			// a checked shortcut stands for its folder (and subfolders); one folder at a time, it is the only one,
+			// and an album is made of the files it shows, not of the checked folders
+			Assert.True( filter.is_folders_only() );
 			photos.select_multi_folders = false;
 			var link = photos.root.add_child_dummy( "My Shortcuts" ).add_child_link( c.full_name );
 			link.is_checked = true;
 			Assert.False( a.is_checked );
 			Assert.Equal( 1, selected() );
+			Assert.False( filter.is_folders_only() );
 		}
 
 		[Fact]

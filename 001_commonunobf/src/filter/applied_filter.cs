@@ -355,11 +355,14 @@ namespace common.filter
 		}
 
 		/// <summary>
-		/// The filter takes whole folders: nothing is filtered out of the checked folders.
+		/// The filter takes whole folders: nothing is filtered out of the checked folders, and no
+		/// checked link (My Shortcuts, My Devices) stands for folders that are not checked themselves.
 		/// </summary>
 		public bool is_folders_only()
 		{
-			return raw_.matches_everything() && ( raw_.show_hidden_files == null || hidden_count_ == 0 );
+			bool linked = false;
+			root_?.root.walk( l => linked |= l.is_link && l.is_checked );
+			return !linked && raw_.matches_everything() && ( raw_.show_hidden_files == null || hidden_count_ == 0 );
 		}
 
 		public string tooltip()
