@@ -215,9 +215,17 @@ namespace tests
 		public void moved_folder_leaves_its_old_place_in_the_tree_and_joins_the_new_one()
 		{
 			make_tree();
-			search_and_wait( folder( "root" ), new search_info() );
+			// a checked, expanded top folder that the search of its parent puts under the parent keeps its state
+			search_and_wait( folder( @"root/a" ), new search_info() );
 			var photos = my_photos();
+			photos.children.Single().is_checked = photos.children.Single().is_expanded = true;
+			search_and_wait( folder( "root" ), new search_info() );
+			update( photos );
 			var root = photos.children.Single();
+			Assert.Equal( new[] { "a", "c" }, names( root ) );
+			Assert.True( root.children[0].is_checked && root.children[0].is_expanded );
+			Assert.False( root.children[1].is_checked );
+
 			root.is_checked = true;
 			root.check_descendants();
 			var to = Path.Combine( folder( @"root/b" ), "a" );

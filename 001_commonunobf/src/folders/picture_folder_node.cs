@@ -55,11 +55,17 @@ namespace common.folders
 		}
 
 		// makes n's folder children match this node's children, keeping the nodes (and their view state) of folders still there
-		public void update_observable_collection( observable_folder_node n )
+		public void update_observable_collection( observable_folder_node n ) => update_observable_collection( n, new Dictionary<string, observable_folder_node>() );
+
+		// removed: the nodes taken out of their place (with their subtrees) by id, so a folder that moves in the tree keeps its view state
+		private void update_observable_collection( observable_folder_node n, Dictionary<string, observable_folder_node> removed )
 		{
 			var old = n.children.Where( c => !c.is_link && !c.is_dummy ).ToList();
 			foreach ( var gone in old.Where( o => !children.Any( c => c.is_folder( o.full_name ) ) ) )
+			{
 				n.children.Remove( gone );
+				gone.walk( g => removed[g.unique_id] = g );
+			}
 			for ( int i = 0; i < children.Count; ++i )
 			{
 				var pf = children[i];
@@ -67,15 +73,17 @@ namespace common.folders
 				if ( child == null )
 				{
 					child = n.add_child( new observable_folder_node( pf.full_name, false ) );
-					// a folder found under a checked folder is checked, as checking gives its subfolders
-					if ( n.is_checked )
+					// a folder that moved in the tree keeps its view state; one found under a checked folder is checked, as checking gives its subfolders
+					if ( removed.TryGetValue( child.unique_id, out var was ) )
+						child.copy_properties_from( was );
+					else if ( n.is_checked )
 						child.check_descendants();
 				}
 				int idx = n.children.IndexOf( child );
 				if ( idx != i && i < n.children.Count )
 					n.children.Move( idx, i );
 				child.set_picture_folder( pf );
-				pf.update_observable_collection( child );
+				pf.update_observable_collection( child, removed );
 			}
 		}
 	}
