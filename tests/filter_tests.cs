@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows.Threading;
 using common.filter;
 using common.folders;
+using common.global_sett;
 using common.picture;
 using common.tags;
 using Xunit;
@@ -86,6 +87,17 @@ namespace tests
 			Assert.Equal( 4, filter_.filtered_ctrl_items.Count );
 			Assert.Equal( new DateTime( 2019, 12, 24 ), filter_.min_max_timewise_pic().min.Date );
 			Assert.Equal( new DateTime( 2021, 1, 10 ), filter_.min_max_timewise_pic().max.Date );
+
+			// a typed hidden: criterion lasts as long as its text; without one, and after clear, the setting decides
+			info( "city_night.jpg" ).is_hidden = true;
+			sett.inst.show_hidden_photos = false;
+			Assert.Equal( new[] { "city_night.jpg" }, shown( "hidden:only" ) );
+			Assert.Equal( 3, shown( "" ).Count );
+			sett.inst.show_hidden_photos = true;
+			Assert.Equal( 3, shown( "hidden:no" ).Count );
+			filter_.raw_filter.clear();
+			Assert.Equal( 4, filter_.filtered_ctrl_items.Count );
+			sett.inst.show_hidden_photos = false;
 		}
 
 		[Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using common.global_sett;
 using common.picture;
 using common.tags;
 
@@ -150,14 +151,16 @@ namespace common.filter
 
 		/// <summary>
 		/// Back to matching everything. Leaving out hidden pictures is a setting (sett.show_hidden_photos),
-		/// so that stays; "hidden only" does not.
+		/// so they are left in or out as it says.
 		/// </summary>
 		public void clear()
 		{
-			var hidden = show_hidden_files_ == false ? (bool?) false : null;
 			copy_from( new filter() );
-			show_hidden_files_ = hidden;
+			show_hidden_files_ = hidden_by_setting;
 		}
+
+		// hidden pictures left in (null) or out (false), as sett.show_hidden_photos says
+		private static bool? hidden_by_setting => sett.inst.show_hidden_photos ? null : (bool?) false;
 
 		/// <summary>
 		/// No criterion restricts (leaving out hidden pictures, a setting, does not count).
@@ -211,9 +214,11 @@ namespace common.filter
 				parts.Add( "rating:" + rating_min_ + ( rating_max_ < MAX_RATING ? "-" + rating_max_ : "" ) );
 			if( only_heart_ != null )
 				parts.Add( "heart:" + yes_no( only_heart_ ) );
-			// leaving hidden pictures out or not is a setting, shown only as "hidden only"
+			// leaving hidden pictures out or not is a setting, shown only as "hidden only" or as leaving them out against it
 			if( show_hidden_files_ == true )
 				parts.Add( "hidden:only" );
+			else if( show_hidden_files_ == false && hidden_by_setting == null )
+				parts.Add( "hidden:no" );
 			string d( DateTime t ) => t.ToString( "yyyy-MM-dd", CultureInfo.InvariantCulture );
 			string date( DateTime min, DateTime max ) => "date:" + ( min.Date == max.Date ? d( min )
 				: ( min != DateTime.MinValue ? d( min ) : "" ) + ".." + ( max != DateTime.MaxValue ? d( max ) : "" ) );
@@ -235,7 +240,7 @@ namespace common.filter
 
 		private void parse( string text )
 		{
-			var clean = new filter { show_hidden_files_ = show_hidden_files_ };
+			var clean = new filter { show_hidden_files_ = hidden_by_setting };
 			var words = new List<string>();
 			foreach( var t in new tags_string( text ).tags )
 			{
