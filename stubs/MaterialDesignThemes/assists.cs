@@ -33,13 +33,19 @@ namespace MaterialDesignThemes.Wpf
 		public static bool GetClearTextButton( DependencyObject element ) { return (bool)element.GetValue( ClearTextButtonProperty ); }
 		public static void SetClearTextButton( DependencyObject element, bool value ) { element.SetValue( ClearTextButtonProperty, value ); }
 
-		// the clear button of the MaterialDesignTextBox template sends this to its TextBox
+		// the clear button of the MaterialDesignTextBox template sends this to its TextBox, which takes the
+		// focus (as typing would), empties and pushes its Text binding, whatever the binding's trigger
 		public static readonly RoutedCommand clear_text = new RoutedCommand( "clear_text", typeof( TextFieldAssist ) );
 
 		static TextFieldAssist()
 		{
-			CommandManager.RegisterClassCommandBinding( typeof( TextBox ),
-				new CommandBinding( clear_text, ( s, e ) => ( (TextBox)s ).Clear() ) );
+			CommandManager.RegisterClassCommandBinding( typeof( TextBox ), new CommandBinding( clear_text, ( s, e ) =>
+			{
+				var box = (TextBox)s;
+				box.Focus();
+				box.Clear();
+				box.GetBindingExpression( TextBox.TextProperty )?.UpdateSource();
+			} ) );
 		}
 	}
 }
