@@ -413,15 +413,15 @@ namespace brinorix.sort_ui
         public ObservableCollection<sort_item> items => items_;
 
         /// <summary>
-        /// Recomputes, for every row from index 1 onward, where it may move up or down. A row can
-        /// move only past the nearest checked row on each side. Row 0 is never updated.
+        /// Recomputes, for every row, where it may move up or down. A row can move only past the
+        /// nearest checked row on each side.
         /// </summary>
         public void update_move_up_down()
         {
             int idx = 0;
             // move_up_to_index is the index of the nearest checked row above, or 0 if there is
             // none.
-            for (int i = 1; i < items_.Count; i++)
+            for (int i = 0; i < items_.Count; i++)
             {
                 var r = items_[i];
 
@@ -434,7 +434,7 @@ namespace brinorix.sort_ui
             idx = items_.Count - 1;
             // move_down_to_index is the index of the nearest checked row below, or the last index
             // if there is none.
-            for (int i = items_.Count - 1; i >= 1; i--)
+            for (int i = items_.Count - 1; i >= 0; i--)
             {
                 var r = items_[i];
 
@@ -458,7 +458,7 @@ namespace brinorix.sort_ui
                 items_[i].move_down_to_index = i;
             }
 
-            for (int i = 1; i < items_.Count; i++)
+            for (int i = 0; i < items_.Count; i++)
             {
                 var r = items_[i];
                 r.can_move_up = i > r.move_up_to_index;
