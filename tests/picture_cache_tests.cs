@@ -160,6 +160,11 @@ namespace tests
 
 			cache_.clear();
 			Assert.DoesNotContain( cache_.all_valid_files().Keys, k => k.StartsWith( key( dir_ ) ) );
+			// the emptied cache is what the next run loads
+			cache_.save_sync();
+			var next = (picture_cache_collection)Activator.CreateInstance( typeof( picture_cache_collection ), true );
+			next.init();
+			Assert.DoesNotContain( next.all_valid_files().Keys, k => k.StartsWith( key( dir_ ) ) );
 			Assert.False( cache_.file_info( changed ).full_info_computed );
 		}
 	}

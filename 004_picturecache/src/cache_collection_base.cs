@@ -387,8 +387,8 @@ namespace picture_cache
             }
 
             // Once the chain reaches max_single_cache_count caches, they are merged before saving.
-            // The merged result keeps the oldest cache's index, so its file replaces the oldest
-            // file on disk.
+            // The merged result keeps the newest cache's index; the older files are no longer in
+            // the chain and are deleted on the next load.
             if (caches_.count >= max_single_cache_count)
             {
                 to_single_cache();
@@ -453,6 +453,8 @@ namespace picture_cache
 
             cancel_update_sync();
             caches_.clear_and_add(new_cache(-1));
+            // The empty head is saved like any change, so the next load starts from it.
+            last_cache().needs_save = true;
             has_been_cleared = true;
 
         }
@@ -468,9 +470,10 @@ namespace picture_cache
         int working_;
 
         /// <summary>
-        /// Folds each cache into the next older one, from newest to oldest, so newer values end up
-        /// in the oldest cache. That cache becomes the root with parent -1, and a fresh head is
-        /// then forced on top.
+        /// Folds each cache into the next newer one, from oldest to newest. add_to_cache adds only
+        /// the names the newer cache lacks, so newer values win. The newest cache becomes the root
+        /// with parent -1 and is marked for saving, so its file starts the chain on the next load;
+        /// a fresh head is then forced on top.
         /// </summary>
         void to_single_cache()
         {
@@ -488,6 +491,7 @@ namespace picture_cache
 
                 single_cache<picture_type> j = list.Last();
                 j.parent_index = -1;
+                j.needs_save = true;
 
                 caches_.clear_and_add(j);
                 add_one_more_cache(true);
