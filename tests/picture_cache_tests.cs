@@ -2,8 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Windows;
 using picture_cache;
+using picture_cache.util;
 using Xunit;
 
 namespace tests
@@ -139,6 +141,39 @@ namespace tests
 			Assert.Equal( new Size( 500, 400 ), next.file_info( Path.Combine( dir_, "g.png" ) ).size );
 			Assert.Contains( key( j ), next.cached_files_with_location().Keys );
 			Assert.DoesNotContain( key( p ), next.cached_files_with_location().Keys );
+		}
+
+		[Fact]
+		public void cache_saves_run_one_at_a_time_and_again_after_one_failed()
+		{
+			int running = 0, most = 0, runs = 0;
+			var fail = true;
+			var save = new waitable_action( () =>
+			{
+				if( fail )
+				{
+					fail = false;
+					throw new IOException( "disk full" );
+				}
+				var now = Interlocked.Increment( ref running );
+				lock( this ) most = Math.Max( most, now );
+				Thread.Sleep( 50 );
+				Interlocked.Decrement( ref running );
+				Interlocked.Increment( ref runs );
+			}, "save" );
+			save.do_action_sync();
+			save.do_action_sync();
+			Assert.Equal( 1, runs );
+
+			// callers at the same moment share the running save
+			for( var round = 0; round < 10; round++ )
+			{
+				var start = new Barrier( 16 );
+				var callers = Enumerable.Range( 0, 16 ).Select( i => new Thread( () => { start.SignalAndWait(); save.do_action_sync(); } ) { IsBackground = true } ).ToList();
+				callers.ForEach( t => t.Start() );
+				Assert.All( callers, t => Assert.True( t.Join( 10000 ) ) );
+			}
+			Assert.Equal( 1, most );
 		}
 
 		[Fact]

@@ -33,12 +33,19 @@ namespace picture_cache.util
 				System.Threading.Thread.Sleep (25);
 			}
 			logger.Info ("action " + action_name_ + " " + action_index_);
-			action_ ();
-			logger.Info ("action " + action_name_ + " " + action_index_ + " - complete");
-			lock(this)
+			try
 			{
-				action_task_ = null;
-				++action_index_;
+				action_ ();
+				logger.Info ("action " + action_name_ + " " + action_index_ + " - complete");
+			}
+			finally
+			{
+				// Cleared also when the action throws, so the next call runs it again.
+				lock(this)
+				{
+					action_task_ = null;
+					++action_index_;
+				}
 			}
 		}
 
@@ -49,14 +56,15 @@ namespace picture_cache.util
 			{
 				task = action_task_;
 			}
-			// Checking and publishing are two separate locks, so two callers that both see null
-			// can each start a task.
+			// Checked again where the task is published, so of two callers that both saw null only
+			// one starts a task and the other waits on it.
 			if (task == null)
 			{
-				task = Task.Run (() => do_action ());
 				lock(this)
 				{
-					action_task_ = task;
+					if (action_task_ == null)
+						action_task_ = Task.Run (() => do_action ());
+					task = action_task_;
 				}
 			}
 			try
