@@ -105,12 +105,14 @@ namespace tests
 			var wide = jpeg( "wide.jpg", 4000, 150, false );
 			var small = png( "small.png", 170, 400 );
 			var nested = png( "sub/nested.png", 640, 480 );
-			foreach( var f in new[] { good, wide, small, nested } )
+			// beside the folder, its name starting with the folder's
+			var sibling = test_env.png( dir_ + "s.png", 640, 480 );
+			foreach( var f in new[] { good, wide, small, nested, sibling } )
 				cache_.file_info_fully_computed( f );
 			Assert.Equal( new Size( 4000, 150 ), cache_.file_info( wide ).size );
 
 			Assert.Equal( new[] { key( good ) }, cache_.cached_files_in_folder( dir_ ).Keys.ToArray() );
-			var valid = cache_.all_valid_files().Keys.Where( k => k.StartsWith( key( dir_ ) ) ).OrderBy( k => k );
+			var valid = cache_.all_valid_files().Keys.Where( k => k.StartsWith( key( dir_ ) + "\\" ) ).OrderBy( k => k );
 			Assert.Equal( new[] { key( good ), key( nested ) }, valid.ToArray() );
 			var by_folder = cache_.all_valid_files_by_locase_folder();
 			// grouped by the stored key's folder as the platform's Path reads it

@@ -76,8 +76,9 @@ namespace picture_cache
 		/// </summary>
 		private static string md5_hash(string msg)
 		{
-			MD5 md5 = new MD5CryptoServiceProvider ();
-			byte[] hash = md5.ComputeHash (Encoding.ASCII.GetBytes (msg));
+			byte[] hash;
+			using (MD5 md5 = new MD5CryptoServiceProvider ())
+				hash = md5.ComputeHash (Encoding.ASCII.GetBytes (msg));
 			StringBuilder sb = new StringBuilder ();
 			foreach(var b in hash)
 			{
@@ -327,9 +328,9 @@ namespace picture_cache
 			folder_name = normalize_folder_name (folder_name);
 			return all_matching_pics((s, p) =>
 				{
-					// For folder "c:\\a" this also matches "c:\\ab\\x.jpg", giving rel "b\\x.jpg",
-					// which the no-backslash check then rejects.
-					if (s.StartsWith (folder_name))
+					// The folder's name is followed by a backslash, so for folder "c:\\a" neither
+					// "c:\\ab\\x.jpg" nor the sibling "c:\\ab.jpg" matches.
+					if (s.StartsWith (folder_name + "\\"))
 					{
 						string rel = s.Substring (folder_name.Length + 1);
 						// Only direct children count; files in subfolders have a backslash left in
