@@ -136,11 +136,13 @@ namespace common.geotags
 
             if (!super_fast_fail)
             {
-                var max_lat = Math.Max(a.latitude, b.latitude);
+                var max_lat = Math.Max(Math.Abs(a.latitude), Math.Abs(b.latitude));
                 double long_meters_dist = Math.Abs(to_meters(a.longitude) - to_meters(b.longitude));
-                // A degree of longitude shrinks with cos(latitude). Scaling by the larger
-                // latitude's cosine gives the smaller span, so the check only rejects when even
-                // that span is too far.
+                // Across the 180th meridian the shorter way round counts.
+                long_meters_dist = Math.Min(long_meters_dist, to_meters(360) - long_meters_dist);
+                // A degree of longitude shrinks with cos(latitude). Scaling by the cosine of the
+                // latitude farther from the equator gives the smaller span, so the check only
+                // rejects when even that span is too far.
                 if (long_meters_dist > m)
                 {
                     long_meters_dist *= Math.Cos(max_lat * Math.PI / 180);
