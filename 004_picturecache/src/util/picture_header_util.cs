@@ -188,9 +188,9 @@ namespace picture_cache.util
 				byte marker = binaryReader.ReadByte();
 				short chunkLength = binaryReader.ReadLittleEndianInt16();
 
-				// SOF markers C0 to CF, excluding C4 and C5, carry the frame size: one precision
-				// byte, then height, then width.
-				if (marker >= 0xc0 && marker <= 0xcf && marker != 0xc4 && marker != 0xc5)
+				// SOF markers C0 to CF, excluding C4 (DHT), C8 (JPG) and CC (DAC), carry the frame
+				// size: one precision byte, then height, then width.
+				if (marker >= 0xc0 && marker <= 0xcf && marker != 0xc4 && marker != 0xc8 && marker != 0xcc)
 				{
 					binaryReader.ReadByte();
 
