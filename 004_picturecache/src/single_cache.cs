@@ -145,6 +145,11 @@ namespace picture_cache
 			catch (Exception ex)
 			{
 				logger.Fatal ("error while updating cache " + ex.Message);
+				// A cancel asked for this update must not abort the next one.
+				lock(this)
+				{
+					cancel_update_ = false;
+				}
 			}
 		}
 
