@@ -105,6 +105,7 @@ namespace tests
 			var run_index = new registry_int( "HKCU/Software/phot-awe/run-index" );
 			var had_key = Registry.CurrentUser.OpenSubKey( @"Software\phot-awe" ) != null;
 			var old_index = run_index.get();
+			var sent_at = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 			try
 			{
 				mixpanel.send_start_stats( "uninstall" );
@@ -130,6 +131,9 @@ namespace tests
 			Assert.Contains( "email=me@example.org", evt( "start_app" ) );
 			Assert.Contains( "z19_slideshow=" + sett.inst.features.get( feature_type.z19_slideshow ), evt( "start_app" ) );
 			Assert.Contains( "distinct_id=" + fingerprint.value(), evt( "close_app" ) );
+			// event times are Unix seconds
+			foreach( var name in new[] { "start_app", "close_app", "question", "subscribe" } )
+				Assert.InRange( long.Parse( System.Text.RegularExpressions.Regex.Match( evt( name ), @"\btime=(\d+)" ).Groups[ 1 ].Value ), sent_at, sent_at + 60 );
 			Assert.Contains( "question=why, answer=because", evt( "question" ) );
 			Assert.Contains( "email=me@example.org", evt( "subscribe" ) );
 			Assert.Contains( "could not send subscribe as email", lines );

@@ -50,7 +50,7 @@ namespace common_unobf
                 client.Track("close_app", new
                 {
                     distinct_id = uniq_id,
-                    time = DateTime.UtcNow.Ticks / 1000,
+                    time = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
                     unique_id = uniq_id,
                     email = common.global_sett.sett.inst.user_email != "" ? common.global_sett.sett.inst.user_email : "?",
                     version = common.util.common_util.version(),
@@ -83,7 +83,7 @@ namespace common_unobf
                 var run_index = new registry_int("HKCU/Software/phot-awe/run-index");
                 dynamic obj = new ExpandoObject();
                 obj.distinct_id = uniq_id;
-                obj.time = DateTime.UtcNow.Ticks / 1000;
+                obj.time = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 obj.unique_id = uniq_id;
                 obj.email = common.global_sett.sett.inst.user_email != "" ? common.global_sett.sett.inst.user_email : "?";
                 obj.version = common.util.common_util.version();
@@ -210,7 +210,7 @@ namespace common_unobf
                 client.Track("subscribe", new
                 {
                     distinct_id = uniq_id,
-                    time = DateTime.UtcNow.Ticks / 1000,
+                    time = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
                     unique_id = uniq_id,
                     email = common.global_sett.sett.inst.user_email != "" ? common.global_sett.sett.inst.user_email : "?",
                     name = common.global_sett.sett.inst.user_name,
@@ -239,7 +239,7 @@ namespace common_unobf
                 client.Track("question", new
                 {
                     distinct_id = uniq_id,
-                    time = DateTime.UtcNow.Ticks / 1000,
+                    time = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
                     unique_id = uniq_id,
                     email = common.global_sett.sett.inst.user_email != "" ? common.global_sett.sett.inst.user_email : "?",
                     name = common.global_sett.sett.inst.user_name,
