@@ -7,7 +7,8 @@ namespace brinorix.converters
 {
   /// <summary>
   /// Binds an enum to radio-style booleans. The parameter names one member. Convert is true when
-  /// the value equals it, and ConvertBack returns that member.
+  /// the value equals it. ConvertBack returns that member when its button is checked, and leaves the
+  /// value as it is when the button is unchecked by another one of its group.
   /// </summary>
   public class EnumBooleanConverter : IValueConverter
   {
@@ -31,6 +32,8 @@ namespace brinorix.converters
       string parameterString = parameter as string;
       if (parameterString == null)
         return DependencyProperty.UnsetValue;
+      if (Equals(value, false))
+        return Binding.DoNothing;
 
       return Enum.Parse(targetType, parameterString);
     }
