@@ -36,7 +36,9 @@ namespace brinorix.folders_and_albums
         {
             if(property_name == "albums")
             {
-                // Appends without clearing, so entries already in the list stay.
+                // The two fixed entries stay; the albums after them are listed again.
+                while (albums.Count > 2)
+                    albums.RemoveAt(2);
                 foreach (var a in albums_list.inst.albums)
                     albums.Add(new virtual_album(a, false, false));
                 if(albums_list.inst.cur_album_index >= 0)
