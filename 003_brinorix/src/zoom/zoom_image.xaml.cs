@@ -144,7 +144,7 @@ namespace brinorix.zoom
 		public void mouse_at(Point mouse) {
 			// Stored before the checks so update() can replay the last pointer position later.
 			last_mouse_ = mouse;
-			if(image_ == null || zoom_parent == null)
+			if(image_ == null || zoom_parent == null || source_bitmap == null)
 				return;
 			var valid_x = (mouse.X >= 0 && mouse.X <= render_size_width());
 			var valid_y = (mouse.Y >= 0 && mouse.Y <= render_size_height());
@@ -182,8 +182,8 @@ namespace brinorix.zoom
 			
 			// Converts source pixels to render units of the image. The rectangle reaches capture
 			// size times this on each side of the pointer.
-			double render_to_source_width_ = RenderSize.Width/zoom_factor_/source_bitmap_pixel_width(); 
-			double render_to_source_height_ = RenderSize.Height/zoom_factor_/source_bitmap_pixel_height();
+			double render_to_source_width_ = render_size_width()/zoom_factor_/source_bitmap_pixel_width(); 
+			double render_to_source_height_ = render_size_height()/zoom_factor_/source_bitmap_pixel_height();
 			
 			var render_zoom_top_left = new Point(mouse.X - (capture_width*render_to_source_width_), mouse.Y - (capture_height*render_to_source_height_));
 			var render_zoom_bottom_right = new Point(mouse.X + (capture_width*render_to_source_width_), mouse.Y + (capture_height*render_to_source_height_));
@@ -240,7 +240,7 @@ namespace brinorix.zoom
 				((Freezable)cropped_bitmap).Freeze();
 				drawingContext.DrawImage(cropped_bitmap, new Rect(new Point(0, 0), new System.Windows.Size(RenderSize.Width, RenderSize.Height)));
 				}
-				catch(Exception e){}
+				catch(Exception e){ logger.Error("zoom_image: can't crop " + source_rect_ + ": " + e.Message); }
 			} else {
 				logger.Info("zoom_image: invalid source rect");
 			}
