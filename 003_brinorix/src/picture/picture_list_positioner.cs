@@ -2385,8 +2385,9 @@ namespace brinorix.picture
       {
         if (sel.Count == 0)
           return;
-        var lo = sel.First();
-        var hi = sel_idx + 1;
+        // The range runs either way, also when the current picture lies before the first one.
+        var lo = Math.Min(sel.First(), sel_idx);
+        var hi = Math.Max(sel.First(), sel_idx) + 1;
         sel.AddRange(Enumerable.Range(lo, hi - lo));
       }
       set_multi_sel(sel);
