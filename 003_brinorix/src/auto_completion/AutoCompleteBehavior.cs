@@ -37,7 +37,7 @@ namespace brinorix.auto_completion
     /// </summary>
     private static void OnAutoCompleteItemsSource(object sender, DependencyPropertyChangedEventArgs e) {
       var txt               = sender as TextBox;
-      if (sender == null)
+      if (txt == null)
         return;
       if (e.NewValue == null) {
         txt.TextChanged    -= onTextChanged;
