@@ -169,7 +169,7 @@ namespace brinorix.folders_and_albums
             if(opens.Count > 0)
             {
                 open_with_first.Header = "Open With " + opens[0].friendly_name;
-                // An icon is set only when the application has an icon path.
+                // An icon is set only when the application has an icon path; else it is cleared.
                 if (!string.IsNullOrEmpty(opens[0].icon_path))
                 {
                     open_with_first.Icon = new System.Windows.Controls.Image
@@ -177,6 +177,8 @@ namespace brinorix.folders_and_albums
                         Source = new BitmapImage(new Uri(opens[0].icon_path))
                     };
                 }
+                else
+                    open_with_first.Icon = null;
             }
 
             for(var idx = 0; idx < open_with_menu_items.Length; idx++)
@@ -194,6 +196,8 @@ namespace brinorix.folders_and_albums
                             Source = new BitmapImage(new Uri(open.icon_path))
                         };
                     }
+                    else
+                        item.Icon = null;
                 }
             }
         }
