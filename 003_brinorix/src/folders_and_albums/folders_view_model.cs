@@ -843,7 +843,7 @@ namespace brinorix.folders_and_albums
             if (folders_only)
                 folders_root_.walk(n =>
                 {
-                    if (!children_.Any(c => c.is_checked))
+                    if (!n.children.Any(c => c.is_checked))
                         if (n.is_checked)
                             folder_count++;
 
