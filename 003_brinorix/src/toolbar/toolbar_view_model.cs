@@ -258,10 +258,8 @@ namespace brinorix.toolbar
 			get => dark_theme_;
 			set
 			{
-				// Reads the old value before the assignment below, so the icon reflects the
-				// previous theme until the next set; the constructor's set with the same value
-				// fixes it up.
-				dark_theme_icon = dark_theme ? PackIconKind.WeatherNight : PackIconKind.WhiteBalanceSunny;
+				// The icon shows the theme being set, also when the value is unchanged.
+				dark_theme_icon = value ? PackIconKind.WeatherNight : PackIconKind.WhiteBalanceSunny;
 
 				if( value == dark_theme_ )
 				{
