@@ -88,7 +88,7 @@ namespace tests
 			var small = new spot( new Dictionary<gps_coordinate, int> { [at( 0, 0 )] = 1, [at( 10, 0 )] = 1 } );
 			var huge = new spot( new Dictionary<gps_coordinate, int> { [at( 0, 0 )] = 1, [at( 2000000, 0 )] = 1 } );
 			Assert.Equal( 14, gps_util.zoom_to_spot( small, 10, size ) );
-			Assert.Equal( 10, gps_util.zoom_to_spot( huge, 10, size ) );
+			Assert.Equal( 11, gps_util.zoom_to_spot( huge, 10, size ) );
 			Assert.Equal( 16, gps_util.zoom_to_spot( huge, 16, size ) );
 		}
 	}

@@ -85,7 +85,7 @@ namespace maps_service
       int num1 = zoom <= 3 ? 2 : 4;
       int num2 = zoom + 1;
       int val1 = Math.Min(zoom + num1, MAX_ZOOM);
-      for (long val2 = gps_util.get_radius_meters(val1, size); val2 < spot.radius_meters * 2L && val1 >= num2; val2 = gps_util.get_radius_meters(val1, size))
+      for (long val2 = gps_util.get_radius_meters(val1, size); val2 < spot.radius_meters * 2L && val1 > num2; val2 = gps_util.get_radius_meters(val1, size))
         --val1;
       return val1;
     }
