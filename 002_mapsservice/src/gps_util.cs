@@ -21,10 +21,10 @@ namespace maps_service
     /// </summary>
     private static double get_raw_radius_1_screen_cm(int zoom)
     {
-      double num1 = 0.1493;
+      double meters_per_pixel_at_max_zoom = 0.1493;
       --zoom;
-      double num2 = Math.Pow(2.0, (double) (MAX_ZOOM - zoom));
-      return num1 * num2 * DPI_TO_CM;
+      double scale = Math.Pow(2.0, MAX_ZOOM - zoom);
+      return meters_per_pixel_at_max_zoom * scale * DPI_TO_CM;
     }
 
     /// <summary>
@@ -35,11 +35,11 @@ namespace maps_service
     {
       double width = s.Width;
       double height = s.Height;
-      if (width < (double) max_size && height < (double) max_size)
+      if (width < max_size && height < max_size)
         return s;
-      double num = width > height ? (double) max_size / width : (double) max_size / height;
-      width = (double) (int) (width * num);
-      height = (double) (int) (height * num);
+      double ratio = width > height ? max_size / width : max_size / height;
+      width = (int) (width * ratio);
+      height = (int) (height * ratio);
       return new System.Windows.Size(width, height);
     }
 
@@ -51,15 +51,15 @@ namespace maps_service
     {
       size = gps_util.scale_down(size, MAX_MAP_SIZE);
       double firstScreenCm = gps_util.get_raw_radius_1_screen_cm(zoom);
-      double num = Math.Max(size.Width, size.Height);
-      double val2 = 256.0 / num;
-      long val1 = (long) (num / DPI_TO_CM * firstScreenCm * val2);
-      return (long) Math.Sqrt((double) (2L * (val1 / 2L) * (val1 / 2L)));
+      double span_pixels = Math.Max(size.Width, size.Height);
+      double tiles_per_pixel = VIRTUAL_TILE_SIZE / span_pixels;
+      long span_meters = (long) (span_pixels / DPI_TO_CM * firstScreenCm * tiles_per_pixel);
+      return (long) Math.Sqrt(2L * (span_meters / 2L) * (span_meters / 2L));
     }
 
     public static double pixels_to_cm(int dist)
     {
-      return (double) dist / DPI_TO_CM;
+      return dist / DPI_TO_CM;
     }
 
     /// <summary>
@@ -67,10 +67,10 @@ namespace maps_service
     /// </summary>
     public static long get_spot_radius_meters(int zoom, System.Windows.Size size)
     {
-      long val1 = gps_util.get_radius_meters(zoom, size) / 400L;
-      if (val1 < 10L)
-        val1 = 10L;
-      return val1;
+      long radius = gps_util.get_radius_meters(zoom, size) / 400L;
+      if (radius < 10L)
+        radius = 10L;
+      return radius;
     }
 
     /// <summary>
@@ -82,12 +82,12 @@ namespace maps_service
     {
       if (zoom >= 16)
         return zoom;
-      int num1 = zoom <= 3 ? 2 : 4;
-      int num2 = zoom + 1;
-      int val1 = Math.Min(zoom + num1, MAX_ZOOM);
-      for (long val2 = gps_util.get_radius_meters(val1, size); val2 < spot.radius_meters * 2L && val1 > num2; val2 = gps_util.get_radius_meters(val1, size))
-        --val1;
-      return val1;
+      int levels_above = zoom <= 3 ? 2 : 4;
+      int lowest_zoom = zoom + 1;
+      int spot_zoom = Math.Min(zoom + levels_above, MAX_ZOOM);
+      for (long radius = gps_util.get_radius_meters(spot_zoom, size); radius < spot.radius_meters * 2L && spot_zoom > lowest_zoom; radius = gps_util.get_radius_meters(spot_zoom, size))
+        --spot_zoom;
+      return spot_zoom;
     }
   }
 }
