@@ -41,7 +41,7 @@ namespace maps_service
     {
       get
       {
-        return (IReadOnlyList<Point>) points_;
+        return points_;
       }
     }
 
@@ -67,52 +67,52 @@ namespace maps_service
     /// </summary>
     private static int avg_width(fast_bitmap_image fast)
     {
-      List<int> intList = new List<int>();
-      for (int index1 = 0; index1 < fast.height; ++index1)
+      List<int> run_lengths = new List<int>();
+      for (int y = 0; y < fast.height; ++y)
       {
-        for (int index2 = 0; index2 < fast.width; ++index2)
+        for (int x = 0; x < fast.width; ++x)
         {
-          if ((int) fast.pixel(index2, index1) == 16646144)
+          if (fast.pixel(x, y) == PLACE_PIXEL)
           {
-            int num = 0;
-            for (; index2 < fast.width && (int) fast.pixel(index2, index1) == 16646144; ++index2)
-              ++num;
-            intList.Add(num);
+            int run_length = 0;
+            for (; x < fast.width && fast.pixel(x, y) == PLACE_PIXEL; ++x)
+              ++run_length;
+            run_lengths.Add(run_length);
           }
         }
       }
-      if (intList.Count < 1)
+      if (run_lengths.Count < 1)
         return 0;
-      return intList.GroupBy<int, int>((Func<int, int>) (w => w)).Select(w => new
+      return run_lengths.GroupBy(w => w).Select(w => new
       {
         value = w.Key,
-        count = w.Count<int>()
+        count = w.Count()
       }).OrderByDescending(w => w.count).First().value;
     }
 
     private static int avg_height(fast_bitmap_image fast)
     {
-      List<int> intList = new List<int>();
-      for (int index1 = 0; index1 < fast.width; ++index1)
+      List<int> run_lengths = new List<int>();
+      for (int x = 0; x < fast.width; ++x)
       {
-        for (int index2 = 0; index2 < fast.height; ++index2)
+        for (int y = 0; y < fast.height; ++y)
         {
-          if ((int) fast.pixel(index1, index2) == 16646144)
+          if (fast.pixel(x, y) == PLACE_PIXEL)
           {
-            int num = 0;
-            for (; index2 < fast.height && (int) fast.pixel(index1, index2) == 16646144; ++index2)
-              ++num;
-            intList.Add(num);
+            int run_length = 0;
+            for (; y < fast.height && fast.pixel(x, y) == PLACE_PIXEL; ++y)
+              ++run_length;
+            run_lengths.Add(run_length);
           }
         }
       }
-      if (intList.Count < 1)
+      if (run_lengths.Count < 1)
         return 0;
-      return intList.GroupBy<int, int>((Func<int, int>) (w => w)).Select(w => new
+      return run_lengths.GroupBy(h => h).Select(h => new
       {
-        value = w.Key,
-        count = w.Count<int>()
-      }).OrderByDescending(w => w.count).First().value;
+        value = h.Key,
+        count = h.Count()
+      }).OrderByDescending(h => h.count).First().value;
     }
 
     public static bool has_any_point(BitmapImage img)
@@ -122,7 +122,7 @@ namespace maps_service
       {
         for (int x = 0; x < fast.width; ++x)
         {
-          if ((int) fast.pixel(x, y) == 16646144)
+          if (fast.pixel(x, y) == PLACE_PIXEL)
             return true;
         }
       }
@@ -140,13 +140,13 @@ namespace maps_service
         return false;
       if (x > 0 && x < fast.width - 1 && (y > 0 && y < fast.height - 1))
       {
-        for (int index1 = x - 1; index1 <= x + 1; ++index1)
+        for (int nx = x - 1; nx <= x + 1; ++nx)
         {
-          for (int index2 = y - 1; index2 <= y + 1; ++index2)
+          for (int ny = y - 1; ny <= y + 1; ++ny)
           {
-            if (index1 != x || index2 != y)
+            if (nx != x || ny != y)
             {
-              if ((int) fast.pixel(index1, index2) == 16646144)
+              if (fast.pixel(nx, ny) == PLACE_PIXEL)
                 return true;
             }
           }
@@ -168,23 +168,23 @@ namespace maps_service
       // Only the 1x1 and 2x2 dot sizes have dedicated clearing; any other size logs a warning and
       // falls back to clearing a rectangle.
       if (avgWidth > 2 || avgHeight > 2)
-        map_from_bitmap.logger.Warn((object) ("invalid width/height - we can't properly compute the locations " + (object) avgWidth + "," + (object) avgHeight));
+        map_from_bitmap.logger.Warn("invalid width/height - we can't properly compute the locations " + avgWidth + "," + avgHeight);
       List<Point> pointList = new List<Point>();
-      for (int index1 = 0; index1 < fast.height; ++index1)
+      for (int y = 0; y < fast.height; ++y)
       {
-        for (int index2 = 0; index2 < fast.width; ++index2)
+        for (int x = 0; x < fast.width; ++x)
         {
-          if ((int) fast.pixel(index2, index1) == 16646144)
+          if (fast.pixel(x, y) == PLACE_PIXEL)
           {
-            if (map_from_bitmap.can_add_point(fast, index2, index1, avgWidth, avgHeight))
-              pointList.Add(new Point((double) index2, (double) index1));
-            fast.clear_pixel(index2, index1);
+            if (map_from_bitmap.can_add_point(fast, x, y, avgWidth, avgHeight))
+              pointList.Add(new Point(x, y));
+            fast.clear_pixel(x, y);
             if (avgWidth == 1 && avgHeight == 1)
-              map_from_bitmap.clear_pixel_1x1(fast, index2, index1);
+              map_from_bitmap.clear_pixel_1x1(fast, x, y);
             else if (avgWidth == 2 && avgHeight == 2)
-              map_from_bitmap.clear_pixel_2x2(fast, index2, index1);
+              map_from_bitmap.clear_pixel_2x2(fast, x, y);
             else
-              map_from_bitmap.clear_pixel_general(fast, index2, index1, avgWidth, avgHeight);
+              map_from_bitmap.clear_pixel_general(fast, x, y, avgWidth, avgHeight);
           }
         }
       }
@@ -208,10 +208,10 @@ namespace maps_service
     /// </summary>
     private static void clear_pixel_2x2(fast_bitmap_image fast, int x, int y)
     {
-      bool flag = true;
-      if (x + 1 < fast.width && (int) fast.pixel(x + 1, y) != 16646144)
-        flag = false;
-      if (flag)
+      bool extends_right = true;
+      if (x + 1 < fast.width && fast.pixel(x + 1, y) != PLACE_PIXEL)
+        extends_right = false;
+      if (extends_right)
       {
         fast.safe_clear_pixel(x + 1, y);
         fast.safe_clear_pixel(x, y + 1);
@@ -228,10 +228,10 @@ namespace maps_service
     private static void clear_pixel_general(fast_bitmap_image fast, int x, int y, int avg_w, int avg_h)
     {
       // Rows run from y - avg_h - 1, which is two rows above the symmetric range.
-      for (int index1 = x - avg_w + 1; index1 < x + avg_w; ++index1)
+      for (int px = x - avg_w + 1; px < x + avg_w; ++px)
       {
-        for (int index2 = y - avg_h - 1; index2 < y + avg_h; ++index2)
-          fast.safe_clear_pixel(index1, index2);
+        for (int py = y - avg_h - 1; py < y + avg_h; ++py)
+          fast.safe_clear_pixel(px, py);
       }
     }
 
@@ -251,17 +251,17 @@ namespace maps_service
       }).OrderByDescending(s => s.distance).ToList();
       int index = 0;
       for (; spots.Count > points.Count; spots.Remove(list[index++].spot))
-        map_from_bitmap.logger.Debug((object) ("removed far spot " + (object) list[index].spot.middle + ", dist=" + (object) gps_coordinate.dist_meters(list[index].spot.middle, middle)));
-      for (double num = 3.5; index < list.Count; spots.Remove(list[index++].spot), this.points_.RemoveAt(this.points_.Count - 1))
+        map_from_bitmap.logger.Debug("removed far spot " + list[index].spot.middle + ", dist=" + gps_coordinate.dist_meters(list[index].spot.middle, middle));
+      for (double close_percent = 3.5; index < list.Count; spots.Remove(list[index++].spot), this.points_.RemoveAt(this.points_.Count - 1))
       {
-        if ((double) (gps_coordinate.dist_meters(list[index - 1].spot.middle, middle) - gps_coordinate.dist_meters(list[index].spot.middle, middle)) >= (double) gps_coordinate.dist_meters(list[index - 1].spot.middle, middle) * num / 100.0)
+        if (gps_coordinate.dist_meters(list[index - 1].spot.middle, middle) - gps_coordinate.dist_meters(list[index].spot.middle, middle) >= gps_coordinate.dist_meters(list[index - 1].spot.middle, middle) * close_percent / 100.0)
           break;
-        map_from_bitmap.logger.Debug((object) ("removed close-far spot " + (object) list[index].spot.middle + ", dist=" + (object) gps_coordinate.dist_meters(list[index].spot.middle, middle)));
+        map_from_bitmap.logger.Debug("removed close-far spot " + list[index].spot.middle + ", dist=" + gps_coordinate.dist_meters(list[index].spot.middle, middle));
       }
       for (; index < list.Count; ++index)
       {
         var spotDist = list[index];
-        map_from_bitmap.logger.Debug((object) ("remaining spot " + (object) spotDist.spot.middle + ", dist=" + (object) gps_coordinate.dist_meters(spotDist.spot.middle, middle)));
+        map_from_bitmap.logger.Debug("remaining spot " + spotDist.spot.middle + ", dist=" + gps_coordinate.dist_meters(spotDist.spot.middle, middle));
       }
     }
 
@@ -274,31 +274,31 @@ namespace maps_service
       List<Tuple<Point, spot>> tupleList = new List<Tuple<Point, spot>>();
       if (this.points.Count > spots.Count)
       {
-        map_from_bitmap.logger.Debug((object) ("points=\r\n" + string.Join<Point>("\r\n", (IEnumerable<Point>) this.points.OrderBy<Point, double>((Func<Point, double>) (p => p.Y)).ThenBy<Point, double>((Func<Point, double>) (p => p.X)))));
+        map_from_bitmap.logger.Debug("points=\r\n" + string.Join("\r\n", this.points.OrderBy(p => p.Y).ThenBy(p => p.X)));
         return tupleList;
       }
       this.ignore_furthest_spots(middle, spots);
       // Points run bottom row first and spots run south first, so image rows are paired with
       // latitude order.
-      List<Point> list1 = this.points_.OrderByDescending<Point, double>((Func<Point, double>) (p => p.Y)).ThenBy<Point, double>((Func<Point, double>) (p => p.X)).ToList<Point>();
-      List<spot> list2 = spots.OrderBy<spot, double>((Func<spot, double>) (s => s.middle.latitude)).ThenBy<spot, double>((Func<spot, double>) (s => s.middle.longitude)).ToList<spot>();
-      while (list1.Count > 0)
+      List<Point> points_by_row = this.points_.OrderByDescending(p => p.Y).ThenBy(p => p.X).ToList();
+      List<spot> spots_by_latitude = spots.OrderBy(s => s.middle.latitude).ThenBy(s => s.middle.longitude).ToList();
+      while (points_by_row.Count > 0)
       {
-        double latitude = list1[0].Y;
-        List<Point> match_points_now = list1.TakeWhile<Point>((Func<Point, bool>) (p => p.Y == latitude)).ToList<Point>();
+        double latitude = points_by_row[0].Y;
+        List<Point> match_points_now = points_by_row.TakeWhile(p => p.Y == latitude).ToList();
         // Points sharing a row take the same number of next spots, reordered by longitude so they
         // match left to right.
         if (match_points_now.Count > 1)
         {
-          List<spot> spots_now = list2.Take<spot>(match_points_now.Count).OrderBy<spot, double>((Func<spot, double>) (s => s.middle.longitude)).ToList<spot>();
-          tupleList.AddRange(Enumerable.Range(0, match_points_now.Count).Select<int, Tuple<Point, spot>>((Func<int, Tuple<Point, spot>>) (i => new Tuple<Point, spot>(match_points_now[i], spots_now[i]))));
+          List<spot> spots_now = spots_by_latitude.Take(match_points_now.Count).OrderBy(s => s.middle.longitude).ToList();
+          tupleList.AddRange(Enumerable.Range(0, match_points_now.Count).Select(i => new Tuple<Point, spot>(match_points_now[i], spots_now[i])));
         }
         else
-          tupleList.Add(new Tuple<Point, spot>(match_points_now[0], list2[0]));
+          tupleList.Add(new Tuple<Point, spot>(match_points_now[0], spots_by_latitude[0]));
         for (int index = 0; index < match_points_now.Count; ++index)
         {
-          list1.RemoveAt(0);
-          list2.RemoveAt(0);
+          points_by_row.RemoveAt(0);
+          spots_by_latitude.RemoveAt(0);
         }
       }
       return tupleList;
