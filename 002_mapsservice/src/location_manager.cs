@@ -24,14 +24,14 @@ namespace maps_service
         // The getter hands out the live dictionary, not a copy, so the lock only covers the
         // reference read.
         lock (this)
-          return (IReadOnlyDictionary<gps_coordinate, int>) points_;
+          return points_;
       }
       set
       {
         // The setter copies the input, so later changes to the caller's collection do not affect
         // this manager.
         lock (this)
-          points_ = value.ToDictionary<KeyValuePair<gps_coordinate, int>, gps_coordinate, int>((Func<KeyValuePair<gps_coordinate, int>, gps_coordinate>) (kv => kv.Key), (Func<KeyValuePair<gps_coordinate, int>, int>) (kv => kv.Value));
+          points_ = value.ToDictionary(kv => kv.Key, kv => kv.Value);
       }
     }
 
@@ -53,33 +53,32 @@ namespace maps_service
     private IReadOnlyList<spot> merge_close_spots(List<spot> spots, long spot_radius_meters)
     {
       if (spots.Count <= 2)
-        return (IReadOnlyList<spot>) spots;
-      long num = 3L * spot_radius_meters;
-      bool flag = true;
-      while (flag)
+        return spots;
+      long merge_distance = 3L * spot_radius_meters;
+      bool merged = true;
+      while (merged)
       {
-        flag = false;
-        for (int index1 = 0; index1 < spots.Count; ++index1)
+        merged = false;
+        for (int i = 0; i < spots.Count; ++i)
         {
-          for (int index2 = index1 + 1; index2 < spots.Count; ++index2)
+          for (int j = i + 1; j < spots.Count; ++j)
           {
-            if (gps_coordinate.dist_meters(spots[index1].middle, spots[index2].middle) < num)
+            if (gps_coordinate.dist_meters(spots[i].middle, spots[j].middle) < merge_distance)
             {
-              spot spot = spot.merge((IReadOnlyList<spot>) new List<spot>()
+              spots[i] = spot.merge(new List<spot>()
               {
-                spots[index1],
-                spots[index2]
+                spots[i],
+                spots[j]
               });
-              spots[index1] = spot;
-              // After the removal, index2 now points at the next spot, so one candidate is skipped
+              // After the removal, j now points at the next spot, so one candidate is skipped
               // in this pass; the outer while loop picks it up on the next pass.
-              spots.RemoveAt(index2);
-              flag = true;
+              spots.RemoveAt(j);
+              merged = true;
             }
           }
         }
       }
-      return (IReadOnlyList<spot>) spots;
+      return spots;
     }
 
     /// <summary>
@@ -89,39 +88,39 @@ namespace maps_service
     /// </summary>
     public IReadOnlyList<spot> get_spots_around_location(gps_coordinate middle, long spot_radius_meters, long picture_radius_meters)
     {
-      Dictionary<gps_coordinate, int> dictionary1;
+      Dictionary<gps_coordinate, int> candidates;
       lock (this)
-        dictionary1 = points_;
+        candidates = points_;
       List<spot> spotList = new List<spot>();
       HashSet<gps_coordinate> used = new HashSet<gps_coordinate>();
       if (picture_radius_meters != long.MaxValue)
-        dictionary1 = dictionary1.Where<KeyValuePair<gps_coordinate, int>>((Func<KeyValuePair<gps_coordinate, int>, bool>) (p => gps_coordinate.is_dist_within_meters(p.Key, middle, picture_radius_meters))).ToDictionary<KeyValuePair<gps_coordinate, int>, gps_coordinate, int>((Func<KeyValuePair<gps_coordinate, int>, gps_coordinate>) (p => p.Key), (Func<KeyValuePair<gps_coordinate, int>, int>) (p => p.Value));
+        candidates = candidates.Where(p => gps_coordinate.is_dist_within_meters(p.Key, middle, picture_radius_meters)).ToDictionary(p => p.Key, p => p.Value);
       while (true)
       {
-        foreach (KeyValuePair<gps_coordinate, int> keyValuePair in dictionary1)
+        foreach (KeyValuePair<gps_coordinate, int> seed in candidates)
         {
-          if (!used.Contains(keyValuePair.Key))
+          if (!used.Contains(seed.Key))
           {
-            Dictionary<gps_coordinate, int> points = this.get_points_around_location(keyValuePair.Key, dictionary1.Where<KeyValuePair<gps_coordinate, int>>((Func<KeyValuePair<gps_coordinate, int>, bool>) (p => !used.Contains(p.Key))), spot_radius_meters);
-            spotList.Add(new spot((IReadOnlyDictionary<gps_coordinate, int>) points));
-            foreach (KeyValuePair<gps_coordinate, int> keyValuePair2 in points)
-              used.Add(keyValuePair2.Key);
+            Dictionary<gps_coordinate, int> points = this.get_points_around_location(seed.Key, candidates.Where(p => !used.Contains(p.Key)), spot_radius_meters);
+            spotList.Add(new spot(points));
+            foreach (KeyValuePair<gps_coordinate, int> point in points)
+              used.Add(point.Key);
           }
         }
         // With 40 or more spots, everything is discarded and rebuilt with twice the radius,
         // repeating until fewer than 40 remain.
-        if (spotList.Count >= 40)
+        if (spotList.Count >= MAX_SPOTS_PER_PICTURE)
         {
           spotList.Clear();
           used.Clear();
-          spot_radius_meters = (long) ((double) spot_radius_meters * 2.0);
+          spot_radius_meters = (long) (spot_radius_meters * SPOT_INCREASE);
         }
         else
           break;
       }
-      IReadOnlyList<spot> list2 = this.merge_close_spots(spotList, spot_radius_meters);
-      location_manager.logger.Debug((object) ("spots around r=" + (object) picture_radius_meters + " / spot=" + (object) spot_radius_meters + ", found=" + (object) list2.Sum<spot>((Func<spot, int>) (p => p.points.Count))));
-      return list2;
+      IReadOnlyList<spot> spots = this.merge_close_spots(spotList, spot_radius_meters);
+      location_manager.logger.Debug("spots around r=" + picture_radius_meters + " / spot=" + spot_radius_meters + ", found=" + spots.Sum(p => p.points.Count));
+      return spots;
     }
 
     private static ILog logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);

@@ -14,7 +14,7 @@ namespace maps_service
 
     public int point_count()
     {
-      return this.points.Sum<KeyValuePair<gps_coordinate, int>>((Func<KeyValuePair<gps_coordinate, int>, int>) (p => p.Value));
+      return this.points.Sum(p => p.Value);
     }
 
     public spot(IReadOnlyDictionary<gps_coordinate, int> points)
@@ -23,7 +23,7 @@ namespace maps_service
       this.middle = this.get_middle_point(points);
       // The radius is the distance from the middle to the farthest coordinate; an empty dictionary
       // throws here.
-      this.radius_meters = points.Max<KeyValuePair<gps_coordinate, int>>((Func<KeyValuePair<gps_coordinate, int>, long>) (p => gps_coordinate.dist_meters(this.middle, p.Key)));
+      this.radius_meters = points.Max(p => gps_coordinate.dist_meters(this.middle, p.Key));
     }
 
     /// <summary>
@@ -31,23 +31,23 @@ namespace maps_service
     /// </summary>
     private gps_coordinate get_middle_point(IReadOnlyDictionary<gps_coordinate, int> points)
     {
-      double latitude1 = points.Min<KeyValuePair<gps_coordinate, int>>((Func<KeyValuePair<gps_coordinate, int>, double>) (p => p.Key.latitude));
-      double latitude2 = points.Max<KeyValuePair<gps_coordinate, int>>((Func<KeyValuePair<gps_coordinate, int>, double>) (p => p.Key.latitude));
-      double longitude1 = points.Min<KeyValuePair<gps_coordinate, int>>((Func<KeyValuePair<gps_coordinate, int>, double>) (p => p.Key.longitude));
-      double longitude2 = points.Max<KeyValuePair<gps_coordinate, int>>((Func<KeyValuePair<gps_coordinate, int>, double>) (p => p.Key.longitude));
+      double min_latitude = points.Min(p => p.Key.latitude);
+      double max_latitude = points.Max(p => p.Key.latitude);
+      double min_longitude = points.Min(p => p.Key.longitude);
+      double max_longitude = points.Max(p => p.Key.longitude);
       return new gps_coordinate()
       {
-        latitude = (latitude1 + latitude2) / 2.0,
-        longitude = (longitude1 + longitude2) / 2.0
+        latitude = (min_latitude + max_latitude) / 2.0,
+        longitude = (min_longitude + max_longitude) / 2.0
       };
     }
 
     public static spot merge(IReadOnlyList<spot> spots)
     {
       Dictionary<gps_coordinate, int> points = new Dictionary<gps_coordinate, int>();
-      foreach (spot spot in (IEnumerable<spot>) spots)
+      foreach (spot spot in spots)
       {
-        foreach (KeyValuePair<gps_coordinate, int> point in (IEnumerable<KeyValuePair<gps_coordinate, int>>) spot.points)
+        foreach (KeyValuePair<gps_coordinate, int> point in spot.points)
         {
           // Duplicate coordinates keep the first spot's count; the exception from Add is
           // swallowed.
