@@ -25,8 +25,8 @@ namespace maps_service
         // OnLoad decodes everything during EndInit, which is what lets the stream be disposed
         // right after.
         source.CacheOption = BitmapCacheOption.OnLoad;
-        source.UriSource = (Uri) null;
-        source.StreamSource = (Stream) memoryStream;
+        source.UriSource = null;
+        source.StreamSource = memoryStream;
         source.EndInit();
       }
       // Freezing makes the image usable from threads other than the one that created it.

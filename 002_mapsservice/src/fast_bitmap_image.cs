@@ -24,17 +24,16 @@ namespace maps_service
       img_ = img;
       palette_ = img.Palette;
       converted_.BeginInit();
-      converted_.Source = (BitmapSource) img;
+      converted_.Source = img;
       converted_.DestinationFormat = PixelFormats.Bgra32;
       converted_.EndInit();
       width_ = converted_.PixelWidth;
       height_ = converted_.PixelHeight;
       // Stride is four bytes per pixel with no padding, so pixel (x, y) starts at y * width * 4 +
       // x * 4.
-      int num1 = converted_.PixelWidth * 4;
-      int num2 = converted_.PixelHeight * num1;
-      pixels_ = new byte[num2];
-      converted_.CopyPixels((Array) pixels_, num1, 0);
+      int stride = converted_.PixelWidth * 4;
+      pixels_ = new byte[converted_.PixelHeight * stride];
+      converted_.CopyPixels(pixels_, stride, 0);
     }
 
     public int height
@@ -84,8 +83,8 @@ namespace maps_service
     public void clear_pixel(int x, int y)
     {
       int index = y * width_ * 4 + x * 4;
-      pixels_[index] = pixels_[index + 1] = pixels_[index + 2] = (byte) 255;
-      pixels_[index + 3] = (byte) 0;
+      pixels_[index] = pixels_[index + 1] = pixels_[index + 2] = 255;
+      pixels_[index + 3] = 0;
     }
 
     /// <summary>
@@ -94,7 +93,7 @@ namespace maps_service
     /// </summary>
     public BitmapSource after_modification()
     {
-      return (BitmapSource) BitmapSource.Create(width, height, 96.0, 96.0, PixelFormats.Bgra32, (BitmapPalette) null, (Array) pixels_, width * 4);
+      return BitmapSource.Create(width, height, 96.0, 96.0, PixelFormats.Bgra32, null, pixels_, width * 4);
     }
   }
 }
