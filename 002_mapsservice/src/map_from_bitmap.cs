@@ -169,7 +169,7 @@ namespace maps_service
       // falls back to clearing a rectangle.
       if (avgWidth > 2 || avgHeight > 2)
         map_from_bitmap.logger.Warn("invalid width/height - we can't properly compute the locations " + avgWidth + "," + avgHeight);
-      List<Point> pointList = new List<Point>();
+      List<Point> found_points = new List<Point>();
       for (int y = 0; y < fast.height; ++y)
       {
         for (int x = 0; x < fast.width; ++x)
@@ -177,7 +177,7 @@ namespace maps_service
           if (fast.pixel(x, y) == PLACE_PIXEL)
           {
             if (map_from_bitmap.can_add_point(fast, x, y, avgWidth, avgHeight))
-              pointList.Add(new Point(x, y));
+              found_points.Add(new Point(x, y));
             fast.clear_pixel(x, y);
             if (avgWidth == 1 && avgHeight == 1)
               map_from_bitmap.clear_pixel_1x1(fast, x, y);
@@ -192,7 +192,7 @@ namespace maps_service
       {
         height_ = fast.height,
         width_ = fast.width,
-        points_ = pointList,
+        points_ = found_points,
         after_modification_ = fast.after_modification(),
         palette_ = fast.palette
       };
@@ -271,11 +271,11 @@ namespace maps_service
     /// </summary>
     public List<Tuple<Point, spot>> match_spots_to_ui_points(gps_coordinate middle, List<spot> spots)
     {
-      List<Tuple<Point, spot>> tupleList = new List<Tuple<Point, spot>>();
+      List<Tuple<Point, spot>> matches = new List<Tuple<Point, spot>>();
       if (this.points.Count > spots.Count)
       {
         map_from_bitmap.logger.Debug("points=\r\n" + string.Join("\r\n", this.points.OrderBy(p => p.Y).ThenBy(p => p.X)));
-        return tupleList;
+        return matches;
       }
       this.ignore_furthest_spots(middle, spots);
       // Points run bottom row first and spots run south first, so image rows are paired with
@@ -291,17 +291,17 @@ namespace maps_service
         if (match_points_now.Count > 1)
         {
           List<spot> spots_now = spots_by_latitude.Take(match_points_now.Count).OrderBy(s => s.middle.longitude).ToList();
-          tupleList.AddRange(Enumerable.Range(0, match_points_now.Count).Select(i => new Tuple<Point, spot>(match_points_now[i], spots_now[i])));
+          matches.AddRange(Enumerable.Range(0, match_points_now.Count).Select(i => new Tuple<Point, spot>(match_points_now[i], spots_now[i])));
         }
         else
-          tupleList.Add(new Tuple<Point, spot>(match_points_now[0], spots_by_latitude[0]));
+          matches.Add(new Tuple<Point, spot>(match_points_now[0], spots_by_latitude[0]));
         for (int index = 0; index < match_points_now.Count; ++index)
         {
           points_by_row.RemoveAt(0);
           spots_by_latitude.RemoveAt(0);
         }
       }
-      return tupleList;
+      return matches;
     }
 
     private static ILog logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
