@@ -133,10 +133,10 @@ namespace picture_cache.util
 		}
 
 		/// <summary>
-		/// The bytes are stored in reverse order, so on a little-endian machine this actually
-		/// decodes big-endian values, as PNG and JPEG need.
+		/// The bytes are stored in reverse order, so on a little-endian machine this decodes
+		/// big-endian values, as PNG and JPEG need.
 		/// </summary>
-		private static short ReadLittleEndianInt16(this BinaryReader binaryReader)
+		private static short ReadBigEndianInt16(this BinaryReader binaryReader)
 		{
 			byte[] bytes = new byte[sizeof(short)];
 			for (int i = 0; i < sizeof(short); i += 1)
@@ -146,7 +146,7 @@ namespace picture_cache.util
 			return BitConverter.ToInt16(bytes, 0);
 		}
 
-		private static int ReadLittleEndianInt32(this BinaryReader binaryReader)
+		private static int ReadBigEndianInt32(this BinaryReader binaryReader)
 		{
 			byte[] bytes = new byte[sizeof(int)];
 			for (int i = 0; i < sizeof(int); i += 1)
@@ -176,8 +176,8 @@ namespace picture_cache.util
 			// The reader sits just past the 8-byte signature, so skipping 8 more bytes passes the
 			// chunk length and "IHDR" type.
 			binaryReader.ReadBytes(8);
-			int width = binaryReader.ReadLittleEndianInt32();
-			int height = binaryReader.ReadLittleEndianInt32();
+			int width = binaryReader.ReadBigEndianInt32();
+			int height = binaryReader.ReadBigEndianInt32();
 			return new Size(width, height);
 		}
 
@@ -186,7 +186,7 @@ namespace picture_cache.util
 			while (binaryReader.ReadByte() == 0xff)
 			{
 				byte marker = binaryReader.ReadByte();
-				short chunkLength = binaryReader.ReadLittleEndianInt16();
+				short chunkLength = binaryReader.ReadBigEndianInt16();
 
 				// SOF markers C0 to CF, excluding C4 (DHT), C8 (JPG) and CC (DAC), carry the frame
 				// size: one precision byte, then height, then width.
@@ -194,8 +194,8 @@ namespace picture_cache.util
 				{
 					binaryReader.ReadByte();
 
-					int height = binaryReader.ReadLittleEndianInt16();
-					int width = binaryReader.ReadLittleEndianInt16();
+					int height = binaryReader.ReadBigEndianInt16();
+					int width = binaryReader.ReadBigEndianInt16();
 					height = Math.Abs(height);
 					return new Size(Math.Abs(width), height);
 				}
