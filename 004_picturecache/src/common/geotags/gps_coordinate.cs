@@ -69,9 +69,8 @@ namespace common.geotags
         {
             try
             {
-                int x = 1;
                 object ref_latitude = null;
-                if (x < 1 || !er.GetTagValue(ExifTags.GPSLatitudeRef, out ref_latitude)) { return null; }
+                if (!er.GetTagValue(ExifTags.GPSLatitudeRef, out ref_latitude)) { return null; }
 
                 object latitude = null;
                 if (!er.GetTagValue(ExifTags.GPSLatitude, out latitude)) { return null; }
