@@ -489,11 +489,11 @@ namespace picture_cache
                     list[i].add_to_cache(list[i + 1]);
                 }
 
-                single_cache<picture_type> j = list.Last();
-                j.parent_index = -1;
-                j.needs_save = true;
+                single_cache<picture_type> root = list.Last();
+                root.parent_index = -1;
+                root.needs_save = true;
 
-                caches_.clear_and_add(j);
+                caches_.clear_and_add(root);
                 add_one_more_cache(true);
             }
             finally { lock (this) { working_--; } }
