@@ -206,7 +206,6 @@ namespace common_unobf
                 var client = new_client();
 
                 var uniq_id = fingerprint.value();
-                var run_index = new registry_int("HKCU/Software/phot-awe/run-index");
                 client.Track("subscribe", new
                 {
                     distinct_id = uniq_id,
@@ -235,7 +234,6 @@ namespace common_unobf
                 var client = new_client();
 
                 var uniq_id = fingerprint.value();
-                var run_index = new registry_int("HKCU/Software/phot-awe/run-index");
                 client.Track("question", new
                 {
                     distinct_id = uniq_id,
