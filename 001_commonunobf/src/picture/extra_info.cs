@@ -105,7 +105,7 @@ namespace common.picture
 
 		public string sorted_tags_string => string.Join( " ", tags.Select( t => "#" + t ) );
 
-		// local time (004 keeps the file's local write time as ticks)
+		// local time (the picture cache keeps the file's local write time as ticks)
 		public DateTime write_time => new DateTime( cache.write_time );
 
 		// 1x1 (INVALID_SIZE) until the picture's header has been read

@@ -5,7 +5,7 @@ namespace common_ui.effects.image
 	/// <summary>
 	/// Where the effects pane gets its optimised copies' size from: the main picture's size, and
 	/// whether the user is zooming (then the effects need the full picture). The positioner keeps
-	/// both current; the effects pane (not among these files) reads them.
+	/// both current; the effects pane reads them.
 	/// </summary>
 	public class optimize_pics_for_effects_generator
 	{
