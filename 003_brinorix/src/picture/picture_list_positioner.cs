@@ -104,10 +104,9 @@ namespace brinorix.picture
       filter_ = new applied_filter(dispatcher_);
       processes_dispatcher_ = new all_processes_dispatcher(all_pictures_to_process_);
       filter_.PropertyChanged += filter_property_changed;
-      // Selection changes are batched. The flag set by the filter events is checked every
-      // MAX_SORT_EFFECT_COPIES ms, and notification plus a title update happen at most once per
-      // tick.
-      common_util.new_timer(MAX_SORT_EFFECT_COPIES, () =>
+      // Selection changes are batched. The flag set by the filter events is checked every 250 ms,
+      // and notification plus a title update happen at most once per tick.
+      common_util.new_timer(250, () =>
       {
         if (selection_changed_)
         {
@@ -1779,17 +1778,17 @@ namespace brinorix.picture
 
     /// <summary>
     /// Finds the smallest first index for which find_last_index is fully on screen. It steps back
-    /// in strides of SHOW_SLIDE_TIP until the target falls off screen, then walks forward one at a
+    /// in strides of 10 until the target falls off screen, then walks forward one at a
     /// time to the exact start. The positions are computed at each trial index, and
     /// pos_computer_.first_pic_index is put back afterwards.
     /// </summary>
     private int simulate_find_last_index(int find_last_index)
     {
-      var first_pic_check_at = Math.Max(find_last_index - SHOW_SLIDE_TIP, 0);
+      var first_pic_check_at = Math.Max(find_last_index - 10, 0);
       // Example: target 95 checks trial starts 85, 75, 65 and so on until the target is no longer
       // visible. It then scans forward from that start.
       for (; first_pic_check_at > 0; first_pic_check_at =
-        Math.Max(first_pic_check_at - SHOW_SLIDE_TIP, 0))
+        Math.Max(first_pic_check_at - 10, 0))
       {
         pos_computer_.first_pic_index = first_pic_check_at;
         var m3 = pos_computer_.find_rectangle_positions();
@@ -2084,7 +2083,7 @@ namespace brinorix.picture
 
     /// <summary>
     /// Animates a move whose first index changes. When the animation ends, on_action runs after a
-    /// delay of AVG_PICS_PER_PAGE ms. It recomputes the move from the real state, so the final
+    /// delay of 50 ms. It recomputes the move from the real state, so the final
     /// layout does not depend on the animation. is_animating_ blocks other actions until then.
     /// </summary>
     public bool try_animate(picture_action_type action)
@@ -2110,7 +2109,7 @@ namespace brinorix.picture
                 {
                   is_animating_ = false;
                   on_action(action);// get exact same state. the algo is not good, neither the animation
-                }, AVG_PICS_PER_PAGE); // wait for images to load since animation updates only visible images
+                }, 50); // wait for images to load since animation updates only visible images
               });
             return true;
           }
@@ -2135,7 +2134,7 @@ namespace brinorix.picture
                   {
                     is_animating_ = false;
                     on_action(action); // get exact same state. the algo is not good, neither the animation
-                  }, AVG_PICS_PER_PAGE); // wait for images to load since animation updates only visible images
+                  }, 50); // wait for images to load since animation updates only visible images
                 });
               return true;
             }
