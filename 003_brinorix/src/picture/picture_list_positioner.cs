@@ -237,8 +237,7 @@ namespace brinorix.picture
           return;
         // Clamped to the valid range. With an empty list this gives 0, because Max is applied
         // after Min(value, -1).
-        var clean = Math.Max(0, Math.Min(value, pics.Count - 1));
-        first_pic_index_ = clean;
+        first_pic_index_ = Math.Max(0, Math.Min(value, pics.Count - 1));
         picture_loader.inst.stop_loading_unoptimized_small_pics();
         update();
         on_property_changed();
@@ -585,8 +584,7 @@ namespace brinorix.picture
         var p = sorted_pics[i];
         if (found.ContainsKey(p.extra.full_name))
         {
-          var copy = found[p.extra.full_name].copy;
-          sorted_pics.Insert(i + 1, copy);
+          sorted_pics.Insert(i + 1, found[p.extra.full_name].copy);
           // Skips over the copy just inserted, so it is not matched again as an original.
           i++;
         }
@@ -696,9 +694,9 @@ namespace brinorix.picture
         }
         // The filtered list is published first and sorted after. Readers of pics may briefly see
         // the unsorted filtered order.
-        var applied_filter = filter.filtered_ctrl_items.ToList();
+        var filtered_pics = filter.filtered_ctrl_items.ToList();
         lock (this)
-          sorted_pics_ = applied_filter;
+          sorted_pics_ = filtered_pics;
         // A zero count is not written, so an empty or failed filter pass keeps the last known
         // total in settings.
         if (filter.all_item_count > 0)
@@ -1164,16 +1162,16 @@ namespace brinorix.picture
         }
         if (pics.Count > 0)
         {
-          int f_pic_idx_sorted = 0;
+          int new_first_idx = 0;
           lock (this)
           {
             // Remembers the first visible picture by reference, so its index can be found again
             // after the deleted entries are removed.
-            var first_sel = sorted_pics_[first_pic_index];
+            var first_pic = sorted_pics_[first_pic_index];
             sorted_pics_ = sorted_pics_.Where(p => !p.is_deleted).ToList();
-            f_pic_idx_sorted = sorted_pics_.IndexOf(first_sel);
+            new_first_idx = sorted_pics_.IndexOf(first_pic);
           }
-          first_pic_index = f_pic_idx_sorted;
+          first_pic_index = new_first_idx;
           sel_idx_ = first_pic_index;
           var pics = this.pics;
           for (i = 0; i < pics.Count; i++)
@@ -1417,12 +1415,11 @@ namespace brinorix.picture
     {
       var to_hide = new List<picture_ctrl_item>();
       // ToDictionary throws if two pictures have full names that differ only in case.
-      var pics = this.pics.ToDictionary(p => p.extra.full_name.ToLower(), p => p);
-      var lower_names = pic_names.Select(p => p.ToLower());
-      foreach (var name in lower_names)
+      var pics_by_name = this.pics.ToDictionary(p => p.extra.full_name.ToLower(), p => p);
+      foreach (var name in pic_names.Select(p => p.ToLower()))
       {
-        if (pics.ContainsKey(name))
-          to_hide.Add(pics[name]);
+        if (pics_by_name.ContainsKey(name))
+          to_hide.Add(pics_by_name[name]);
       }
 
       foreach (picture_ctrl_item p in to_hide)
@@ -1645,7 +1642,7 @@ namespace brinorix.picture
               {
                 var m = pos_computer_.simulate_arrow_down(main_pic_.rect, extra_info_rect,
                   pics.Select(p => p.y).Distinct().Count());
-                first = (int)m.visible_pics.Min(p => p.Item2);
+                first = m.visible_pics.Min(p => p.Item2);
                 var last_row_y = m.visible_pics.Where(r => r.Item1.Bottom <= height).Max(r => r.Item1.Y);
                 show_current_page_no_shuffle_ = true;
                 sel_idx = m.visible_pics.First(r => r.Item1.Y == last_row_y).Item2;
@@ -1658,7 +1655,7 @@ namespace brinorix.picture
           {
             var m = pos_computer_.simulate_arrow_down(main_pic_.rect, extra_info_rect,
               pics.Select(p => p.y).Distinct().Count());
-            first = (int)m.visible_pics.Min(p => p.Item2);
+            first = m.visible_pics.Min(p => p.Item2);
             show_current_page_no_shuffle_ = true;
             // Scrolling keeps the selection if it is still on screen. Otherwise it moves to the
             // first visible picture.
@@ -1682,7 +1679,7 @@ namespace brinorix.picture
               var m = pos_computer_.simulate_arrow_up(main_pic_.rect, extra_info_rect,
                 pics.Select(p => p.y).Distinct().Count());
               show_current_page_no_shuffle_ = true;
-              first = (int)m.visible_pics.Min(p => p.Item2);
+              first = m.visible_pics.Min(p => p.Item2);
               sel_idx = first;
             }
           }
@@ -1693,7 +1690,7 @@ namespace brinorix.picture
             var m = pos_computer_.simulate_arrow_up(main_pic_.rect, extra_info_rect,
                pics.Select(p => p.y).Distinct().Count());
             show_current_page_no_shuffle_ = true;
-            first = (int)m.visible_pics.Min(p => p.Item2);
+            first = m.visible_pics.Min(p => p.Item2);
             if (m.visible_pics.All(r => r.Item2 != get_single_sel_idx()))
               sel_idx = first;
           }
@@ -1791,15 +1788,15 @@ namespace brinorix.picture
         Math.Max(first_pic_check_at - 10, 0))
       {
         pos_computer_.first_pic_index = first_pic_check_at;
-        var m3 = pos_computer_.find_rectangle_positions();
-        if (!m3.visible_pics.Any(r => r.Item2 == find_last_index && is_rect_fully_visible(r.Item1)))
+        var positions = pos_computer_.find_rectangle_positions();
+        if (!positions.visible_pics.Any(r => r.Item2 == find_last_index && is_rect_fully_visible(r.Item1)))
           break;
       }
       for (; first_pic_check_at < pics.Count; first_pic_check_at++)
       {
         pos_computer_.first_pic_index = first_pic_check_at;
-        var m3 = pos_computer_.find_rectangle_positions();
-        if(m3.visible_pics.Any(r => r.Item2 == find_last_index && is_rect_fully_visible(r.Item1)))
+        var positions = pos_computer_.find_rectangle_positions();
+        if(positions.visible_pics.Any(r => r.Item2 == find_last_index && is_rect_fully_visible(r.Item1)))
           break;
       }
       pos_computer_.first_pic_index = first_pic_index;
@@ -2095,10 +2092,10 @@ namespace brinorix.picture
         case picture_action_type.ctrl_down:
         case picture_action_type.ctrl_up:
           {
-            var sim_action = on_simulate_move_key(action);
-            if (sim_action.Item1 == first_pic_index)
+            var sim_move = on_simulate_move_key(action);
+            if (sim_move.Item1 == first_pic_index)
               break;
-            pos_computer_.first_pic_index = sim_action.Item1;
+            pos_computer_.first_pic_index = sim_move.Item1;
             var after_pos = pos_computer_.find_rectangle_positions_no_shuffle();
             pos_computer_.first_pic_index = first_pic_index;
             is_animating_ = true;
@@ -2120,10 +2117,10 @@ namespace brinorix.picture
         case picture_action_type.move_home:
         case picture_action_type.move_end:
           {
-            var sim_action = on_simulate_move_key(action);
-            if (sim_action.Item1 != first_pic_index)
+            var sim_move = on_simulate_move_key(action);
+            if (sim_move.Item1 != first_pic_index)
             {
-              pos_computer_.first_pic_index = sim_action.Item1;
+              pos_computer_.first_pic_index = sim_move.Item1;
               var after_pos = pos_computer_.find_rectangle_positions_no_shuffle();
               pos_computer_.first_pic_index = first_pic_index;
               is_animating_ = true;
@@ -2176,9 +2173,9 @@ namespace brinorix.picture
           {
             if (pics.Count <= 0)
               return;
-            var sim_action = on_simulate_move_key(action);
-            first_pic_index = sim_action.Item1;
-            set_single_sel_idx(sim_action.Item2);
+            var sim_move = on_simulate_move_key(action);
+            first_pic_index = sim_move.Item1;
+            set_single_sel_idx(sim_move.Item2);
             set_multi_sel(new List<int>());
           }
           break;
@@ -2501,19 +2498,19 @@ namespace brinorix.picture
       pos_computer_.sel = get_single_sel_idx();
 
       pics_per_page = pos_computer_.avg_pics_per_page();
-      var mm = scrolling_via_bar_ ? pos_computer_.find_rectangle_positions_fast() :
+      var positions = scrolling_via_bar_ ? pos_computer_.find_rectangle_positions_fast() :
         show_current_page_no_shuffle_ ? pos_computer_.find_rectangle_positions_no_shuffle_cache_main_rect_height() :
         pos_computer_.find_rectangle_positions_cache_main_rect_height();
       // The no-shuffle choice applies to one layout only. It is set again by the arrow or scroll
       // simulation that needs it.
       show_current_page_no_shuffle_ = false;
 
-      pos_computer_.adjust_main_and_extra_rects(main_pic_, (int)height, ref mm.main_pic, ref mm.extra_info);
-      extra_info_rect = mm.extra_info;
-      main_pic_.x = mm.main_pic.X;
-      main_pic_.y = mm.main_pic.Y;
-      main_pic_.width = mm.main_pic.Width;
-      main_pic_.height = mm.main_pic.Height;
+      pos_computer_.adjust_main_and_extra_rects(main_pic_, (int)height, ref positions.main_pic, ref positions.extra_info);
+      extra_info_rect = positions.extra_info;
+      main_pic_.x = positions.main_pic.X;
+      main_pic_.y = positions.main_pic.Y;
+      main_pic_.width = positions.main_pic.Width;
+      main_pic_.height = positions.main_pic.Height;
       // The computer may have moved first_pic_index. ignore_update_ stops the setter from running
       // update() again, which would recurse into this method.
       ++ignore_update_;
@@ -2521,18 +2518,18 @@ namespace brinorix.picture
       --ignore_update_;
 
       // Must run before the rectangles are applied, because it rewrites the indexes inside
-      // mm.visible_pics.
-      reorder_pics_after_shuffle(mm);
-      foreach (Tuple<Rectangle, int> r in mm.visible_pics)
+      // positions.visible_pics.
+      reorder_pics_after_shuffle(positions);
+      foreach (Tuple<Rectangle, int> r in positions.visible_pics)
       {
-        Rectangle clean = r.Item1;
+        Rectangle rect = r.Item1;
         picture_ctrl_item p = pics[r.Item2];
-        p.x = clean.X;
-        p.y = clean.Y;
-        p.width = clean.Width;
-        p.height = clean.Height;
+        p.x = rect.X;
+        p.y = rect.Y;
+        p.width = rect.Width;
+        p.height = rect.Height;
       }
-      var max_last_idx = mm.visible_pics.Count > 0 ? mm.visible_pics.Max(p => p.Item2) : 0;
+      var max_last_idx = positions.visible_pics.Count > 0 ? positions.visible_pics.Max(p => p.Item2) : 0;
       for (int i = 0; i < pics.Count; i++)
       {
         var p = pics[i];
@@ -2645,26 +2642,26 @@ namespace brinorix.picture
       if (sel_idx_ >= pics.Count)
         sel_idx_ = pics.Count > 0 ? first_pic_index : -1;
       var sel_idx = sel_idx_;
-      var old_index = 0;
+      var rect_offset = 0;
       // offset is the position of the rectangle in visible_pics. Example: rectangles for indexes
       // 12, 10 and 11 get offsets 0, 1 and 2. They are then written to slots 10, 11 and 12, in
       // that rectangle order.
-      var rect_pic_new_index =
+      var rect_pics =
         visible_rects.visible_pics.Where(p => p.Item2 >= 0 && p.Item2 < pics.Count)
-          .Select(p => new { new_index = p.Item2, pic = pics[p.Item2], offset = old_index++ }).OrderBy(p => p.new_index).ToList();
+          .Select(p => new { index = p.Item2, pic = pics[p.Item2], offset = rect_offset++ }).OrderBy(p => p.index).ToList();
 
-      var start_idx = rect_pic_new_index.Min(i => i.new_index);
+      var start_idx = rect_pics.Min(i => i.index);
 
       lock (this)
       {
-        for (int i = 0; i < rect_pic_new_index.Count; i++)
+        for (int i = 0; i < rect_pics.Count; i++)
         {
-          var new_idx = start_idx + rect_pic_new_index[i].offset;
-          var n = rect_pic_new_index[i].offset;
+          var new_idx = start_idx + rect_pics[i].offset;
+          var n = rect_pics[i].offset;
           // The rectangle tuple is rewritten to its new index, so the caller's position loop puts
           // the rectangle on the picture that now sits at that index.
           visible_rects.visible_pics[n] = new Tuple<Rectangle, int>(visible_rects.visible_pics[n].Item1, new_idx);
-          pics[new_idx] = rect_pic_new_index[i].pic;
+          pics[new_idx] = rect_pics[i].pic;
           // Selection follows the picture, not the slot. This compares the picture's index before
           // this renumbering, which is read before one_based_index is updated below.
           if (pics[new_idx].zero_based_index == sel_idx)
@@ -2991,9 +2988,9 @@ namespace brinorix.picture
     {
       try
       {
-        foreach (var p in Directory.EnumerateFiles(picture_dirs.inst.facebook_dir))
+        foreach (var file in Directory.EnumerateFiles(picture_dirs.inst.facebook_dir))
         {
-          File.Delete(p);
+          File.Delete(file);
         }
       }
       catch
@@ -3011,9 +3008,9 @@ namespace brinorix.picture
     {
       try
       {
-        foreach (var p in Directory.EnumerateFiles(picture_dirs.inst.twitter_dir))
+        foreach (var file in Directory.EnumerateFiles(picture_dirs.inst.twitter_dir))
         {
-          File.Delete(p);
+          File.Delete(file);
         }
       }
       catch
