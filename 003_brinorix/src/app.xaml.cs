@@ -63,7 +63,7 @@ namespace brinorix
 
 				if( url != "" )
 				{
-					var t = Task.Run( () =>
+					Task.Run( () =>
 					{
 						if( latest_version.load_setup_kit( url, kit ) )
 							main_window_.Dispatcher.Invoke( () => ( ( main_window_.DataContext ) as main_view_model ).can_install_update_now = true );
@@ -106,9 +106,9 @@ namespace brinorix
 				if( file == null )
 					return "";
 
-				var enm = file.Name;
-				var chr = enm.FirstOrDefault( char.IsDigit );
-				if( !char.IsDigit( chr ) )
+				var kit_name = file.Name;
+				var first_digit = kit_name.FirstOrDefault( char.IsDigit );
+				if( !char.IsDigit( first_digit ) )
 				{
 					return "";
 				}
@@ -117,7 +117,7 @@ namespace brinorix
 				// Version; e.g. "kit1.2.3.msi" gives 1.2.3.0. It runs only if strictly newer than
 				// the running version, and a name that doesn't parse falls to the catch and
 				// returns "".
-				if( ( new Version( enm.Substring( enm.IndexOf( chr ) ).Replace( ".msi", ".0" ) ) > ( new Version( common_util.version() ) ) ) )
+				if( ( new Version( kit_name.Substring( kit_name.IndexOf( first_digit ) ).Replace( ".msi", ".0" ) ) > ( new Version( common_util.version() ) ) ) )
 					return file.FullName;
 			}
 			catch
@@ -134,17 +134,17 @@ namespace brinorix
 		{
 			try
 			{
-				var spFile = picture_dirs.inst.local_dir + "last_startup.txt";
+				var last_startup_file = picture_dirs.inst.local_dir + "last_startup.txt";
 
 				// The file holds a tick count one minute past the last login start. A time still
 				// before it means this run came right after that start, so the marker is used up
 				// and deleted.
-				var rp = File.Exists( spFile ) ? long.Parse( File.ReadAllText( spFile ) ) : 0;
-				if( DateTime.Now.Ticks < rp )
+				var startup_marker_ticks = File.Exists( last_startup_file ) ? long.Parse( File.ReadAllText( last_startup_file ) ) : 0;
+				if( DateTime.Now.Ticks < startup_marker_ticks )
 				{
 					try
 					{
-						File.Delete( spFile );
+						File.Delete( last_startup_file );
 					}
 					catch
 					{
@@ -163,11 +163,11 @@ namespace brinorix
 		{
 			try
 			{
-				var spFile = picture_dirs.inst.local_dir + "last_startup.txt";
+				var last_startup_file = picture_dirs.inst.local_dir + "last_startup.txt";
 				// Sets a one-minute window in which a setup-driven relaunch counts as coming from
 				// the login start.
 				var ticks = DateTime.Now.AddMinutes( 1 ).Ticks;
-				File.WriteAllText( spFile, ticks.ToString() );
+				File.WriteAllText( last_startup_file, ticks.ToString() );
 			}
 			catch
 			{
@@ -200,11 +200,11 @@ namespace brinorix
 					Process process = null;
 					// Waits for the old copy, found by its window title, to exit before going on;
 					// if none is found it goes on at once.
-					foreach( var procesName in Process.GetProcesses() )
+					foreach( var proc in Process.GetProcesses() )
 					{
-						if( procesName.MainWindowTitle == "Phot-AWE" )
+						if( proc.MainWindowTitle == "Phot-AWE" )
 						{
-							process = procesName;
+							process = proc;
 							break;
 						}
 					}
@@ -230,10 +230,10 @@ namespace brinorix
 				{
 					// Holds the wake-up mutex for five seconds so the running copy can notice it,
 					// then releases it.
-					using( var mt = new Mutex( true, "Global\\photawe-WakeUp" ) )
+					using( var wake_up_mutex = new Mutex( true, "Global\\photawe-WakeUp" ) )
 					{
 						Thread.Sleep( 5000 );
-						mt.ReleaseMutex();
+						wake_up_mutex.ReleaseMutex();
 					}
 				}
 				catch
@@ -294,7 +294,7 @@ namespace brinorix
 
 				// Update checking and download run off the UI thread; the install flag is set back
 				// through the dispatcher.
-				var t = Task.Run( () =>
+				Task.Run( () =>
 				{
 					auto_update_task( e );
 				} );
@@ -320,7 +320,6 @@ namespace brinorix
 
 		string get_run_type( string[] args )
 		{
-			var prefs = default( registry_int );
 			if( args.Length == 1 && args[ 0 ] == "uninstall" )
 			{
 				return "uninstall";
@@ -329,18 +328,18 @@ namespace brinorix
 			if( is_startup )
 				return "startup";
 
-			prefs = new registry_int( "HKCU/Software/phot-awe/run-index" );
+			var run_index = new registry_int( "HKCU/Software/phot-awe/run-index" );
 			// A stored run index of zero means the app has not run before.
-			if( prefs.get() == 0 )
+			if( run_index.get() == 0 )
 				return "first_time";
 
-			var rv = new common.util.registry_string( "HKCU/Software/phot-awe/run-version" );
+			var run_version = new common.util.registry_string( "HKCU/Software/phot-awe/run-version" );
 			// A version unlike the stored one counts as an upgrade and stores the new version, so
 			// it is reported once.
-			if( rv.get() != common_util.version() )
+			if( run_version.get() != common_util.version() )
 			{
 				is_upgrade_ = true;
-				rv.set( common_util.version() );
+				run_version.set( common_util.version() );
 				return "upgrade";
 			}
 
