@@ -143,12 +143,12 @@ namespace brinorix.tags
 			var newlist = new ObservableCollection<single_tag>();
 
 			// Case-insensitive substring match; an empty search shows every tag.
-			var lo = filter_by_name_.ToLower();
+			var lower_filter = filter_by_name_.ToLower();
 			if( filter_by_name_ != "" )
 			{
 				foreach( var t in all_ )
 				{
-					if( t.tag_name.ToLower().Contains( lo ) )
+					if( t.tag_name.ToLower().Contains( lower_filter ) )
 					{
 						newlist.Add( t );
 					}
@@ -180,7 +180,7 @@ namespace brinorix.tags
 		public void set_pics( IReadOnlyList<picture_ctrl_item> pics )
 		{
 			var all_tags = used_tags.inst.all_auto_tags.ToList();
-			var all_custom_tags_for_these_pics =
+			var auto_tags_for_these_pics =
 				used_tags.inst.get_auto_tags_for_files( pics.Select( p => p.extra.full_name ).ToList() );
 
 			// The set merges names from both sources so each automatic tag shows once.
@@ -190,49 +190,47 @@ namespace brinorix.tags
 				all_tag_names.Add( a.Item1.tag_string );
 			}
 
-			foreach( var a in all_custom_tags_for_these_pics )
+			foreach( var a in auto_tags_for_these_pics )
 			{
 				all_tag_names.Add( a.Item1.tag_string );
 			}
 
-			var selected_list = new List<single_tag>();
+			var tag_list = new List<single_tag>();
 
 			foreach( var c in all_tag_names )
 			{
 				// Each name came from one of the two lists, so a name found only among the
 				// pictures' tags gives a default tuple here, and reading Item2 then throws.
-				var exists_filter = all_tags.FirstOrDefault( f => f.Item1.tag_string == c );
+				var overall_tag = all_tags.FirstOrDefault( f => f.Item1.tag_string == c );
 				// A name absent from these pictures counts as zero.
-				var exists_custom = all_custom_tags_for_these_pics.FirstOrDefault( f => f.Item1.tag_string == c );
+				var tag_in_pics = auto_tags_for_these_pics.FirstOrDefault( f => f.Item1.tag_string == c );
 
-				var entry = new single_tag
+				tag_list.Add( new single_tag
 				{
 					editable = false,
 					tag_name = c,
 					tag_guid = "",
-					current_filter_count = exists_custom?.Item2 ?? 0,
-					all_count = exists_filter.Item2
-				};
-
-				selected_list.Add( entry );
+					current_filter_count = tag_in_pics?.Item2 ?? 0,
+					all_count = overall_tag.Item2
+				} );
 			}
 
 			// User tags are editable and marked with a leading "#"; the same count fills both
 			// columns.
-			foreach( var a_filter in used_tags.inst.get_myown_tags( pics ) )
+			foreach( var own_tag in used_tags.inst.get_myown_tags( pics ) )
 			{
-				selected_list.Add( new single_tag
+				tag_list.Add( new single_tag
 				{
 					editable = true,
-					tag_name = "#" + a_filter.Item1,
-					current_filter_count = a_filter.Item2,
-					all_count = a_filter.Item2,
+					tag_name = "#" + own_tag.Item1,
+					current_filter_count = own_tag.Item2,
+					all_count = own_tag.Item2,
 					tag_guid = ""
 				} );
 			}
 
 			// Sorted ignoring case, so user tags fall among the others by their "#" prefix.
-			all_ = selected_list.OrderBy( t => t.tag_name.ToLower() ).ToList();
+			all_ = tag_list.OrderBy( t => t.tag_name.ToLower() ).ToList();
 			var copylist = new ObservableCollection<single_tag>();
 			foreach( var a in all_ )
 			{
