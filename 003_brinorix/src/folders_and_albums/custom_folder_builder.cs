@@ -18,10 +18,10 @@ namespace brinorix.folders_and_albums
         /// </summary>
         public void build_my_devices_nodes(observable_folder_node my_devices_root)
         {
-            var root = common.picture_draw.picture_dirs.inst.local_my_devices_dir;
+            var my_devices_dir = common.picture_draw.picture_dirs.inst.local_my_devices_dir;
             try
             {
-                var di = new DirectoryInfo(root);
+                var di = new DirectoryInfo(my_devices_dir);
                 var dirs = di.EnumerateDirectories("*");
                 foreach (var d in dirs)
                 {
@@ -64,16 +64,16 @@ namespace brinorix.folders_and_albums
                 var parsed_date = new DateTime(long.Parse(new_date_dir.Name));
 
                 var date_name = parsed_date.ToString("d");
-                var nr = 0;
+                var same_date_count = 0;
                 foreach (var child in device_child.children)
                 {
                     if (child.dummy_name.StartsWith(date_name))
-                        nr++;
+                        same_date_count++;
                 }
 
                 // The first folder for a date keeps the bare date. With two children already
                 // starting with that date, the new one gets " (3)".
-                var dummy_name = date_name + (nr > 0 ? " (" + (nr + 1) + ")" : "");
+                var dummy_name = date_name + (same_date_count > 0 ? " (" + (same_date_count + 1) + ")" : "");
 
                 var outnode = device_child.add_child_link(folder);
                 outnode.dummy_name = dummy_name;
@@ -120,11 +120,11 @@ namespace brinorix.folders_and_albums
             if (name.IndexOf("(") >= 0)
             {
                 var friendly_name = device_node_to_friendly_name(name);
-                var unique_name = device_node_to_unique_id(name);
+                var unique_id = device_node_to_unique_id(name);
 
                 var device_child = root.add_child_link(dir.FullName);
                 device_child.dummy_name = friendly_name;
-                device_child.tag = unique_name;
+                device_child.tag = unique_id;
 
                 try
                 {
@@ -134,13 +134,13 @@ namespace brinorix.folders_and_albums
                         .OrderByDescending(d => d.date).GroupBy(d => d.date.Date);
                     // Sorting needs every name parsed first, so one bad name throws before any
                     // date node is added. The device node then stays without children.
-                    foreach (var date_dir in date_dirs.ToList())
+                    foreach (var day_group in date_dirs.ToList())
                     {
-                        var wip_list = date_dir.ToList();
-                        for (var i = 0; i < wip_list.Count; i++)
+                        var same_day_dirs = day_group.ToList();
+                        for (var i = 0; i < same_day_dirs.Count; i++)
                         {
-                            var d = wip_list[i];
-                            device_child.add_child_link(dir.FullName + @"\" + d.name).dummy_name = d.date.ToString("d") + (wip_list.Count > 1 ? " (" + (i + 1) + ")" : "");
+                            var d = same_day_dirs[i];
+                            device_child.add_child_link(dir.FullName + @"\" + d.name).dummy_name = d.date.ToString("d") + (same_day_dirs.Count > 1 ? " (" + (i + 1) + ")" : "");
                         }
                     }
                 }

@@ -628,7 +628,7 @@ namespace brinorix.folders_and_albums
             var model = DataContext as folders_view_model;
 
             var initial = "";
-            var from_fav = "";
+            var start_folder = "";
             try
             {
                 if (Clipboard.ContainsText(TextDataFormat.Text))
@@ -638,10 +638,10 @@ namespace brinorix.folders_and_albums
 
                 if (Clipboard.ContainsFileDropList())
                 {
-                    var res = Clipboard.GetFileDropList();
-                    if (res.Count > 0)
+                    var drop_list = Clipboard.GetFileDropList();
+                    if (drop_list.Count > 0)
                     {
-                        var first = res[0];
+                        var first = drop_list[0];
                         var is_dir = (File.GetAttributes(first) & FileAttributes.Directory) == FileAttributes.Directory;
                         if((is_dir && Directory.Exists(first)) || (!is_dir && File.Exists(first)))
                         {
@@ -652,7 +652,7 @@ namespace brinorix.folders_and_albums
 
                 if(Directory.Exists(initial))
                 {
-                    from_fav = initial;
+                    start_folder = initial;
                 }
             }
             catch
@@ -660,7 +660,7 @@ namespace brinorix.folders_and_albums
                 // ignored
             }
 
-            var path = common_util.folder_open(this, from_fav );
+            var path = common_util.folder_open(this, start_folder );
             // An empty result means no folder was chosen. A chosen folder is added with add_repl.
             if (path != "")
                 model.add_search_folder(path, new search_info()

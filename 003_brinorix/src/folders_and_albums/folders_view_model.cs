@@ -34,10 +34,10 @@ namespace brinorix.folders_and_albums
         private ObservableCollection<observable_folder_node> children_;
         private folder_pictures_searcher searcher_;
         private volatile bool is_searching_;
-        private volatile int is_searching_count_;
+        private volatile int active_search_count_;
         private int pictures_count_;
         private bool needs_checked_folders_;
-        private DateTime can_refresh_folders_ = DateTime.MinValue;
+        private DateTime refresh_checked_folders_at_ = DateTime.MinValue;
         private bool is_promoting_to_album_;
         private string promote_text_ = "Promoting";
         private string promote_album_name_ = "";
@@ -338,9 +338,9 @@ namespace brinorix.folders_and_albums
             }
         }
 
-        private int is_searching_count
+        private int active_search_count
         {
-            get { lock(this) return is_searching_count_; }
+            get { lock(this) return active_search_count_; }
         }
 
         /// <summary>
@@ -354,7 +354,7 @@ namespace brinorix.folders_and_albums
             // Skips the whole pass while the file cache is rebuilding, and leaves is_searching
             // unchanged, so the edge from searching to idle is still caught on a later call.
             if (positioner_.is_updating_file_cache()) return;
-            bool searching = is_searching_count > 0;
+            bool searching = active_search_count > 0;
                   bool old_searching = is_searching;
 
             if (searching || old_searching)
@@ -404,11 +404,11 @@ namespace brinorix.folders_and_albums
         // don't check when user still clicking, as this causes a freeze
         public void refresh_checked_folders()
         {
-            // Debounce: after_toggle_check pushes can_refresh_folders_ one second ahead on every
+            // Debounce: after_toggle_check pushes refresh_checked_folders_at_ one second ahead on every
             // click, so the filter is reapplied only after the user stops clicking for
             // WAIT_BEFORE_REFRESH_FOLDERS_MS.
             if (!needs_checked_folders_) return;
-            if (DateTime.Now < can_refresh_folders_) return;
+            if (DateTime.Now < refresh_checked_folders_at_) return;
             // Cleared before reapplying so one request causes only one reapply, even though this
             // is polled repeatedly.
             needs_checked_folders_ = false;                        
@@ -456,9 +456,9 @@ namespace brinorix.folders_and_albums
             
             string folder_name = folder.full_name;
             if (folder_name == null || !Directory.Exists(folder_name)) return;
-            List<string> list = sett.inst.folder_shortcuts.ToList();
-            list.Add(folder.full_name);
-            sett.inst.folder_shortcuts = list;
+            List<string> shortcuts = sett.inst.folder_shortcuts.ToList();
+            shortcuts.Add(folder.full_name);
+            sett.inst.folder_shortcuts = shortcuts;
             observable_folder_node node = shortcuts_root_.add_child_link(folder_name);
             DirectoryInfo info = new DirectoryInfo(folder_name);
             node.dummy_name = info.Parent != null ? $"{info.Name} ({info.Parent.FullName})" : info.Name;
@@ -475,7 +475,7 @@ namespace brinorix.folders_and_albums
         {
             // For example, a click at 12:00:00.200 means the filter waits until at least
             // 12:00:01.200. Another click before then pushes it further.
-            can_refresh_folders_ = DateTime.Now.AddMilliseconds(WAIT_BEFORE_REFRESH_FOLDERS_MS);
+            refresh_checked_folders_at_ = DateTime.Now.AddMilliseconds(WAIT_BEFORE_REFRESH_FOLDERS_MS);
             if (node.is_checked)
                 node.check_descendants();
             else
@@ -596,9 +596,9 @@ namespace brinorix.folders_and_albums
             {
                     // The count only moves between 0 and 1. It is raised here when idle and
                     // lowered in on_search_complete when the queue is empty.
-                    if (is_searching_count_ == 0)
+                    if (active_search_count_ == 0)
                     {
-                        is_searching_count_++;
+                        active_search_count_++;
                         search_now = true;
                     }
                     else
@@ -658,7 +658,7 @@ namespace brinorix.folders_and_albums
                 }
                 else
                 {
-                    is_searching_count_--;
+                    active_search_count_--;
                 }
              
                 // First-time completion fires only on the search that empties a list that was
@@ -674,7 +674,7 @@ namespace brinorix.folders_and_albums
 
             // Read outside the lock. The volatile field gives a fresh value, but another search
             // may start right after, so this only triggers a UI refresh of any_change.
-            if (is_searching_count_ == 0)
+            if (active_search_count_ == 0)
             {
                 logger.Debug("folders: seach complete");
                 dispatcher_.BeginInvoke(new Action(() =>
@@ -774,9 +774,9 @@ namespace brinorix.folders_and_albums
             }
 
             root.picture_counts_known = false;
-           string albums_dir = picture_dirs.inst.local_sample_album_dir;
+           string sample_album_dir = picture_dirs.inst.local_sample_album_dir;
             if (sett.inst.search_sample_album_first_time)
-                searcher_.search_single_folder(albums_dir);
+                searcher_.search_single_folder(sample_album_dir);
             var first_time_folders = common_util.first_time_search_dirs;
             if (sett.inst.search_my_devices_first_time)
             add_search_folder(picture_dirs.inst.local_my_devices_dir, 
@@ -803,7 +803,7 @@ namespace brinorix.folders_and_albums
                 force_expand_folders_root_ = true;
                 // Polls until the search count reaches zero, with WAIT_BEFORE_REFRESH_FOLDERS_MS
                 // passed as the interval.
-                common_util.postpone_until(on_complete, WAIT_BEFORE_REFRESH_FOLDERS_MS, () => is_searching_count <= 0);
+                common_util.postpone_until(on_complete, WAIT_BEFORE_REFRESH_FOLDERS_MS, () => active_search_count <= 0);
          
                 
             }, 1500);
@@ -900,8 +900,7 @@ namespace brinorix.folders_and_albums
         [NotifyPropertyChangedInvocator]
         protected virtual void on_property_changed([CallerMemberName]string property_name = null)
         {
-            var handler = PropertyChanged;
-            handler?.Invoke(this, new PropertyChangedEventArgs(property_name));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(property_name));
         }
 
 
@@ -923,13 +922,13 @@ namespace brinorix.folders_and_albums
         /// An empty string loads nothing and never calls on_load_complete. Two callbacks are
         /// queued: first the cached tree is shown, then the searcher's load calls on_load_complete.
         /// </summary>
-        public void load_folder_nodes(string txt, Action on_load_complete, System.Windows.Threading.Dispatcher dispatcher)
+        public void load_folder_nodes(string folder_tree_json, Action on_load_complete, System.Windows.Threading.Dispatcher dispatcher)
         {
             try
             {
-                if (txt != "")
+                if (folder_tree_json != "")
                 {
-                    observable_folder_node former_root = observable_folder_node.from_json(txt);
+                    observable_folder_node former_root = observable_folder_node.from_json(folder_tree_json);
                     searcher_.from_observable_node_tree(former_root,
                                                         () =>
                                                         {

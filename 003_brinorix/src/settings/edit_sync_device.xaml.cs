@@ -24,9 +24,9 @@ namespace brinorix.settings
 
         private void apply_click(object sender, RoutedEventArgs e)
         {
-            var m =  this.DataContext as external_device_settings;
+            var edited_copy = this.DataContext as external_device_settings;
 
-            edit_.apply_edit(m);
+            edit_.apply_edit(edited_copy);
 
             // Marks the global settings as dirty so that the change gets saved later.
             global_sett.sett.inst.needs_save = true;
