@@ -160,11 +160,11 @@ namespace brinorix.zoom
 			// example, 300 wide at 1.25 scaling is 375, so at 1.5 it captures 250 source pixels,
 			// centred on the pointer.
 			var scaling = dpi_util.generic_dpi_to_pixel();
-			var ccapture_width_ = RenderSize.Width * scaling.Item1;
-			var ccapture_height_ = RenderSize.Height * scaling.Item2;
+			var device_width = RenderSize.Width * scaling.Item1;
+			var device_height = RenderSize.Height * scaling.Item2;
 			
-			int capture_width = (int)((ccapture_width_/zoom_factor_) + 0.5);
-			int capture_height = (int)((ccapture_height_/zoom_factor_) + 0.5);
+			int capture_width = (int)((device_width/zoom_factor_) + 0.5);
+			int capture_height = (int)((device_height/zoom_factor_) + 0.5);
 			
 			int source_x = source_pixel_x - capture_width/2;
 			int source_y = source_pixel_y - capture_height/2;
@@ -182,16 +182,16 @@ namespace brinorix.zoom
 			
 			// Converts source pixels to render units of the image. The rectangle reaches capture
 			// size times this on each side of the pointer.
-			double render_to_source_width_ = render_size_width()/zoom_factor_/source_bitmap_pixel_width(); 
-			double render_to_source_height_ = render_size_height()/zoom_factor_/source_bitmap_pixel_height();
+			double source_to_render_x = render_size_width()/zoom_factor_/source_bitmap_pixel_width(); 
+			double source_to_render_y = render_size_height()/zoom_factor_/source_bitmap_pixel_height();
 			
-			var render_zoom_top_left = new Point(mouse.X - (capture_width*render_to_source_width_), mouse.Y - (capture_height*render_to_source_height_));
-			var render_zoom_bottom_right = new Point(mouse.X + (capture_width*render_to_source_width_), mouse.Y + (capture_height*render_to_source_height_));
+			var render_zoom_top_left = new Point(mouse.X - (capture_width*source_to_render_x), mouse.Y - (capture_height*source_to_render_y));
+			var render_zoom_bottom_right = new Point(mouse.X + (capture_width*source_to_render_x), mouse.Y + (capture_height*source_to_render_y));
 			
 			// Each overflow shifts the rectangle back inside the image while keeping its size.
 			if(render_zoom_top_left.X < 0) {
-				var d = -render_zoom_top_left.X;
-				render_zoom_bottom_right.X += d;
+				var overflow = -render_zoom_top_left.X;
+				render_zoom_bottom_right.X += overflow;
 				render_zoom_top_left.X = 0;
 			}
 			if(render_zoom_bottom_right.X >= render_size_width()) {
@@ -200,8 +200,8 @@ namespace brinorix.zoom
 				render_zoom_bottom_right.X -= overflow;
 			}
 			if(render_zoom_top_left.Y < 0) {
-				var d = -render_zoom_top_left.Y;
-				render_zoom_bottom_right.Y += d;
+				var overflow = -render_zoom_top_left.Y;
+				render_zoom_bottom_right.Y += overflow;
 				render_zoom_top_left.Y = 0;
 			}
 			if(render_zoom_bottom_right.Y >= render_size_height()) {
@@ -237,7 +237,7 @@ namespace brinorix.zoom
 				try {
 				// Frozen so WPF can render the crop without tracking changes to it.
 				var cropped_bitmap = new CroppedBitmap(source_bitmap, source_rect_);
-				((Freezable)cropped_bitmap).Freeze();
+				cropped_bitmap.Freeze();
 				drawingContext.DrawImage(cropped_bitmap, new Rect(new Point(0, 0), new System.Windows.Size(RenderSize.Width, RenderSize.Height)));
 				}
 				catch(Exception e){ logger.Error("zoom_image: can't crop " + source_rect_ + ": " + e.Message); }
