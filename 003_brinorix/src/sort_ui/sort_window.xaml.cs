@@ -330,7 +330,7 @@ namespace brinorix.sort_ui
         {
             sort_ = sort;
 
-            List<Tuple<sort_type.type_of_sort, int>> l = new List<Tuple<sort_type.type_of_sort, int>>();
+            List<Tuple<sort_type.type_of_sort, int>> ranked = new List<Tuple<sort_type.type_of_sort, int>>();
 
             // The criteria are stored as signed ranks. 0 means unused, the magnitude gives the
             // priority and the sign gives the direction. For example, -2 means second priority,
@@ -339,43 +339,41 @@ namespace brinorix.sort_ui
             {
                 if (sort.get_sorted_by_index((sort_type.type_of_sort)i) != 0)
                 {
-                    l.Add(Tuple.Create((sort_type.type_of_sort)i, sort.get_sorted_by_index((sort_type.type_of_sort)i)));
+                    ranked.Add(Tuple.Create((sort_type.type_of_sort)i, sort.get_sorted_by_index((sort_type.type_of_sort)i)));
                 }
             }
 
             // Sorting by magnitude puts the rank 1 criterion first, whatever its direction.
-            l = l.OrderBy(u => Math.Abs(u.Item2)).ToList();
+            ranked = ranked.OrderBy(u => Math.Abs(u.Item2)).ToList();
 
             items_.Clear();
 
-            foreach( var k in l)
+            foreach( var ranked_sort in ranked)
             {
-                items_.Add(new sort_item { type_of_sort = k.Item1, is_checked = true , ascending_msg_ = sort_type.ascending_text(k.Item1) , descending_msg_ = sort_type.descending_text(k.Item1) , ascending = k.Item2 > 0});
+                items_.Add(new sort_item { type_of_sort = ranked_sort.Item1, is_checked = true , ascending_msg_ = sort_type.ascending_text(ranked_sort.Item1) , descending_msg_ = sort_type.descending_text(ranked_sort.Item1) , ascending = ranked_sort.Item2 > 0});
             }
 
             for (int i = 0; i < (int)sort_type.type_of_sort.other; i++)
             {
                 if (sort.get_sorted_by_index((sort_type.type_of_sort)i) == 0)
                 {
-                    var r = new sort_item
+                    items_.Add(new sort_item
                     {
                         type_of_sort = (sort_type.type_of_sort)i,
                         is_checked = false,
                         ascending_msg_ = sort_type.ascending_text((sort_type.type_of_sort)i),
                         descending_msg_ = sort_type.descending_text((sort_type.type_of_sort)i),
                         ascending = default_is_ascending((sort_type.type_of_sort)i),
-                    };
-
-                    items_.Add(r);
+                    });
                 }
             }
 
 
             // This sets msg explicitly because the ascending setter does nothing when the value
             // equals the default of true.
-            foreach ( var i in items_)
+            foreach ( var item in items_)
             {
-                i.msg = i.ascending  ? i.ascending_msg : i.descending_msg;
+                item.msg = item.ascending  ? item.ascending_msg : item.descending_msg;
             }
 
 
@@ -522,61 +520,61 @@ namespace brinorix.sort_ui
         {
 
             int idx = 0;
-            Dictionary<sort_type.type_of_sort, int> d = items_.Where(i => i.is_checked).Select(i => new { sort = i.type_of_sort, ascending = i.ascending, idx = ++idx }).ToDictionary(i => i.sort, i => i.idx * (i.ascending ? 1 : -1));
+            Dictionary<sort_type.type_of_sort, int> ranks = items_.Where(i => i.is_checked).Select(i => new { sort = i.type_of_sort, ascending = i.ascending, idx = ++idx }).ToDictionary(i => i.sort, i => i.idx * (i.ascending ? 1 : -1));
 
 
             // If the generic sort criterion is ranked ahead of both ungrouped and singleton, it is
             // moved to the rank of whichever of the two comes last. The ranks in between shift up
             // by one.
-            if (d.ContainsKey(sort_type.type_of_sort.sort))
+            if (ranks.ContainsKey(sort_type.type_of_sort.sort))
             {
-                if ( d.ContainsKey(sort_type.type_of_sort.ungrouped) || d.ContainsKey(sort_type.type_of_sort.singleton))
+                if ( ranks.ContainsKey(sort_type.type_of_sort.ungrouped) || ranks.ContainsKey(sort_type.type_of_sort.singleton))
                 {
-                    List<int> ll = new List<int>();
+                    List<int> grouping_ranks = new List<int>();
 
-                    if (d.ContainsKey(sort_type.type_of_sort.ungrouped))
+                    if (ranks.ContainsKey(sort_type.type_of_sort.ungrouped))
                     {
-                        ll.Add(d[sort_type.type_of_sort.ungrouped]);
+                        grouping_ranks.Add(ranks[sort_type.type_of_sort.ungrouped]);
                     }
-                    if (d.ContainsKey(sort_type.type_of_sort.singleton))
+                    if (ranks.ContainsKey(sort_type.type_of_sort.singleton))
                     {
-                        ll.Add(d[sort_type.type_of_sort.singleton]);
+                        grouping_ranks.Add(ranks[sort_type.type_of_sort.singleton]);
                     }
 
                     // Worked example: sort=1, ungrouped=2, singleton=3. Ranks 1 to 3 drop by one
                     // in magnitude, giving ungrouped=1 and singleton=2, and then sort becomes 3
                     // with its sign kept.
-                    ll = ll.OrderBy(Math.Abs).ToList();
+                    grouping_ranks = grouping_ranks.OrderBy(Math.Abs).ToList();
 
-                    int mi = ll[0];
-                    int ma = ll.Last();
-                    int sort = d[sort_type.type_of_sort.sort];
+                    int first_grouping_rank = grouping_ranks[0];
+                    int last_grouping_rank = grouping_ranks.Last();
+                    int sort_rank = ranks[sort_type.type_of_sort.sort];
 
-                    if (Math.Abs(sort) < Math.Abs(mi))
+                    if (Math.Abs(sort_rank) < Math.Abs(first_grouping_rank))
                     {
-                        foreach (sort_type.type_of_sort key in d.Keys.ToList())
+                        foreach (sort_type.type_of_sort key in ranks.Keys.ToList())
                         {
-                            if (Math.Abs(d[key]) <= Math.Abs(ma) && Math.Abs(d[key]) >= Math.Abs(sort))
+                            if (Math.Abs(ranks[key]) <= Math.Abs(last_grouping_rank) && Math.Abs(ranks[key]) >= Math.Abs(sort_rank))
                             {
-                                if (d[key] > 0)
+                                if (ranks[key] > 0)
                                 {
-                                    d[key]--;
+                                    ranks[key]--;
                                 }
                                 else
                                 {
-                                    d[key]++;
+                                    ranks[key]++;
                                 }
                             }
                         }
 
-                        d[sort_type.type_of_sort.sort] = sort > 0 ? Math.Abs(ma) : -Math.Abs(ma);
+                        ranks[sort_type.type_of_sort.sort] = sort_rank > 0 ? Math.Abs(last_grouping_rank) : -Math.Abs(last_grouping_rank);
                     }
 
 
                 }
             }
 
-            sort_.all_sorted_by = d;
+            sort_.all_sorted_by = ranks;
         }
 
         public int index_of(sort_item item)
@@ -641,9 +639,9 @@ namespace brinorix.sort_ui
 
         private void moveup_click(object sender, RoutedEventArgs e)
         {
-            var focus = (FrameworkElement)sender;
+            var button = (FrameworkElement)sender;
 
-            sort_item item_model = (sort_item)focus.DataContext;
+            sort_item item_model = (sort_item)button.DataContext;
 
             // Only checked criteria can be reordered. Unchecked rows keep their enum order below
             // the checked ones.
@@ -660,9 +658,9 @@ namespace brinorix.sort_ui
 
         private void movedown_click(object sender, RoutedEventArgs e)
         {
-            var focus = (FrameworkElement)sender;
+            var button = (FrameworkElement)sender;
 
-            sort_item item_model = (sort_item)focus.DataContext;
+            sort_item item_model = (sort_item)button.DataContext;
 
             if (!item_model.is_checked)
                 return;
