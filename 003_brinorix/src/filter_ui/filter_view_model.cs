@@ -502,54 +502,54 @@ namespace brinorix.filter_ui
       {
         filter f                    = new filter();
         f.tags_filter_string        = tags_filter_string;
-        tags_string_count           = apply_filter_now(get_filter_pics_count(f));
+        tags_string_count           = count_text(get_filter_pics_count(f));
       }
       {
         filter f                    = new filter();
         f.has_tags                  = has_tags;
-        has_tags_count              = apply_filter_now(get_filter_pics_count(f));
+        has_tags_count              = count_text(get_filter_pics_count(f));
       }
       {
         filter f                    = new filter();
         f.comments                  = notes;
-        notes_count                 = apply_filter_now(get_filter_pics_count(f));
+        notes_count                 = count_text(get_filter_pics_count(f));
       }
       {
         filter f                    = new filter();
         f.has_comments              = has_notes;
-        has_notes_count             = apply_filter_now(get_filter_pics_count(f));
+        has_notes_count             = count_text(get_filter_pics_count(f));
       }
       {
         filter f                    = new filter();
         f.rating_min                = rating_min;
         f.rating_max                = rating_max;
-        rating_count                = apply_filter_now(get_filter_pics_count(f));
+        rating_count                = count_text(get_filter_pics_count(f));
       }
       {
         filter f                    = new filter();
         f.only_heart                = only_heart;
-        only_heart_count            = apply_filter_now(get_filter_pics_count(f));
+        only_heart_count            = count_text(get_filter_pics_count(f));
       }
       {
         filter f                    = new filter();
         f.show_hidden_files         = show_hidden_files;
-        show_hidden_files_count     = apply_filter_now(get_filter_pics_count(f));
+        show_hidden_files_count     = count_text(get_filter_pics_count(f));
       }
       {
         filter f                    = new filter();
         f.min_date_time             = min_date_time;
         f.max_date_time             = max_date_time;
-        date_time_count             = apply_filter_now(get_filter_pics_count(f));
+        date_time_count             = count_text(get_filter_pics_count(f));
       }
       {
         filter f                    = new filter();
         f.file_size                 = file_size;
-        file_size_count             = apply_filter_now(get_filter_pics_count(f));
+        file_size_count             = count_text(get_filter_pics_count(f));
       }
       {
         filter f                    = new filter();
         f.picture_size              = picture_size;
-        picture_size_count          = apply_filter_now(get_filter_pics_count(f));
+        picture_size_count          = count_text(get_filter_pics_count(f));
       }
       {
         // All criteria together. This gives the total the dialog would produce if applied.
@@ -573,7 +573,7 @@ namespace brinorix.filter_ui
     /// <summary>
     /// A negative count means unknown and is shown as empty text.
     /// </summary>
-    private string apply_filter_now(int count) {
+    private string count_text(int count) {
       return count < 0 ? "" : $"{count}";
     }
 
