@@ -64,10 +64,10 @@ namespace brinorix.toolbar
 			(DataContext as toolbar_view_model).set_positioner(positioner);
 			(DataContext as toolbar_view_model).PropertyChanged += model_property_changed;
 			positioner.PropertyChanged += positioner_on_property_changed;
-			estimate_view_model.inst.PropertyChanged += estimator__on_property_changed;
+			estimate_view_model.inst.PropertyChanged += estimator_on_property_changed;
 		}
 	
-		private void estimator__on_property_changed(object sender, PropertyChangedEventArgs e) {
+		private void estimator_on_property_changed(object sender, PropertyChangedEventArgs e) {
 			var m = DataContext as toolbar_view_model;
 			switch(e.PropertyName)
 			{
@@ -143,13 +143,13 @@ namespace brinorix.toolbar
 		{
 			sett.inst.features.add(feature_type.filter);
 			var parent = Parent as FrameworkElement;
-			var sort_button_pos = e.GetPosition(parent);
+			var click_pos = e.GetPosition(parent);
 			var m = DataContext as toolbar_view_model;
 			var filter_win = new filter_window(m.filter){WindowStartupLocation = WindowStartupLocation.Manual};
 			(filter_win.DataContext as filter_view_model).still_caching = !common_ui.estimate.estimate_window.inst.model().is_complete;
 			// Centred horizontally on the click point.
-			filter_win.Left = sort_button_pos.X - (filter_win.Width/2);
-			filter_win.Top = sort_button_pos.Y;
+			filter_win.Left = click_pos.X - (filter_win.Width/2);
+			filter_win.Top = click_pos.Y;
 			
 			filter_win.ShowDialog();
 			m.filter_tooltip = m.filter.tooltip();
@@ -271,8 +271,7 @@ namespace brinorix.toolbar
 		
 		private void show_settings_window() {
 			sett.inst.features.add(feature_type.settings);
-			var settings_window_ = new settings_window(positioner_);
-			settings_window_.ShowDialog();
+			new settings_window(positioner_).ShowDialog();
 			apply_view_settings();
 		}
 
