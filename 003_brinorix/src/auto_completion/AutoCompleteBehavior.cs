@@ -158,27 +158,27 @@ namespace brinorix.auto_completion
         return;
 
       string edited_word                = txt.Text.Substring(autocomplete_start, autocomplete_len);
-      int text_len         = edited_word.Length;
-      StringComparison comparer = GetAutoCompleteStringComparison(txt);
+      int word_len         = edited_word.Length;
+      StringComparison comparison = GetAutoCompleteStringComparison(txt);
       // The first source entry whose prefix equals the typed word wins, so source order decides
       // between candidates.
-      string value              =
+      string completion              =
         (from subvalue in autocompleteVals
-         where subvalue != null && subvalue.Length >= text_len
-         where subvalue.Substring(0, text_len).Equals(edited_word, comparer)
+         where subvalue != null && subvalue.Length >= word_len
+         where subvalue.Substring(0, word_len).Equals(edited_word, comparison)
          select subvalue).FirstOrDefault();
-      if (string.IsNullOrEmpty(value))
+      if (string.IsNullOrEmpty(completion))
         return;
       string text_until_autocomplete_start   = txt.Text.Substring(0, autocomplete_start);
-      string text_after_autocompele_end            = txt.Text.Substring(autocomplete_start + autocomplete_len);
+      string text_after_autocomplete_end            = txt.Text.Substring(autocomplete_start + autocomplete_len);
             // Detached while Text is rewritten, so the change doesn't trigger another completion.
             txt.TextChanged     -= onTextChanged;
-            txt.Text             = text_until_autocomplete_start + value + text_after_autocompele_end;
+            txt.Text             = text_until_autocomplete_start + completion + text_after_autocomplete_end;
             // The caret stays after the typed prefix and the suggested rest is selected. Example:
             // "be" with "beach" selects 3 characters after "be".
-            txt.CaretIndex       = text_until_autocomplete_start.Length + text_len;
-            txt.SelectionStart   = text_until_autocomplete_start.Length + text_len;
-            txt.SelectionLength  = value.Length - text_len;
+            txt.CaretIndex       = text_until_autocomplete_start.Length + word_len;
+            txt.SelectionStart   = text_until_autocomplete_start.Length + word_len;
+            txt.SelectionLength  = completion.Length - word_len;
             txt.TextChanged     += onTextChanged;
     }
   }

@@ -389,9 +389,9 @@ namespace brinorix.picture
 				if ( tags != "" )
 				{
 					var sels = positioner_.get_sel_indexes().Select( i => positioner_.pics[i] ).ToList();
-					tags_string tags_string = used_tags.inst.to_tags_string( tags );
+					tags_string parsed_tags = used_tags.inst.to_tags_string( tags );
 
-					foreach ( tags_string.tag tag in tags_string.tags )
+					foreach ( tags_string.tag tag in parsed_tags.tags )
 					{
 						if ( tag.try_convert_to_myown_tag() )
 						{
@@ -410,7 +410,7 @@ namespace brinorix.picture
 					// goes back through tags_to_pics, where the empty check stops it.
 					update_tags();
 
-					IEnumerable<string> formatted = tags_string.tags.Where( t => t.try_convert_to_myown_tag() ).Select(
+					IEnumerable<string> formatted = parsed_tags.tags.Where( t => t.try_convert_to_myown_tag() ).Select(
 						t => t.myown.tag_string + (t.negated ? " was UNset" : " was Set")
 						);
 					success.inst.notify_msg = "#Tags " + string.Join( ", ", formatted );;
@@ -531,19 +531,19 @@ namespace brinorix.picture
 				// so the same point does not start a second background lookup.
 				if ( computing_latitude_ == gps.latitude && computing_longitude_ == gps.longitude )
 				{
-					friendly_gps_location maybe = geo_finder.inst.find_location_in_cache( gps.latitude, gps.longitude );
-					if ( maybe != null )
+					friendly_gps_location cached = geo_finder.inst.find_location_in_cache( gps.latitude, gps.longitude );
+					if ( cached != null )
 					{
-						friendly = maybe.friendly_name();
+						friendly = cached.friendly_name();
 						geocoding_color = constants.GEOCODING_COLOR;
 					}
 				}
 				else
 				{
-					friendly_gps_location maybe = geo_finder.inst.find_location_in_cache( gps.latitude, gps.longitude );
-					if ( maybe != null )
+					friendly_gps_location cached = geo_finder.inst.find_location_in_cache( gps.latitude, gps.longitude );
+					if ( cached != null )
 					{
-						friendly = maybe.friendly_name();
+						friendly = cached.friendly_name();
 						geocoding_color = constants.GEOCODING_COLOR;
 					}
 					else

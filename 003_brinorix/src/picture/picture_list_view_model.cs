@@ -432,25 +432,25 @@ internal class picture_list_view_model : INotifyPropertyChanged {
 
   public void on_slideshow_change_ms(int ms) => positioner_.on_slideshow_ms(ms);
 
-  public void do_copy(List<picture_ctrl_item> multi) {
-    var list = new StringCollection();
-    var names = multi.Select(p => p.extra.full_name);
-    foreach (var p in names) {
-      list.Add(p);
+  public void do_copy(List<picture_ctrl_item> pics) {
+    var paths = new StringCollection();
+    var names = pics.Select(p => p.extra.full_name);
+    foreach (var name in names) {
+      paths.Add(name);
     }
-    Clipboard.SetFileDropList(list);
+    Clipboard.SetFileDropList(paths);
     // A copy replaces whatever was cut earlier, so watching for a cut is turned off.
     positioner_.watch_for_cut(null);
     success.inst.notify_msg = "Photos have been Copied to Clipboard. You can Paste them to any folder you want, in My Computer.";
   }
 
-  public void do_cut(List<picture_ctrl_item> multi) {
-    var names = multi.Select(p => p.extra.full_name);
-    var list = new StringCollection();
-    foreach (var p in names) {
-      list.Add(p);
+  public void do_cut(List<picture_ctrl_item> pics) {
+    var names = pics.Select(p => p.extra.full_name);
+    var paths = new StringCollection();
+    foreach (var name in names) {
+      paths.Add(name);
     }
-    cut_to_clipboard(list);
+    cut_to_clipboard(paths);
     // Gives the cut names to the positioner. do_copy passes null here, so after a copy nothing is
     // watched as cut.
     positioner_.watch_for_cut(names);
@@ -458,7 +458,7 @@ internal class picture_list_view_model : INotifyPropertyChanged {
   }
 
   // The files go on the clipboard marked as a move (the folder menu's cuts use this too).
-  public static void cut_to_clipboard(StringCollection list) {
+  public static void cut_to_clipboard(StringCollection paths) {
     // This value goes under "Preferred DropEffect" so a paste in Explorer moves the files instead
     // of copying them.
     byte[] moveEffect = new byte[] {2, 0, 0, 0};
@@ -466,7 +466,7 @@ internal class picture_list_view_model : INotifyPropertyChanged {
     dropEffect.Write(moveEffect, 0, moveEffect.Length);
 
     var data = new DataObject("Preferred DropEffect", dropEffect);
-    data.SetFileDropList(list);
+    data.SetFileDropList(paths);
     // Cleared first so no earlier clipboard formats stay next to the cut data. Passing true to
     // SetDataObject keeps the data on the clipboard after the application exits.
     Clipboard.Clear();
